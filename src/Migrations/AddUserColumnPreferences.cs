@@ -1,0 +1,15 @@
+using MeldaLix.Infrastructure.Data;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace MeldaLix.Infrastructure.Migrations
+{
+    /// <inheritdoc />
+    [DbContext(typeof(ApplicationDbContext))]
+    [Migration("20260608070447_AddUserColumnPreferences")]
+    public partial class AddUserColumnPreferences : Migration
+    {
+    }
+}
