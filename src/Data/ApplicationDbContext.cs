@@ -1,6 +1,5 @@
-using System.Reflection;
+using Assembly = System.Reflection.Assembly;
 using MeldaLix.Application.Common.Interfaces;
-using MeldaLix.Domain.Common;
 using MeldaLix.Domain.Entities;
 using Microsoft.EntityFrameworkCore;
 

@@ -1,6 +1,5 @@
 using ClosedXML.Excel;
 using MeldaLix.Application.Common.Interfaces;
-using MeldaLix.Domain.Common;
 using MeldaLix.Domain.Entities;
 using MeldaLix.Domain.Enums;
 using Microsoft.EntityFrameworkCore;
@@ -1346,7 +1345,7 @@ public class ApplicationDbContextInitialiser
         var name = planName.ToUpperInvariant();
         if (name == "PIP") return (PlanCategory.IrregularPipLop, PlanType.Other);
         if (name == "LOP") return (PlanCategory.IrregularPipLop, PlanType.Other);
-        if (name == "WCP" || name == "WC") return (PlanCategory.Workers, PlanType.Other);
+        if (name == "WCP" || name == "WC") return (PlanCategory.WorkersComp, PlanType.Other);
         if (name == "ARB") return (PlanCategory.Commercial, PlanType.Other);
         if (name == "GHI") return (PlanCategory.Commercial, PlanType.Hmo);
         // The exact short codes above are tested before any substring test, and the order of the

@@ -792,14 +792,14 @@ public class ArAnalysisPdfReportService : IArAnalysisPdfReportService
         // in it, so the report layout is identical across runs.
         var buckets = new[]
         {
-            ("Unpaid", NoPayDenialCategory.Unpaid),
-            ("Denied & Adjusted-Off", NoPayDenialCategory.DeniedAdjustedOff),
-            ("Denied & Transferred to PR", NoPayDenialCategory.DeniedTransferredPR),
-            ("Denied & Written-Off", NoPayDenialCategory.DeniedWrittenOff),
-            ("Finalized", NoPayDenialCategory.Finalized),
-            ("Partially Paid", NoPayDenialCategory.PartiallyPaid),
-            ("Mixed Adjudicated", NoPayDenialCategory.MixedAdjudicated),
-            ("(none / unclassified)", NoPayDenialCategory.None),
+            ("Unpaid", NoPayDenialCategory.FullOutstanding),
+            ("Denied & Adjusted-Off", NoPayDenialCategory.FullyDenied),
+            ("Denied & Transferred to PR", NoPayDenialCategory.PatientResponsibility),
+            ("Denied & Written-Off", NoPayDenialCategory.Contractual),
+            ("Finalized", NoPayDenialCategory.Adjusted),
+            ("Partially Paid", NoPayDenialCategory.Paid),
+            ("Mixed Adjudicated", NoPayDenialCategory.Mixed),
+            ("(none / unclassified)", NoPayDenialCategory.NotApplicable),
         };
 
         container.Column(col =>
@@ -1098,7 +1098,7 @@ public class ArAnalysisPdfReportService : IArAnalysisPdfReportService
                         TinyCellRightBg(table, bg, Fmt(c.ClaimUnderpayment));
                         TinyCellBg(table, bg, c.IsUnderbilled ? "Yes" : "No");
                         TinyCellRightBg(table, bg, Fmt(c.UnderbilledAmount));
-                        // Enum names print verbatim, for example "DeniedAdjustedOff", not the
+                        // Enum names print verbatim, for example "FullyDenied", not the
                         // friendly labels used in the denial tables.
                         TinyCellBg(table, bg, c.NoPayDenialCategory.ToString());
                         TinyCellBg(table, bg, c.PriorityTier ?? "");

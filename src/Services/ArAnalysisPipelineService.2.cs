@@ -11,11 +11,8 @@ namespace MeldaLix.Infrastructure.Services;
 /// rendering-provider participation). Each pause uploads an exception workbook under
 /// ARAnalysis/{sessionId}, records its storage key on the session and saves the blocked state.
 /// </summary>
-public class ArAnalysisPipelineService : IArAnalysisPipelineService
+public partial class ArAnalysisPipelineService : IArAnalysisPipelineService
 {
-    private readonly IApplicationDbContext _context;
-    private readonly IFileStorageService _fileStorage;
-    private readonly IArAnalysisFileService _fileService;
 
     private async Task PauseForPayerNotFoundAsync(
         ARAnalysisSession session,
@@ -95,7 +92,7 @@ public class ArAnalysisPipelineService : IArAnalysisPipelineService
 
             // Only Insurance payers (EntityType = Payer) are routed through the
             // plan-enrollment gate. Patients never cause a pause.
-            if (payer.EntityType != PayerEntityType.Payer) continue;
+            if (payer.EntityType != PayerEntityType.Insurance) continue;
 
             // Only payers without a sub-category or with the default one go through the plan gate.
             if (payer.InsuranceSubCategory is not null and not PlanCategory.NotApplicable) continue;
@@ -251,7 +248,7 @@ public class ArAnalysisPipelineService : IArAnalysisPipelineService
             if (!payerLookup.TryGetValue(primaryPayerRaw, out var payer)) continue;
             // Unlike the plan gate, this pass has no sub-category filter, so every Insurance
             // payer's claims are grouped.
-            if (payer.EntityType != PayerEntityType.Payer) continue;
+            if (payer.EntityType != PayerEntityType.Insurance) continue;
 
             // A null PlanName and an empty one fall into the same group because the comparer maps
             // null to "".
@@ -305,14 +302,13 @@ public class ArAnalysisPipelineService : IArAnalysisPipelineService
 
             missingRows.Add(new RenderingProviderParticipationPendingRowDto(
                 RenderingProviderName: rp,
-                PayerName: payerName,
+                PrimaryPayerName: payerName,
                 PlanName: planName,
-                States: string.IsNullOrEmpty(states) ? null : states,
+                PlanState: string.IsNullOrEmpty(states) ? null : states,
                 PlanIdPrefix: planIdPrefix,
                 PlanType: planType,
-                DateOfServiceRange: dateRange,
-                AssignedTo: "",
-                Resolution: "Pending Resolution"));
+                DosRange: dateRange,
+                ParticipationStatus: ""));
         }
 
         return missingRows;

@@ -253,12 +253,12 @@ public partial class ArAnalysisPipelineService : IArAnalysisPipelineService
             PlanCategory.Commercial => "Commercial",
             PlanCategory.Medicare => "Medicare",
             PlanCategory.Medicaid => "Medicaid",
-            PlanCategory.Mva => "MVA",
+            PlanCategory.MVA => "MVA",
             PlanCategory.WorkersComp => "Workers Comp",
             PlanCategory.Tricare => "Tricare",
             PlanCategory.HmoManaged => "HMO Managed",
             PlanCategory.RailroadMedicare => "Railroad Medicare",
-            PlanCategory.None => "N/A",
+            PlanCategory.NotApplicable => "N/A",
             _ => planCategory.ToString()
         };
 
@@ -269,12 +269,12 @@ public partial class ArAnalysisPipelineService : IArAnalysisPipelineService
             PlanCategory.Commercial => isCommercialOon ? "Commercial OON" : "Commercial IN",
             PlanCategory.Medicare => "Medicare",
             PlanCategory.Medicaid => "Medicaid",
-            PlanCategory.Mva => "MVA",
+            PlanCategory.MVA => "MVA",
             PlanCategory.WorkersComp => "Workers Comp",
             PlanCategory.Tricare => "Tricare",
             PlanCategory.HmoManaged => "HMO Managed",
             PlanCategory.RailroadMedicare => "Railroad Medicare",
-            PlanCategory.None => "N/A",
+            PlanCategory.NotApplicable => "N/A",
             _ => planCategory.ToString()
         };
 
@@ -314,6 +314,16 @@ public partial class ArAnalysisPipelineService : IArAnalysisPipelineService
             .OrderByDescending(s => s.CreatedAt)
             .Select(s => (int?)s.ItemsNotFound)
             .FirstOrDefaultAsync(cancellationToken);
+
+    /// <summary>
+    /// True when custom fee-schedule lines of the given scope have been uploaded for the session.
+    /// </summary>
+    private async Task<bool> HasCustomFeeScheduleAsync(
+        Guid sessionId,
+        CustomFeeScheduleScope scope,
+        CancellationToken cancellationToken) =>
+        await _context.ArSessionCustomFeeScheduleLines.AsNoTracking()
+            .AnyAsync(l => l.ArAnalysisSessionId == sessionId && l.Scope == scope, cancellationToken);
 
     /// <summary>
     /// Every call appends a new summary row and saves it right away, so earlier summaries for the

@@ -151,6 +151,12 @@ public partial class ArAnalysisPipelineService : IArAnalysisPipelineService
         => $"{NormalizeComboPart(providerName)}|{NormalizeComboPart(payerName)}|{NormalizeComboPart(planName)}";
 
     /// <summary>
+    /// Trims and lower-cases one part of a combo key; null becomes an empty part, as in
+    /// NormalizeLookupValue.
+    /// </summary>
+    private static string NormalizeComboPart(string? value) => (value ?? string.Empty).Trim().ToLowerInvariant();
+
+    /// <summary>
     /// The map is rebuilt with a case-insensitive comparer. When stored keys differ only by case,
     /// TryAdd keeps the first one and drops the rest.
     /// </summary>

@@ -111,13 +111,12 @@ public partial class ArAnalysisReportService : IArAnalysisReportService
     }
     public async Task<ArAnalysisFileResponse> ExportFullReportAsync(Guid sessionId, CancellationToken cancellationToken)
     {
-        var session = await _context.ArAnalysisSessions
+        var session = await _context.ARAnalysisSessions
             .AsNoTracking()
             .FirstOrDefaultAsync(s => s.Id == sessionId, cancellationToken);
         if (session == null) throw new InvalidOperationException($"AR analysis session '{sessionId}' not found.");
-        // Export is allowed when either the health-score status or the resolution status is
-        // Complete. Only when neither is Complete does it throw.
-        if (session.Status != ArAnalysisSessionStatus.Complete && session.ResolutionStatus != ResolutionSessionStatus.Complete)
+        // Export is allowed only once the session has completed; otherwise it throws.
+        if (session.SessionStatus != ArAnalysisSessionStatus.Completed)
             throw new InvalidOperationException(
                 $"AR analysis session '{sessionId}' has not been health-scored or resolved yet. " +
                 "Run /recalculate-eligibility followed by /health-score or /complete-resolution first.");
@@ -138,15 +137,23 @@ public partial class ArAnalysisReportService : IArAnalysisReportService
         var bytes = workbook.ToByteArray();
         // The path and extension are stripped from the case name. If the name is null, the
         // fallback label "case" is used.
-        var baseName = Path.GetFileNameWithoutExtension(session.RealLifeCaseName) ?? session.RealLifeCaseName ?? "case";
+        var baseName = Path.GetFileNameWithoutExtension(session.SessionName) ?? session.SessionName ?? "case";
         // Adding the session id in N format (32 hex digits, no dashes) keeps file names distinct
         // for sessions that share a case name.
         var fileName = $"AR_Analysis_Report_{SanitizeForFileName(baseName)}_{sessionId:N}.xlsx";
         return new ArAnalysisFileResponse(
-            sessionId,
+            new MemoryStream(bytes),
             fileName,
-            "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet",
-            bytes);
+            "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet");
+    }
+
+    /// <summary>
+    /// Replaces characters that are invalid in file names, and whitespace, with underscores.
+    /// </summary>
+    private static string SanitizeForFileName(string name)
+    {
+        var invalid = Path.GetInvalidFileNameChars();
+        return new string(name.Select(c => invalid.Contains(c) || char.IsWhiteSpace(c) ? '_' : c).ToArray());
     }
 
     private async Task<List<ArAnalysisClaimLineDetail>> GetLineDetailsForSessionAsync(Guid sessionId, CancellationToken ct)
@@ -265,14 +272,14 @@ public partial class ArAnalysisReportService : IArAnalysisReportService
         // (none / unclassified) enum value (0).
         var rows = new (string Label, NoPayDenialCategory Cat)[]
         {
-            ("Unpaid",                       NoPayDenialCategory.Unpaid),
-            ("Denied & Adjusted-Off",        NoPayDenialCategory.DeniedAdjusted),
-            ("Denied & Transferred to PR",   NoPayDenialCategory.DeniedTransferredPatientResponsibility),
-            ("Denied & Written-Off",         NoPayDenialCategory.DeniedWrittenOff),
-            ("Finalized",                    NoPayDenialCategory.Finalized),
-            ("Partially Paid",               NoPayDenialCategory.PartiallyPaid),
-            ("Mixed Adjudicated",            NoPayDenialCategory.MixedAdjudicated),
-            ("(none / unclassified)",        NoPayDenialCategory.None),
+            ("Unpaid",                       NoPayDenialCategory.FullOutstanding),
+            ("Denied & Adjusted-Off",        NoPayDenialCategory.FullyDenied),
+            ("Denied & Transferred to PR",   NoPayDenialCategory.PatientResponsibility),
+            ("Denied & Written-Off",         NoPayDenialCategory.Contractual),
+            ("Finalized",                    NoPayDenialCategory.Adjusted),
+            ("Partially Paid",               NoPayDenialCategory.Paid),
+            ("Mixed Adjudicated",            NoPayDenialCategory.Mixed),
+            ("(none / unclassified)",        NoPayDenialCategory.NotApplicable),
         };
         for (var i = 0; i < rows.Length; i++)
         {

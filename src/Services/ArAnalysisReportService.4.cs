@@ -65,7 +65,7 @@ public partial class ArAnalysisReportService : IArAnalysisReportService
         // Claims with no date of service count toward the collection ratio. Only dated claims
         // older than three years before the upload are left out, for example anything before an
         // upload on 2024-05-10 minus three years.
-        var hcrClaims = claims.Where(c => c.DateOfService == null || c.DateOfService >= hcrCutoff).ToList();
+        var hcrClaims = claims.Where(c => !ArAnalysisCategoryClassifier.IsHighChargedBalance(c, hcrCutoff)).ToList();
         var hBilled = hcrClaims.Sum(c => c.TotalBilledAmount);
         var hPaid = hcrClaims.Sum(c => c.TotalInsurancePayment);
         // The ratio uses the three-year window first. If that window has no billed amount, it uses
@@ -111,9 +111,9 @@ public partial class ArAnalysisReportService : IArAnalysisReportService
         row = WriteSectionBand(summary, row, "Analysis Summary");
         WriteSummaryRow(summary, ref row, "Session Name", session.SessionName);
         WriteSummaryRow(summary, ref row, "Practice Name", session.PracticeName);
-        WriteSummaryRow(summary, ref row, "Total Rows", session.TotalRowCount, isCount: true);
-        WriteSummaryRow(summary, ref row, "Claims Passed", session.ClaimsPassedCount, isCount: true);
-        WriteSummaryRow(summary, ref row, "Underbilled Claims", session.UnderbilledClaimCount, isCount: true);
+        WriteSummaryRow(summary, ref row, "Total Rows", session.TotalRowCount, isInt: true);
+        WriteSummaryRow(summary, ref row, "Claims Passed", session.ClaimsPassedCount, isInt: true);
+        WriteSummaryRow(summary, ref row, "Underbilled Claims", session.UnderbilledClaimCount, isInt: true);
         WriteSummaryRow(summary, ref row, "Total Underbilled Amount", session.TotalUnderbilledAmount ?? 0m, isCurrency: true);
 
         // ---- Portfolio Overview KPIs (Insurance AR, claim-level) ----
@@ -126,13 +126,13 @@ public partial class ArAnalysisReportService : IArAnalysisReportService
 
         // Each of these denial totals sums the billed amount of whole claims in a single category.
         // A claim falls into exactly one category, since it has only one value.
-        var unpaidAmt = claims.Where(d => d.NoPayDenialCategory == NoPayDenialCategory.Unpaid)
+        var unpaidAmt = claims.Where(d => d.NoPayDenialCategory == NoPayDenialCategory.FullOutstanding)
             .Sum(d => d.TotalBilledAmount);
-        var deniedAdjOffAmt = claims.Where(d => d.NoPayDenialCategory == NoPayDenialCategory.DeniedAdjustedOff)
+        var deniedAdjOffAmt = claims.Where(d => d.NoPayDenialCategory == NoPayDenialCategory.FullyDenied)
             .Sum(d => d.TotalBilledAmount);
-        var deniedPrAmt = claims.Where(d => d.NoPayDenialCategory == NoPayDenialCategory.DeniedTransferredPr)
+        var deniedPrAmt = claims.Where(d => d.NoPayDenialCategory == NoPayDenialCategory.PatientResponsibility)
             .Sum(d => d.TotalBilledAmount);
-        var deniedWoAmt = claims.Where(d => d.NoPayDenialCategory == NoPayDenialCategory.DeniedWrittenOff)
+        var deniedWoAmt = claims.Where(d => d.NoPayDenialCategory == NoPayDenialCategory.Contractual)
             .Sum(d => d.TotalBilledAmount);
         WriteSummaryRow(summary, ref row, "Total Unpaid Amount", unpaidAmt, isCurrency: true);
         WriteSummaryRow(summary, ref row, "Total Denied & Adjusted-Off Amount", deniedAdjOffAmt, isCurrency: true);
@@ -157,13 +157,13 @@ public partial class ArAnalysisReportService : IArAnalysisReportService
         row = WriteSectionBand(summary, row, "No-Pay / Denial Summary");
         var categories = new[]
         {
-            ("Unpaid", NoPayDenialCategory.Unpaid),
-            ("Denied & Adjusted-Off", NoPayDenialCategory.DeniedAdjustedOff),
-            ("Denied & Transferred to PR", NoPayDenialCategory.DeniedTransferredPr),
-            ("Denied & Written-Off", NoPayDenialCategory.DeniedWrittenOff),
-            ("Finalized", NoPayDenialCategory.Finalized),
-            ("Partially Paid", NoPayDenialCategory.PartiallyPaid),
-            ("Mixed Adjudicated", NoPayDenialCategory.MixedAdjudicated),
+            ("Unpaid", NoPayDenialCategory.FullOutstanding),
+            ("Denied & Adjusted-Off", NoPayDenialCategory.FullyDenied),
+            ("Denied & Transferred to PR", NoPayDenialCategory.PatientResponsibility),
+            ("Denied & Written-Off", NoPayDenialCategory.Contractual),
+            ("Finalized", NoPayDenialCategory.Adjusted),
+            ("Partially Paid", NoPayDenialCategory.Paid),
+            ("Mixed Adjudicated", NoPayDenialCategory.Mixed),
         };
         WriteTableHeader(summary, row++, new[] { "Category", "Claims", "Billed Amount" });
         foreach (var (name, cat) in categories)

@@ -33,12 +33,12 @@ public partial class ArAnalysisReportService : IArAnalysisReportService
         var summary = new ArAnalysisSummaryDto(
             SessionName: sessionName,
             PracticeName: session.PracticeName,
-            AnalyzedBy: session.User?.UserName ?? session.UploadedByUserId.ToString(),
-            AnalyzedAt: session.UploadedAt,
+            UploadedBy: session.User?.UserName ?? session.UploadedByUserId.ToString(),
+            UploadedAt: session.UploadedAt,
             SourceType: session.SourceType.ToString(),
-            IntakeFileName: session.IntakeFileName,
+            IntakeTemplateFile: session.IntakeFileName,
             PmSourceFileNames: pmSourceFileNames,
-            TotalRowCount: session.TotalRowCount);
+            TotalRows: session.TotalRowCount);
 
         var claimCategoryBreakdown = ParseClaimCategoryBreakdownJson(session.ClaimCategoryBreakdownJson);
         var underpaymentByPriority = ParseUnderpaymentByPriorityJson(session.UnderpaymentByPriorityJson);
@@ -71,24 +71,24 @@ public partial class ArAnalysisReportService : IArAnalysisReportService
 
         // Build no-pay / denial summary from claim line details.
         var noPayDenialSummary = new NoPayDenialSummaryDto(
-            ComputeDenialAmounts(lineDetails, NoPayDenialCategory.NoServicePartA),
-            ComputeDenialAmounts(lineDetails, NoPayDenialCategory.NoServiceOther),
-            ComputeDenialAmounts(lineDetails, NoPayDenialCategory.PartialDenial),
-            ComputeDenialAmounts(lineDetails, NoPayDenialCategory.BoilerplateAlwaysZerosOut),
-            ComputeDenialAmounts(lineDetails, NoPayDenialCategory.NmnDenial),
-            ComputeDenialAmounts(lineDetails, NoPayDenialCategory.BundlingDenial),
-            ComputeDenialAmounts(lineDetails, NoPayDenialCategory.NonCoveredDenial),
-            ComputeDenialClaimAmounts(lineDetails, NoPayDenialCategory.NoServicePartA),
-            ComputeDenialClaimAmounts(lineDetails, NoPayDenialCategory.NoServiceOther),
-            ComputeDenialClaimAmounts(lineDetails, NoPayDenialCategory.PartialDenial),
-            ComputeDenialClaimAmounts(lineDetails, NoPayDenialCategory.BoilerplateAlwaysZerosOut),
-            ComputeDenialClaimAmounts(lineDetails, NoPayDenialCategory.NmnDenial),
-            ComputeDenialClaimAmounts(lineDetails, NoPayDenialCategory.BundlingDenial),
-            ComputeDenialLineAmounts(lineDetails, NoPayDenialCategory.NoServicePartA),
-            ComputeDenialLineAmounts(lineDetails, NoPayDenialCategory.NoServiceOther),
-            ComputeDenialLineAmounts(lineDetails, NoPayDenialCategory.PartialDenial),
-            ComputeDenialLineAmounts(lineDetails, NoPayDenialCategory.BoilerplateAlwaysZerosOut),
-            ComputeDenialLineAmounts(lineDetails, NoPayDenialCategory.NonCoveredDenial));
+            ComputeDenialAmounts(lineDetails, NoPayDenialCategory.FullOutstanding),
+            ComputeDenialAmounts(lineDetails, NoPayDenialCategory.FullyDenied),
+            ComputeDenialAmounts(lineDetails, NoPayDenialCategory.PatientResponsibility),
+            ComputeDenialAmounts(lineDetails, NoPayDenialCategory.Contractual),
+            ComputeDenialAmounts(lineDetails, NoPayDenialCategory.Adjusted),
+            ComputeDenialAmounts(lineDetails, NoPayDenialCategory.Paid),
+            ComputeDenialAmounts(lineDetails, NoPayDenialCategory.Mixed),
+            ComputeDenialClaimAmounts(lineDetails, NoPayDenialCategory.FullOutstanding),
+            ComputeDenialClaimAmounts(lineDetails, NoPayDenialCategory.FullyDenied),
+            ComputeDenialClaimAmounts(lineDetails, NoPayDenialCategory.PatientResponsibility),
+            ComputeDenialClaimAmounts(lineDetails, NoPayDenialCategory.Contractual),
+            ComputeDenialClaimAmounts(lineDetails, NoPayDenialCategory.Adjusted),
+            ComputeDenialClaimAmounts(lineDetails, NoPayDenialCategory.Paid),
+            ComputeDenialLineAmounts(lineDetails, NoPayDenialCategory.FullOutstanding),
+            ComputeDenialLineAmounts(lineDetails, NoPayDenialCategory.FullyDenied),
+            ComputeDenialLineAmounts(lineDetails, NoPayDenialCategory.PatientResponsibility),
+            ComputeDenialLineAmounts(lineDetails, NoPayDenialCategory.Contractual),
+            ComputeDenialLineAmounts(lineDetails, NoPayDenialCategory.Mixed));
 
         // Deserialize persisted resolution-summary JSON.
         var resolutionSummary = ParseResolutionSummaryJson(session.ResolutionSummaryJson);
@@ -139,11 +139,11 @@ public partial class ArAnalysisReportService : IArAnalysisReportService
             ? recoveryProjectedAmount / totalBilledAmount * 100m
             : decimal.Zero;
         var recoveryProjectionSummary = new RecoveryProjectionSummaryDto(
-            TotalUnderpaymentAmount: totalClaimUnderpayment,
-            ProjectedRecoveryAmount: recoveryProjectedAmount,
-            AverageRecoveryRate: primaryAverageRecoveryRate,
+            MaxPotentialRecovery: totalClaimUnderpayment,
+            RiskAdjustedRecovery: recoveryProjectedAmount,
+            HistoricalCollectionRatePct: primaryAverageRecoveryRate,
             TotalUnderpaymentPercent: totalUnderpaymentPercent,
-            ProjectedRecoveryPercent: projectedRecoveryPercent);
+            AdjustedRecoveryPct: projectedRecoveryPercent);
 
         // Unpaid contingency fee: projected_contingency × recoveryRate.
         var totalContingencyFee = claimDetails.Sum(d => d.ContingencyFeeAmount);
@@ -188,4 +188,16 @@ public partial class ArAnalysisReportService : IArAnalysisReportService
 
         return arAnalysisReport;
     }
+
+    /// <summary>Number of distinct claims with at least one line in the category.</summary>
+    private static int ComputeDenialAmounts(List<ArAnalysisClaimLineDetail> lines, NoPayDenialCategory category) =>
+        lines.Where(l => l.NoPayDenialCategory == category).Select(l => l.ClaimDetailId).Distinct().Count();
+
+    /// <summary>Number of lines in the category.</summary>
+    private static int ComputeDenialClaimAmounts(List<ArAnalysisClaimLineDetail> lines, NoPayDenialCategory category) =>
+        lines.Count(l => l.NoPayDenialCategory == category);
+
+    /// <summary>Billed amount of the lines in the category.</summary>
+    private static decimal ComputeDenialLineAmounts(List<ArAnalysisClaimLineDetail> lines, NoPayDenialCategory category) =>
+        lines.Where(l => l.NoPayDenialCategory == category).Sum(l => l.BilledAmount);
 }

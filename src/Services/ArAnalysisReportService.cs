@@ -16,107 +16,12 @@ public partial class ArAnalysisReportService : IArAnalysisReportService
 
     public async Task<ArAnalysisReportDto> GetReportAsync(Guid sessionId, CancellationToken cancellationToken)
     {
-        var session = await _context.ARAnalysisSessions
-            .FirstOrDefaultAsync(s => s.SessionId == sessionId, cancellationToken);
+        var report = await GetArAnalysisReportAsync(sessionId, cancellationToken);
 
-        if (session is null)
+        if (report is null)
             throw new KeyNotFoundException($"AR analysis session {sessionId} not found.");
 
-        // Claims are loaded ordered by the service-date string. That orders them as text, not as
-        // dates, and no calculation below depends on the order.
-        var claimDetailsEntities = await _context.ARAnalysisClaimDetails
-            .Where(d => d.SessionId == sessionId)
-            .OrderBy(d => d.DateOfService)
-            .ToListAsync(cancellationToken);
-
-        // With no claim rows, the aging buckets and patient summary are left empty or null instead
-        // of showing four all-zero tiers.
-        var arAgingBuckets = claimDetailsEntities.Count > 0
-            ? BuildArAgingBuckets(claimDetailsEntities, session.UploadedAt, session.HistoricalCollectionRatePct)
-            : new List<ArAgingBucketDto>();
-
-        var patientSummary = claimDetailsEntities.Count > 0
-            ? BuildPatientArSummary(claimDetailsEntities)
-            : null;
-
-        var priorEstimation = BuildPriorEstimation(session);
-
-        var hasNoEstimation = priorEstimation is null;
-
-        var breakdownBase = session.CategoryBreakdown?.Select(c => new ClaimCategoryBreakdownDto(
-            Layer: c.Layer,
-            Category: c.Category,
-            ClaimCount: c.ClaimCount,
-            BilledAmount: c.BilledAmount,
-            UnderpaymentAmount: c.UnderpaymentAmount,
-            PctOfPortfolio: c.PctOfPortfolio
-        )).ToList() ?? new List<ClaimCategoryBreakdownDto>();
-        var breakdown = EnrichBreakdownWithAmounts(breakdownBase, claimDetailsEntities, session.TotalBilledAmount);
-        var prioritiesBase = session.UnderpaymentByPriority?.Select(u => new UnderpaymentByPriorityDto(
-            Priority: u.Priority,
-            MinUnderpayment: u.MinUnderpayment,
-            MaxUnderpayment: u.MaxUnderpayment,
-            ClaimCount: u.ClaimCount,
-            BilledAmount: u.BilledAmount,
-            PctOfPortfolio: u.PctOfPortfolio
-        )).ToList() ?? new List<UnderpaymentByPriorityDto>();
-        var priorities = EnrichPriorityWithAmounts(prioritiesBase, claimDetailsEntities, session.TotalBilledAmount);
-        var payerDist = session.PayerDistribution?.Select(p => new PayerDistributionEntryDto(
-            PayerName: p.PayerName,
-            Count: p.Count,
-            BilledAmount: p.BilledAmount,
-            PctOfPortfolio: p.PctOfPortfolio
-        )).ToList() ?? new List<PayerDistributionEntryDto>();
-        var contingencyBase = session.ContingencyFeeSchedule?.Select(c => new ContingencyFeeByAgeDto(
-            AgeBand: c.AgeBand,
-            FeePct: c.FeePct,
-            Amount: c.Amount,
-            ConservativeAmount: c.ConservativeAmount
-        )).ToList() ?? new List<ContingencyFeeByAgeDto>();
-        var contingency = EnrichContingencyWithUnderpayment(contingencyBase, claimDetailsEntities, session.UploadedAt);
-        var healthBase = session.PortfolioHealthMetrics?.Select(m => new PortfolioHealthMetricDto(
-            Metric: m.Metric,
-            SampleClaims: m.SampleClaims,
-            Underpaid: m.Underpaid,
-            Correct: m.Correct,
-            MissingPayment: m.MissingPayment
-        )).ToList() ?? new List<PortfolioHealthMetricDto>();
-        // Health metrics are deduplicated by name, ignoring case, and the first occurrence wins. A
-        // null metric name is keyed as an empty string, so all unnamed metrics collapse into one
-        // entry.
-        var dedupedHealth = new Dictionary<string, PortfolioHealthMetricDto>(StringComparer.OrdinalIgnoreCase);
-        foreach (var item in healthBase)
-            dedupedHealth.TryAdd(item.Metric ?? string.Empty, item);
-        var health = dedupedHealth.Values.ToList();
-
-        return new ArAnalysisReportDto(
-            SessionId: session.SessionId,
-            ClaimFileName: session.ClaimFileName,
-            UploadedAt: session.UploadedAt,
-            AnalysisStatus: session.AnalysisStatus.ToString(),
-            TotalRecords: session.TotalRecords,
-            TotalBilledAmount: session.TotalBilledAmount,
-            TotalUnderpayment: session.TotalUnderpayment,
-            RegulatoryMatchedCount: session.RegulatoryMatchedCount,
-            MaxPotentialRecovery: session.MaxPotentialRecovery,
-            RiskAdjustedRecovery: session.RiskAdjustedRecovery,
-            Confidence: session.Confidence,
-            FlagCount: session.FlagCount,
-            HasNoEstimation: hasNoEstimation,
-            PriorEstimation: priorEstimation,
-            ExecutiveSummary: session.ExecutiveSummary,
-            CategoryBreakdown: breakdown.Count > 0 ? breakdown : null,
-            UnderpaymentByPriority: priorities.Count > 0 ? priorities : null,
-            PayerDistribution: payerDist.Count > 0 ? payerDist : null,
-            ArAgingBuckets: arAgingBuckets.Count > 0 ? arAgingBuckets : null,
-            RegulatoryComplianceSummary: session.RegulatoryComplianceSummary,
-            InsightsByCategory: session.InsightsByCategory,
-            ContingencyFeeSchedule: contingency.Count > 0 ? contingency : null,
-            PortfolioHealthMetrics: health.Count > 0 ? health : null,
-            ArAgingNarrative: session.ArAgingNarrative,
-            ContingencyStrategyNarrative: session.ContingencyStrategyNarrative,
-            PatientArSummary: patientSummary
-        );
+        return report;
     }
 
     /// <summary>
@@ -233,12 +138,13 @@ public partial class ArAnalysisReportService : IArAnalysisReportService
         var thresholds = ArPriorityTierThresholds.PatientBalanceDefault;
 
         // Only claims with a positive balance are bucketed, so High, Mid and Low together cover
-        // all of them. The bounds are High >= HighMin, MidMin <= Mid < HighMin and Low < MidMin.
+        // all of them. The bounds are High >= MidHighBound, LowMidBound <= Mid < MidHighBound and
+        // Low < LowMidBound.
         var withBalance = claimDetails.Where(d => (d.TotalPatientBalance ?? 0) > 0).ToList();
         decimal totalAllBalance = withBalance.Sum(d => d.TotalPatientBalance ?? 0);
-        var high = withBalance.Where(d => (d.TotalPatientBalance ?? 0) >= thresholds.HighMin).ToList();
-        var mid = withBalance.Where(d => (d.TotalPatientBalance ?? 0) >= thresholds.MidMin && (d.TotalPatientBalance ?? 0) < thresholds.HighMin).ToList();
-        var low = withBalance.Where(d => (d.TotalPatientBalance ?? 0) < thresholds.MidMin).ToList();
+        var high = withBalance.Where(d => (d.TotalPatientBalance ?? 0) >= thresholds.MidHighBound).ToList();
+        var mid = withBalance.Where(d => (d.TotalPatientBalance ?? 0) >= thresholds.LowMidBound && (d.TotalPatientBalance ?? 0) < thresholds.MidHighBound).ToList();
+        var low = withBalance.Where(d => (d.TotalPatientBalance ?? 0) < thresholds.LowMidBound).ToList();
 
         // Bucket shares are fractions of the positive balances, not percentages, and are 0 when no
         // claim has a balance.
@@ -253,15 +159,15 @@ public partial class ArAnalysisReportService : IArAnalysisReportService
 
         return new PatientArSummaryDto(
             TotalPatientResponsibility: totalResp,
-            TotalPatientPayment: totalPaid,
-            TotalPatientBalance: totalBalance,
+            TotalPatientPaid: totalPaid,
+            TotalOpenPatientBalance: totalBalance,
             TotalPatientWriteOff: totalWriteOff,
             TotalPaidToMember: totalPaidToMember,
-            PatientsWithBalanceCount: patientsWithBalance,
-            CollectionRate: collectionRate,
-            OutstandingBalancePct: outstandingBalancePct,
-            WriteOffPct: writeOffPct,
-            PriorityBuckets: priorityBuckets);
+            PtmClaimCount: patientsWithBalance,
+            PatientCollectionRatio: collectionRate,
+            PatientOutstandingRatio: outstandingBalancePct,
+            PatientWriteOffRatio: writeOffPct,
+            BalancePriorityDistribution: priorityBuckets);
     }
 
     private static IReadOnlyList<ArAgingBucketDto> BuildArAgingBuckets(
@@ -295,12 +201,12 @@ public partial class ArAnalysisReportService : IArAnalysisReportService
         {
             var (count, billed, underpayment, exposure) = tiers[i];
             result.Add(new ArAgingBucketDto(
-                Tier: tierLabels[i],
+                AgeTier: tierLabels[i],
                 ClaimCount: count,
                 BilledAmount: billed,
-                Underpayment: underpayment,
-                ContingencyExposure: exposure,
-                ConservativeContingencyExposure: exposure * collectionRate));
+                UnderpaymentAmount: underpayment,
+                MaxRecoveryAmount: exposure,
+                AdjustedRecoveryAmount: exposure * collectionRate));
         }
         return result;
     }

@@ -65,11 +65,11 @@ public class ArDryRunService : IArDryRunService
 
         var payers = await _context.Payers
             .AsNoTracking()
-            .Where(p => p.OrganizationId == session.OrganizationId && p.Status == EntityStatus.Active)
+            .Where(p => p.OrganizationId == session.OrganizationId && p.Status == PayerStatus.Active)
             .ToListAsync(ct);
         var plans = await _context.Plans
             .AsNoTracking()
-            .Where(p => p.OrganizationId == session.OrganizationId && p.Status == EntityStatus.Active)
+            .Where(p => p.OrganizationId == session.OrganizationId && p.Status == PayerStatus.Active)
             .Include(p => p.Payer)
             .ToListAsync(ct);
 

@@ -48,7 +48,7 @@ public class FeeScheduleImportService : IFeeScheduleImportService
             return new FeeScheduleLineImportResult(false, 0, new[] { "No data found in worksheet." });
         }
 
-        var isUcr = schedule.Category == FeeScheduleCategory.UCR;
+        var isUcr = schedule.Category == FeeScheduleCategory.Ucr;
         var seenKeys = new HashSet<string>();
 
         var linesToAdd = new List<FeeScheduleLine>();
@@ -107,7 +107,7 @@ public class FeeScheduleImportService : IFeeScheduleImportService
             var fee90 = isUcr ? GetCellDecimal(row, 10) : null;
             var fee95 = isUcr ? GetCellDecimal(row, 11) : null;
             // Only Workers' Comp schedules read a PC/TC value. Every other category stores null.
-            var pctc = schedule.Category == FeeScheduleCategory.Workers_Comp ? GetPctc(GetCellString(row, 4)) : null;
+            var pctc = schedule.Category == FeeScheduleCategory.Wc ? GetPctc(GetCellString(row, 4)) : null;
 
             var line = new FeeScheduleLine
             {
@@ -265,7 +265,7 @@ public class FeeScheduleImportService : IFeeScheduleImportService
         // error.
         if (string.IsNullOrWhiteSpace(s)) return null;
         var u = s.Trim().ToUpperInvariant();
-        if (u == "P") return PctcIndicator.P;
+        if (u == "P") return PctcIndicator.Professional;
         if (u == "T") return PctcIndicator.T;
         return null;
     }

@@ -157,7 +157,7 @@ public partial class SettingsBulkImportService : ISettingsBulkImportService
     private async Task<BulkImportResult> ImportEntityLocationsAsync(
         Guid orgId, Stream fileStream, CancellationToken ct)
     {
-        const int ExpectedCols = 7; // Entity Legal Name, Location Name, Address, City, State, Zip, NPI
+        const int ExpectedCols = 5; // Entity Legal Name, Location Name, Location Type, Physical Address, POS Code
         var (rows, errors) = ReadRows(fileStream, ExpectedCols);
         if (errors.Count > 0)
             return new BulkImportResult(false, 0, errors, 0);
@@ -169,6 +169,7 @@ public partial class SettingsBulkImportService : ISettingsBulkImportService
             .ToDictionary(g => g.Key, g => g.First().Id);
 
         var toAdd = new List<EntityLocation>();
+        var links = new List<EntityLocationLink>();
         for (int i = 0; i < rows.Count; i++)
         {
             var c      = rows[i];
@@ -181,15 +182,28 @@ public partial class SettingsBulkImportService : ISettingsBulkImportService
                 errors.Add($"Row {rowNum}: Entity '{c[0]}' not found. ({rowRef})");
                 continue;
             }
-            // Only Entity Legal Name is validated for locations. Every other column may be blank:
-            // Name becomes an empty string, and the remaining fields become null when their cell
-            // is null. State is uppercased.
+            if (string.IsNullOrWhiteSpace(c[1])) { errors.Add($"Row {rowNum}: Location Name is required. ({rowRef})"); continue; }
+            if (!TryParseLocationType(c[2], out var locationType))
+            {
+                errors.Add($"Row {rowNum}: Invalid or missing Location Type '{c[2]}'. Use Medical Office or Pay-To Address. ({rowRef})");
+                continue;
+            }
+            // As with the Entities import, the POS code is kept only for the type it belongs to
+            // (Medical Office), and blank optional cells are stored as null.
+            var id = Guid.NewGuid();
             toAdd.Add(new EntityLocation
             {
-                Id = Guid.NewGuid(), OrganizationId = orgId, EntityId = entityId,
-                Name = c[1]?.Trim() ?? "", AddressLine1 = c[2]?.Trim(), AddressLine2 = null,
-                City = c[3]?.Trim(), State = c[4]?.Trim().ToUpperInvariant(),
-                ZipCode = c[5]?.Trim(), Npi = c[6]?.Trim(), PlaceOfService = null, IsActive = true,
+                Id = id, OrganizationId = orgId,
+                LocationName = c[1].Trim(), LocationType = locationType,
+                PhysicalAddress = string.IsNullOrWhiteSpace(c[3]) ? null : c[3].Trim(),
+                PosCode = locationType == LocationType.OfficeBuilding && !string.IsNullOrWhiteSpace(c[4]) ? c[4].Trim() : null,
+                IsActive = true,
+            });
+            // Locations belong to entities through link rows, like providers.
+            links.Add(new EntityLocationLink
+            {
+                Id = Guid.NewGuid(), OrganizationId = orgId,
+                EntityId = entityId, EntityLocationId = id,
             });
         }
 
@@ -197,6 +211,7 @@ public partial class SettingsBulkImportService : ISettingsBulkImportService
             return new BulkImportResult(false, 0, errors, 0);
 
         _context.EntityLocations.AddRange(toAdd);
+        _context.EntityLocationLinks.AddRange(links);
         await _context.SaveChangesAsync(ct);
         return new BulkImportResult(true, toAdd.Count, Array.Empty<string>(), 0);
     }
@@ -257,97 +272,17 @@ public partial class SettingsBulkImportService : ISettingsBulkImportService
             orgId, fileStream, ct,
             toAdd => _context.RenderingProviderPlanParticipations.AddRange(toAdd),
             async forOrgId => (await _context.RenderingProviderPlanParticipations.AsNoTracking()
-                .Where(p => p.OrganizationId == forOrgId)
-                .Select(p => new { p.PlanId, p.RenderingProviderId })
+                .Where(p => p.EntityProvider.OrganizationId == forOrgId)
+                .Select(p => new { p.EntityProviderId, p.PlanId })
                 .ToListAsync(ct))
-                .Select(p => (p.PlanId, (Guid?)p.RenderingProviderId))
+                .Select(p => (p.EntityProviderId, (Guid?)p.PlanId))
                 .ToHashSet());
 
     // ── Group-Participations ──────────────────────────────────────────────────
 
+    // The 7-column Group Plan Participations template is read by the fuller importer in .6; this
+    // name stays as a forward to it.
     private async Task<BulkImportResult> ImportGroupParticipationsAsync(
         Guid orgId, Stream fileStream, CancellationToken ct)
-    {
-        const int ExpectedCols = 3;
-        var (rows, errors) = ReadRows(fileStream, ExpectedCols);
-        if (errors.Count > 0)
-            return new BulkImportResult(false, 0, errors, 0);
-
-        var plans       = await _context.Plans.AsNoTracking()
-            .Where(p => p.OrganizationId == orgId).Select(p => new { p.Id, p.PlanName }).ToListAsync(ct);
-        var groups      = await _context.GroupProviders.AsNoTracking()
-            .Where(g => g.OrganizationId == orgId).Select(g => new { g.Id, g.Npi }).ToListAsync(ct);
-        var existingSet = (await _context.GroupProviderPlanParticipations.AsNoTracking()
-            .Where(p => p.OrganizationId == orgId)
-            .Select(p => new { p.PlanId, p.GroupProviderId })
-            .ToListAsync(ct))
-            .Select(p => (p.PlanId, p.GroupProviderId))
-            .ToHashSet();
-
-        // As with entities, plans that share a normalized name collapse into one key, and the
-        // first plan in the list wins.
-        var planMap  = plans.GroupBy(p => p.PlanName.Trim().ToLowerInvariant()).ToDictionary(g => g.Key, g => g.First().Id);
-        // Group NPIs are matched exactly after trimming, with no lowercasing, unlike plan and
-        // entity names. ToDictionary throws if two groups in the org share a trimmed NPI.
-        var groupMap = groups.ToDictionary(g => g.Npi.Trim(), g => g.Id);
-
-        var toAdd = new List<GroupProviderPlanParticipation>();
-        for (int i = 0; i < rows.Count; i++)
-        {
-            var c      = rows[i];
-            int rowNum = i + 2;
-            string rowRef = $"Plan='{c[0]?.Trim()}', Group NPI='{c[2]?.Trim()}'";
-
-            if (string.IsNullOrWhiteSpace(c[0]))
-            { errors.Add($"Row {rowNum}: Plan Name is required. ({rowRef})"); continue; }
-            if (string.IsNullOrWhiteSpace(c[1]))
-            { errors.Add($"Row {rowNum}: Contract Status is required. ({rowRef})"); continue; }
-            if (string.IsNullOrWhiteSpace(c[2]))
-            { errors.Add($"Row {rowNum}: Group NPI is required. ({rowRef})"); continue; }
-
-            // The message lists every valid ContractStatus name, so users can correct the cell
-            // without having to look the values up.
-            if (!TryParseEnum<ContractStatus>(c[1], out var status))
-            {
-                errors.Add($"Row {rowNum}: Invalid Contract Status '{c[1]}'. " +
-                           $"Valid: {string.Join(", ", Enum.GetNames<ContractStatus>())}. ({rowRef})");
-                continue;
-            }
-
-            // Status is parsed before the plan and group lookups, so a row with several problems
-            // reports only the first one it hits.
-            if (!planMap.TryGetValue(c[0].Trim().ToLowerInvariant(), out var planId))
-            {
-                errors.Add($"Row {rowNum}: Plan '{c[0]}' not found. ({rowRef})");
-                continue;
-            }
-            if (!groupMap.TryGetValue(c[2].Trim(), out var groupId))
-            {
-                errors.Add($"Row {rowNum}: Group with NPI '{c[2]}' not found. ({rowRef})");
-                continue;
-            }
-
-            // Add serves as both the duplicate check and the record: existingSet starts with the
-            // saved (plan, group) pairs, and each accepted row's pair is added to it, so a pair
-            // repeated later in the same file fails here too.
-            if (!existingSet.Add((planId, groupId)))
-            {
-                errors.Add($"Row {rowNum}: This Plan-Group relationship already exists. ({rowRef})");
-                continue;
-            }
-
-            toAdd.Add(new GroupProviderPlanParticipation
-            {
-                Id = Guid.NewGuid(), OrganizationId = orgId,
-                PlanId = planId, GroupProviderId = groupId, Status = status,
-            });
-        }
-
-        if (errors.Count > 0)
-            return new BulkImportResult(false, 0, errors, 0);
-
-        _context.GroupProviderPlanParticipations.AddRange(toAdd);
-        await _context.SaveChangesAsync(ct);
-        return new BulkImportResult(true, toAdd.Count, Array.Empty<string>(), 0);
-    }
+        => await ImportGroupProviderPlanParticipationsAsync(orgId, fileStream, ct);
 }

@@ -290,6 +290,18 @@ public partial class SettingsBulkImportService : ISettingsBulkImportService
         return TryParseEnum(v, out result);
     }
 
+    /// <summary>Parses the Location Type cell; the template's "Medical Office" is the OfficeBuilding type.</summary>
+    private static bool TryParseLocationType(string? value, out LocationType result)
+    {
+        if (string.Equals(value?.Trim(), "Medical Office", StringComparison.OrdinalIgnoreCase))
+        { result = LocationType.OfficeBuilding; return true; }
+        return TryParseEnum(value, out result);
+    }
+
+    /// <summary>Turns the template's "N/A" into the NotApplicable member name; other text is returned as is.</summary>
+    private static string? NotApplicableText(string? value)
+        => string.Equals(value?.Trim(), "N/A", StringComparison.OrdinalIgnoreCase) ? nameof(PlanType.NotApplicable) : value;
+
     /// <summary>Resolves a specialty cell. Accepts either the canonical enum member name
     /// (e.g. <c>GeneralSurgery</c>) or the friendly label from
     /// <see cref="LookupLabels.Specialties"/> (e.g. <c>General Surgery</c>).</summary>

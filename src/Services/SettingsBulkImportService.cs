@@ -2,19 +2,8 @@ using System.Text.RegularExpressions;
 using Ardalis.Result;
 using ClosedXML.Excel;
 using MeldaLix.Application.Common.Interfaces;
-using MeldaLix.Application.Features.Settings.ApplicabilityRules.Commands.AddApplicabilityRule;
-using MeldaLix.Application.Features.Settings.BundlingReductionRules.Commands.AddBundlingReductionRule;
-using MeldaLix.Application.Features.Settings.CptHcpcsCodes.Commands.AddCptHcpcsCode;
-using MeldaLix.Application.Features.Settings.FeeSchedules.Commands.AddFeeSchedule;
-using MeldaLix.Application.Features.Settings.FeeSchedules.Commands.AddFeeScheduleService;
-using MeldaLix.Application.Features.Settings.FinancialModifiers.Commands.AddFinancialModifier;
-using MeldaLix.Application.Features.Settings.IcdCodes.Commands.AddIcdCode;
-using MeldaLix.Application.Features.Settings.Modifiers.Commands.AddModifier;
-using MeldaLix.Application.Features.Settings.NdcCodes.Commands.AddNdcCode;
-using MeldaLix.Application.Features.Settings.ProcedureGroupingRules.Commands.AddProcedureGroupingRule;
 using MeldaLix.Domain.Entities;
 using MeldaLix.Domain.Enums;
-using MediatR;
 using Microsoft.EntityFrameworkCore;
 
 namespace MeldaLix.Infrastructure.Services;
@@ -228,7 +217,7 @@ public partial class SettingsBulkImportService : ISettingsBulkImportService
             SettingsImportType.EntityLocations => await ImportEntityLocationsAsync(organizationId, fileStream, cancellationToken),
             SettingsImportType.Facilities => await ImportFacilitiesAsync(organizationId, fileStream, cancellationToken),
             SettingsImportType.RenderingPlanParticipations => await ImportRenderingParticipationsAsync(organizationId, fileStream, cancellationToken),
-            SettingsImportType.GroupPlanParticipations => await ImportGroupParticipationsAsync(organizationId, fileStream, cancellationToken),
+            SettingsImportType.GroupPlanParticipations => await ImportGroupProviderPlanParticipationsAsync(organizationId, fileStream, cancellationToken),
             SettingsImportType.CptHcpcsCodes => await ImportCptHcpcsCodesAsync(fileStream, cancellationToken),
             SettingsImportType.IcdCodes => await ImportIcdCodesAsync(fileStream, cancellationToken),
             SettingsImportType.NdcCodes => await ImportNdcCodesAsync(fileStream, cancellationToken),
@@ -418,6 +407,150 @@ public partial class SettingsBulkImportService : ISettingsBulkImportService
         _context.Payers.AddRange(toAdd);
         await _context.SaveChangesAsync(ct);
         // The count is the number of payers added. Linked plans that were changed are not counted.
+        return new BulkImportResult(true, toAdd.Count, Array.Empty<string>(), 0);
+    }
+
+    // -----------------------------------------------------------------------
+    // Plans
+    // -----------------------------------------------------------------------
+
+    private async Task<BulkImportResult> ImportPlansAsync(Guid orgId, Stream fileStream, CancellationToken ct)
+    {
+        // 18 is the number of columns in the Plans template, read by index like the payer import.
+        var (rows, errors) = ReadRows(fileStream, 18);
+        if (errors.Count > 0)
+            return new BulkImportResult(false, 0, errors, 0);
+
+        var payers = await _context.Payers
+            .AsNoTracking()
+            .Where(p => p.OrganizationId == orgId)
+            .ToListAsync(ct);
+
+        // A payer is found by its name first, then by one of its comma-separated aliases, both
+        // trimmed and compared case-insensitively. TryAdd keeps the first payer on a clash, so a
+        // name always wins over another payer's alias.
+        var payerMap = new Dictionary<string, Guid>(StringComparer.OrdinalIgnoreCase);
+        foreach (var p in payers)
+            payerMap.TryAdd(p.PayerName.Trim(), p.Id);
+        foreach (var p in payers.Where(p => !string.IsNullOrWhiteSpace(p.Aliases)))
+            foreach (var alias in p.Aliases!.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+                payerMap.TryAdd(alias, p.Id);
+
+        // A plan is a duplicate when its payer already has a plan of that name, compared after
+        // Trim and ToLowerInvariant.
+        var existingPlanKeys = (await _context.Plans
+            .AsNoTracking()
+            .Where(p => p.OrganizationId == orgId)
+            .Select(p => new { p.PayerId, p.PlanName })
+            .ToListAsync(ct))
+            .Select(p => (p.PayerId, p.PlanName.Trim().ToLowerInvariant()))
+            .ToHashSet();
+
+        var seenPlanKeys = new HashSet<(Guid?, string)>();
+        var toAdd = new List<Plan>();
+
+        for (int i = 0; i < rows.Count; i++)
+        {
+            var row = rows[i];
+            // The first data row is reported as row 2, under the template's header row.
+            int rowNum = i + 2;
+            string rowContext = $"Payer='{row[0]?.Trim()}', Plan='{row[1]?.Trim()}'";
+
+            if (string.IsNullOrWhiteSpace(row[0]))
+            { errors.Add($"Row {rowNum}: Payer Name is required. ({rowContext})"); continue; }
+            if (string.IsNullOrWhiteSpace(row[1]))
+            { errors.Add($"Row {rowNum}: Plan Name is required. ({rowContext})"); continue; }
+            if (!payerMap.TryGetValue(row[0].Trim(), out var payerId))
+            { errors.Add($"Row {rowNum}: Payer '{row[0].Trim()}' not found by name or alias. Create the payer first or check the name. ({rowContext})"); continue; }
+
+            // "WC" is the template's shorthand for Workers Comp; every other category is parsed
+            // by member name.
+            PlanCategory planCategory;
+            if (string.Equals(row[5]?.Trim(), "WC", StringComparison.OrdinalIgnoreCase))
+                planCategory = PlanCategory.WorkersComp;
+            else if (!TryParseEnum(row[5], out planCategory))
+            { errors.Add($"Row {rowNum}: Invalid or missing Plan Category '{row[5]}'. Use Commercial/Medicaid/Medicare/MVA/Railroad Medicare/Tricare/WC. ({rowContext})"); continue; }
+
+            // A blank Plan Type is stored as Other; "N/A" reads as NotApplicable.
+            var planType = PlanType.Other;
+            if (!string.IsNullOrWhiteSpace(row[6]) && !TryParseEnum(NotApplicableText(row[6]), out planType))
+            { errors.Add($"Row {rowNum}: Invalid Plan Type '{row[6]}'. Use HMO/PPO/EPO/POS/Traditional/Managed Care/Prime/Select/N/A. ({rowContext})"); continue; }
+
+            PlanProduct? planProduct = null;
+            if (!string.IsNullOrWhiteSpace(row[7]))
+            {
+                if (!TryParseEnum<PlanProduct>(NotApplicableText(row[7]), out var product))
+                { errors.Add($"Row {rowNum}: Invalid Plan Product '{row[7]}'. Use Individual/Group/Part A/Part B/Part C/Part D/CHAMPUS/CHAMPVA/N/A. ({rowContext})"); continue; }
+                planProduct = product;
+            }
+
+            // Funding and OON benefits apply to Commercial plans only. They are rejected on other
+            // categories, as the payer import rejects contact details on Insurance payers.
+            bool isCommercial = planCategory == PlanCategory.Commercial;
+            if (!isCommercial && (!string.IsNullOrWhiteSpace(row[8]) || !string.IsNullOrWhiteSpace(row[9])))
+            { errors.Add($"Row {rowNum}: Plan Funding and OON Benefits apply to Commercial plans only. Please remove them. ({rowContext})"); continue; }
+
+            PlanFunding? planFunding = null;
+            if (!string.IsNullOrWhiteSpace(row[8]))
+            {
+                if (!TryParseEnum<PlanFunding>(row[8], out var funding))
+                { errors.Add($"Row {rowNum}: Invalid Plan Funding '{row[8]}'. Use Fully Insured/Self Funded. ({rowContext})"); continue; }
+                planFunding = funding;
+            }
+
+            // Numeric cells are optional; a blank cell stores null, while text that does not parse
+            // fails the row and names the column.
+            var decimalCols = new[] { (10, "Typical Copay"), (11, "Plan Responsibility %"), (12, "Patient Responsibility %"), (13, "Typical Deductible"), (14, "OOP Max") };
+            var intCols = new[] { (15, "Timely Filing Initial Days"), (16, "Timely Filing Resubmission Days"), (17, "Timely Filing Appeal Days") };
+            var badCol = decimalCols.Where(c => !string.IsNullOrWhiteSpace(row[c.Item1]) && ParseDecimal(row[c.Item1]) is null)
+                .Concat(intCols.Where(c => !string.IsNullOrWhiteSpace(row[c.Item1]) && ParseInt(row[c.Item1]) is null))
+                .Select(c => c.Item2)
+                .FirstOrDefault();
+            if (badCol != null)
+            { errors.Add($"Row {rowNum}: {badCol} must be a number. ({rowContext})"); continue; }
+
+            // The stored plans are checked first and then the earlier rows of this file, so a
+            // repeated row is rejected and the first one is kept.
+            var planKey = ((Guid?)payerId, row[1].Trim().ToLowerInvariant());
+            if (existingPlanKeys.Contains(planKey))
+            { errors.Add($"Row {rowNum}: Plan '{row[1].Trim()}' already exists for payer '{row[0].Trim()}'. ({rowContext})"); continue; }
+            if (!seenPlanKeys.Add(planKey))
+            { errors.Add($"Row {rowNum}: Duplicate plan '{row[1].Trim()}' for payer '{row[0].Trim()}' appears more than once in this file. ({rowContext})"); continue; }
+
+            toAdd.Add(new Plan
+            {
+                Id = Guid.NewGuid(),
+                OrganizationId = orgId,
+                PayerId = payerId,
+                PlanName = row[1].Trim(),
+                State = row[2]?.Trim().ToUpperInvariant(),
+                Aliases = row[3]?.Trim(),
+                PlanIdPrefix = row[4]?.Trim(),
+                PlanCategory = planCategory,
+                PlanType = planType,
+                PlanProduct = planProduct,
+                PlanFunding = planFunding,
+                OonBenefits = isCommercial && ParseBool(row[9]),
+                TypicalCopay = ParseDecimal(row[10]),
+                PlanResponsibilityPct = ParseDecimal(row[11]),
+                PatientResponsibilityPct = ParseDecimal(row[12]),
+                TypicalDeductible = ParseDecimal(row[13]),
+                OopMax = ParseDecimal(row[14]),
+                TimelyFilingInitialDays = ParseInt(row[15]),
+                TimelyFilingResubmissionDays = ParseInt(row[16]),
+                TimelyFilingAppealDays = ParseInt(row[17]),
+                // As for every plan the seeder creates.
+                ProviderParticipationApplicable = true,
+                Status = PayerStatus.Active
+            });
+        }
+
+        // All-or-nothing, as for payers: any row error saves nothing.
+        if (errors.Count > 0)
+            return new BulkImportResult(false, 0, errors, 0);
+
+        _context.Plans.AddRange(toAdd);
+        await _context.SaveChangesAsync(ct);
         return new BulkImportResult(true, toAdd.Count, Array.Empty<string>(), 0);
     }
 

@@ -1,0 +1,3 @@
+namespace MeldaLix.Application.Common.Interfaces;
+
+public record EmailResult(bool Success, string? Error = null);

@@ -1,0 +1,6 @@
+namespace MeldaLix.Application.Common.Interfaces;
+
+public interface IArPriorityTierService
+{
+    ArPriorityTierResult GetPriorityTier(decimal claimUnderpaymentAmount, ArPriorityTierThresholds? thresholds = null);
+}

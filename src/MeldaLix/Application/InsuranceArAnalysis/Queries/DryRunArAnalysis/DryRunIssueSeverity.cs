@@ -1,0 +1,8 @@
+namespace MeldaLix.Application.InsuranceArAnalysis.Queries.DryRunArAnalysis;
+
+public enum DryRunIssueSeverity
+{
+    Info,
+    Warning,
+    Blocker
+}

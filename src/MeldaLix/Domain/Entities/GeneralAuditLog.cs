@@ -1,0 +1,6 @@
+namespace MeldaLix.Domain.Entities;
+
+public class GeneralAuditLog
+{
+    public Guid Id { get; set; }
+}

@@ -1,0 +1,6 @@
+namespace MeldaLix.Domain.Entities;
+
+public class Token
+{
+    public Guid Id { get; set; }
+}

@@ -1,0 +1,6 @@
+namespace MeldaLix.Domain.Entities;
+
+public class UserInvite
+{
+    public Guid Id { get; set; }
+}

@@ -1,0 +1,6 @@
+namespace MeldaLix.Domain.Entities;
+
+public class UserModule
+{
+    public Guid Id { get; set; }
+}

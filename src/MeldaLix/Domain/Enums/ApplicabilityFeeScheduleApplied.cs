@@ -1,0 +1,9 @@
+namespace MeldaLix.Domain.Enums;
+
+public enum ApplicabilityFeeScheduleApplied
+{
+    EzLocal,
+    Ucr,
+    Medicare,
+    MedicareCapped
+}

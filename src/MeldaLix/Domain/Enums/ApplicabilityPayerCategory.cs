@@ -1,0 +1,10 @@
+namespace MeldaLix.Domain.Enums;
+
+public enum ApplicabilityPayerCategory
+{
+    All,
+    CommercialNonMedicare,
+    MedicarePpo,
+    MedicarePpoAndNonMedicareOon,
+    PrimaryInsuranceMva
+}

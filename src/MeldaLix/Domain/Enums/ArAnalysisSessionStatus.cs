@@ -1,0 +1,11 @@
+namespace MeldaLix.Domain.Enums;
+
+public enum ArAnalysisSessionStatus
+{
+    PendingClaimIntegrity,
+    PendingPlanEnrollment,
+    SessionPausedFacilityParticipation,
+    AwaitingInput,
+    Completed,
+    Failed
+}

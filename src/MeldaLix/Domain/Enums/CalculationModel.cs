@@ -1,0 +1,7 @@
+namespace MeldaLix.Domain.Enums;
+
+public enum CalculationModel
+{
+    Direct,
+    OacfMultiplier
+}

@@ -1,0 +1,7 @@
+namespace MeldaLix.Domain.Enums;
+
+public enum CptHcpcsCodeType
+{
+    Cpt,
+    Hcpcs
+}

@@ -1,0 +1,6 @@
+namespace MeldaLix.Domain.Enums;
+
+public enum EntityStatus
+{
+    Active
+}

@@ -1,0 +1,6 @@
+namespace MeldaLix.Domain.Enums;
+
+public enum FeeScheduleStatus
+{
+    Active
+}

@@ -1,0 +1,8 @@
+namespace MeldaLix.Domain.Enums;
+
+public enum GeographyMappingSource
+{
+    Manual,
+    CmsLocality,
+    StateWcBoard
+}

@@ -1,0 +1,8 @@
+namespace MeldaLix.Domain.Enums;
+
+public enum GeographyMappingType
+{
+    Zip,
+    Locality,
+    OacfRegion
+}

@@ -1,0 +1,9 @@
+namespace MeldaLix.Domain.Enums;
+
+public enum ParticipationSource
+{
+    Manual,
+    Credentialing,
+    EntityProvided,
+    InferredAssumed
+}

@@ -1,0 +1,9 @@
+namespace MeldaLix.Domain.Enums;
+
+public enum ParticipationStatus
+{
+    InNetwork,
+    InNetworkPar,
+    OutOfNetwork,
+    UnknownNotVerified
+}

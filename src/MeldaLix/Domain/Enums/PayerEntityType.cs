@@ -1,0 +1,9 @@
+namespace MeldaLix.Domain.Enums;
+
+public enum PayerEntityType
+{
+    Insurance,
+    Attorney,
+    Employer,
+    Other
+}

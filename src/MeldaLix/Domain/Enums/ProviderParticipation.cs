@@ -1,0 +1,8 @@
+namespace MeldaLix.Domain.Enums;
+
+public enum ProviderParticipation
+{
+    InNetwork,
+    OutOfNetwork,
+    NotApplicable
+}

@@ -1,0 +1,6 @@
+namespace Shared.AppSettings;
+
+public class BucketSettings
+{
+    public string? BucketName { get; set; }
+}

@@ -1,0 +1,97 @@
+using ClosedXML.Excel;
+using MeldaLix.Application.Common.Interfaces;
+using MeldaLix.Infrastructure.Data;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
+
+namespace MeldaLix.Tests;
+
+public class StartupSeedingTests
+{
+    [Fact]
+    public async Task Start_seeds_organization_admins_modules_permissions_and_fee_tiers_once()
+    {
+        await using var app = await TestHost.CreateSeededAsync();
+        var (scope, db) = app.Services.OpenDb();
+        using (scope)
+        {
+            var org = await db.Organizations.SingleAsync();
+            Assert.Equal("Default Organization", org.Name);
+
+            var hasher = scope.ServiceProvider.GetRequiredService<IPasswordHasher>();
+            var admins = await db.Users.Where(u => u.Email == "admin@seed.example" || u.Email == "superadmin@seed.example").ToListAsync();
+            Assert.Equal(2, admins.Count);
+            Assert.All(admins, u => Assert.True(hasher.Verify("<ADMIN_PASSWORD>", u.HashedPassword)));
+            Assert.Equal(admins.Single(u => u.Email == "admin@seed.example").Id, org.PrimaryAdministratorUserId);
+
+            var modules = await db.Modules.ToListAsync();
+            var rcm = modules.Single(m => m.Name == "RCM Intelligence");
+            Assert.Contains(modules, m => m.Name == "AR Recovery Analysis" && m.ParentId == rcm.Id);
+            Assert.DoesNotContain(modules, m => m.Name == "Insurance AR Analysis");
+
+            var adminRole = await db.Roles.SingleAsync(r => r.Name == "Administrator");
+            Assert.All(admins, u => Assert.Equal(adminRole.Id, u.RoleId));
+            var permittedModules = await db.RolePermissions.Where(p => p.RoleId == adminRole.Id).Select(p => p.ModuleId).Distinct().CountAsync();
+            Assert.Equal(modules.Count, permittedModules);
+
+            var tiers = await db.RecoveryServiceFeeTiers.OrderBy(t => t.SortOrder).ToListAsync();
+            Assert.Equal(new[] { 20m, 30m, 40m, 50m }, tiers.Select(t => t.FeePct));
+            Assert.True(await db.FeeScheduleApplicabilityRules.AnyAsync());
+
+            var counts = (await db.Modules.CountAsync(), await db.RolePermissions.CountAsync(), await db.Roles.CountAsync(), await db.RecoveryServiceFeeTiers.CountAsync());
+            await StartupAdminPermissionsBootstrapper.EnsureModulesAndAdminPermissionsAsync(db, NullLogger.Instance);
+            Assert.Equal(counts, (await db.Modules.CountAsync(), await db.RolePermissions.CountAsync(), await db.Roles.CountAsync(), await db.RecoveryServiceFeeTiers.CountAsync()));
+        }
+    }
+
+    [Fact]
+    public async Task DataSeeding_false_skips_the_reference_data_but_not_the_accounts()
+    {
+        await using var app = await TestHost.CreateSeededAsync(new Dictionary<string, string?> { ["DataSeeding"] = "false" });
+        var (scope, db) = app.Services.OpenDb();
+        using (scope)
+        {
+            Assert.Equal(2, await db.Users.CountAsync());
+            Assert.True(await db.RolePermissions.AnyAsync());
+            Assert.False(await db.FeeScheduleApplicabilityRules.AnyAsync());
+            Assert.False(await db.FeeSchedules.AnyAsync());
+        }
+    }
+
+    [Fact]
+    public async Task Default_data_workbook_under_Docs_seeds_entities_providers_locations_facilities_payers_and_plans()
+    {
+        var root = Directory.CreateTempSubdirectory("meldalix-docs-").FullName;
+        Directory.CreateDirectory(Path.Combine(root, "Docs"));
+        using (var wb = new XLWorkbook())
+        {
+            var ws = wb.AddWorksheet("Data");
+            string[] headers = ["Client Entity Name", "Rendering Provider Name", "Location Name", "City", "State", "Zip Code", "POS", "Responsible Payer Name", "Responsible Plan Name", "Responsible Plan ID #"];
+            for (var c = 0; c < headers.Length; c++) ws.Cell(1, c + 1).Value = headers[c];
+            string[][] rows =
+            [
+                ["Acme Medical PC", "Dr. Ann Lee", "Main Office", "Albany", "NY", "12207", "11", "Acme Health", "Acme PPO", "ACP"],
+                ["Acme Medical PC", "Dr. Bo Chan", "Main Office", "Albany", "NY", "12207", "11", "Acme Health", "Acme HMO", "ACH"],
+            ];
+            for (var r = 0; r < rows.Length; r++)
+                for (var c = 0; c < headers.Length; c++) ws.Cell(r + 2, c + 1).Value = rows[r][c];
+            wb.SaveAs(Path.Combine(root, "Docs", "AR_Intake_Template_Default_Data.xlsx"));
+        }
+
+        await using var app = await TestHost.CreateSeededAsync(contentRoot: root);
+        var (scope, db) = app.Services.OpenDb();
+        using (scope)
+        {
+            var entity = await db.Entities.SingleAsync(e => e.LegalName == "Acme Medical PC");
+            var providers = await db.EntityProviderLinks.Where(l => l.EntityId == entity.Id).Select(l => l.EntityProvider.ProviderName).ToListAsync();
+            Assert.Equal(new[] { "Dr. Ann Lee", "Dr. Bo Chan" }, providers.Order());
+            Assert.Equal("Main Office", (await db.EntityLocationLinks.Where(l => l.EntityId == entity.Id).Select(l => l.EntityLocation).SingleAsync()).LocationName);
+            Assert.Equal("12207", (await db.Facilities.SingleAsync(f => f.EntityId == entity.Id)).ZipCode);
+            var payer = await db.Payers.SingleAsync(p => p.PayerName == "Acme Health");
+            var plans = await db.Plans.Where(p => p.PayerId == payer.Id).Select(p => p.PlanName).ToListAsync();
+            Assert.Equal(new[] { "Acme HMO", "Acme PPO" }, plans.Order());
+            Assert.Equal(2, await db.RenderingProviderPlanParticipations.CountAsync(p => p.Plan.PayerId == payer.Id));
+        }
+    }
+}

@@ -1,0 +1,44 @@
+using MeldaLix.Application.Common.Interfaces;
+using MeldaLix.Infrastructure;
+using MeldaLix.Infrastructure.Data;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace MeldaLix.Tests;
+
+/// <summary>Builds the program's host the way Program.cs does, on a fresh in-memory database.</summary>
+public static class TestHost
+{
+    public static WebApplication Create(IDictionary<string, string?>? settings = null, string? contentRoot = null)
+    {
+        var builder = WebApplication.CreateBuilder(new WebApplicationOptions
+        {
+            ContentRootPath = contentRoot ?? Directory.CreateTempSubdirectory("meldalix-").FullName,
+        });
+        builder.Configuration.AddInMemoryCollection(new Dictionary<string, string?>
+        {
+            ["UseInMemoryDatabase"] = "true",
+            ["InMemoryDatabaseName"] = Guid.NewGuid().ToString(),
+        });
+        if (settings != null) builder.Configuration.AddInMemoryCollection(settings);
+        builder.Services.AddInfrastructureServices(builder.Configuration);
+        return builder.Build();
+    }
+
+    /// <summary>Builds and seeds the host, as the program's start does.</summary>
+    public static async Task<WebApplication> CreateSeededAsync(IDictionary<string, string?>? settings = null, string? contentRoot = null)
+    {
+        var app = Create(settings, contentRoot);
+        await app.Services.InitialiseDatabaseAsync();
+        return app;
+    }
+
+    /// <summary>A scope whose context sees every organization's rows.</summary>
+    public static (IServiceScope Scope, ApplicationDbContext Db) OpenDb(this IServiceProvider services)
+    {
+        var scope = services.CreateScope();
+        scope.ServiceProvider.GetRequiredService<ITenantContext>().BypassTenantFilter = true;
+        return (scope, scope.ServiceProvider.GetRequiredService<ApplicationDbContext>());
+    }
+}
