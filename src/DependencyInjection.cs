@@ -1,10 +1,12 @@
 using MeldaLix.Application.Common.Interfaces;
 using MeldaLix.Infrastructure.Data;
+using MeldaLix.Infrastructure.Identity;
 using MeldaLix.Infrastructure.Services;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
+using Shared.AppSettings;
 
 namespace MeldaLix.Infrastructure;
 
@@ -24,6 +26,54 @@ public static class DependencyInjection
         services.AddScoped<ITenantContext, TenantContext>();
         services.AddScoped<IPasswordHasher, PasswordHasher>();
         services.AddScoped<ApplicationDbContextInitialiser>();
+
+        services.Configure<JwtOptions>(configuration.GetSection(nameof(JwtOptions)));
+        services.Configure<EmailSettings>(configuration.GetSection(nameof(EmailSettings)));
+        services.Configure<FileStorageSettings>(configuration.GetSection(nameof(FileStorageSettings)));
+        services.Configure<BucketSettings>(configuration.GetSection(nameof(BucketSettings)));
+        services.Configure<InviteSettings>(configuration.GetSection(nameof(InviteSettings)));
+
+        // Identity, tokens, MFA, profile and sessions
+        services.AddHttpContextAccessor();
+        services.AddAuthorization();
+        services.AddScoped<IUser, CurrentUser>();
+        services.AddScoped<IIdentityService, JwtIdentityService>();
+        services.AddScoped<IJwtTokenService, JwtTokenService>();
+        services.AddScoped<IAuthenticatorService, AuthenticatorService>();
+        services.AddScoped<IProfileService, ProfileService>();
+        services.AddScoped<ICurrentOrganizationIdProvider, CurrentOrganizationIdProvider>();
+        services.AddScoped<ICurrentUserContextService, CurrentUserContextService>();
+        services.AddScoped<ISessionSettingsService, SessionSettingsService>();
+        services.AddScoped<IInviteLinkGenerator, InviteLinkGenerator>();
+        services.AddHostedService<InactivityTimeoutBackgroundService>();
+
+        // E-mail and file storage: Google Cloud Storage when a bucket is configured, else the local folder
+        services.AddScoped<IEmailService, MimeKitEmailService>();
+        if (!string.IsNullOrEmpty(configuration["BucketSettings:BucketName"]))
+            services.AddScoped<IFileStorageService, GoogleCloudStorageService>();
+        else
+            services.AddScoped<IFileStorageService, LocalFileStorageService>();
+
+        // Settings imports
+        services.AddScoped<ISettingsBulkImportService, SettingsBulkImportService>();
+        services.AddScoped<IFeeScheduleImportService, FeeScheduleImportService>();
+        services.AddScoped<IZipGeoMappingImportService, ZipGeoMappingImportService>();
+
+        // AR analysis: the diagnostics are scoped, so the MER calculation records into the instance the pipeline began
+        services.AddScoped<IArAnalysisPipelineService, ArAnalysisPipelineService>();
+        services.AddScoped<IArAnalysisPipelineResumer, ArAnalysisPipelineResumer>();
+        services.AddScoped<IArAnalysisFileService, ArAnalysisFileService>();
+        services.AddScoped<IArNoPayDenialService, ArNoPayDenialService>();
+        services.AddScoped<IArPriorityTierService, ArPriorityTierService>();
+        services.AddScoped<IArSessionEventLogger, ArSessionEventLogger>();
+        services.AddScoped<IArCalculationDiagnostics, ArCalculationDiagnostics>();
+        services.AddScoped<IArAnalysisSessionOrganizationResolver, ArAnalysisSessionOrganizationResolver>();
+        services.AddScoped<IPipelineProgressNotifier, LoggingPipelineProgressNotifier>();
+        services.AddScoped<IArDryRunService, ArDryRunService>();
+
+        // Reports
+        services.AddScoped<IArAnalysisReportService, ArAnalysisReportService>();
+        services.AddScoped<IArAnalysisPdfReportService, ArAnalysisPdfReportService>();
 
         return services;
     }
