@@ -70,6 +70,10 @@ public static class DependencyInjection
         services.AddScoped<IArAnalysisSessionOrganizationResolver, ArAnalysisSessionOrganizationResolver>();
         services.AddScoped<IPipelineProgressNotifier, LoggingPipelineProgressNotifier>();
         services.AddScoped<IArDryRunService, ArDryRunService>();
+        // One fee-schedule resolution: the dry run asks it through the interface, the MER calculation through the class
+        services.AddScoped<FeeScheduleSelectionService>();
+        services.AddScoped<IFeeScheduleSelectionService>(sp => sp.GetRequiredService<FeeScheduleSelectionService>());
+        services.AddScoped<IArMerCalculationService, ArMerCalculationService>();
 
         // Reports
         services.AddScoped<IArAnalysisReportService, ArAnalysisReportService>();

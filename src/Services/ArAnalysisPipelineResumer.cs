@@ -64,7 +64,7 @@ public class ArAnalysisPipelineResumer : IArAnalysisPipelineResumer
                     // the failed run left behind.
                     using var recoveryScope = _scopeFactory.CreateScope();
                     var context = recoveryScope.ServiceProvider.GetRequiredService<IApplicationDbContext>();
-                    var session = await context.ARAnalysisSessions
+                    var session = await context.ARAnalysisSessions.IgnoreQueryFilters()
                         .FirstOrDefaultAsync(s => s.Id == sessionId, CancellationToken.None);
                     if (session is not null)
                     {

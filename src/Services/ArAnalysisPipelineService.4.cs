@@ -74,10 +74,8 @@ public partial class ArAnalysisPipelineService : IArAnalysisPipelineService
                         rows = rows.Where(r => !conflictingIds.Contains(r.ClientClaimId.Trim())).ToList();
                         for (var i = 0; i < resolvedConflictRows.Count; i++)
                             rows.Add(MergeResolvedRowIntoIntakeRow(resolvedConflictRows[i], conflictRowsOrdered[i]));
-                        // Clearing the list stops the next run from merging the same resolve file
-                        // into rows that are already merged.
-                        session.ConflictingClaimIdsJson = null;
-                        await _context.SaveChangesAsync(cancellationToken);
+                        // The list is kept: every run parses the intake afresh, so the resolve
+                        // file is merged again on each run.
                         _logger.LogInformation("AR pipeline session {SessionId}: merged {Count} resolved claim integrity rows into intake", sessionId, resolvedConflictRows.Count);
                     }
                 }

@@ -1,4 +1,5 @@
 using System.Linq.Expressions;
+using System.Text.Json.Serialization;
 using ClosedXML.Excel;
 using MeldaLix.Application.Common.Interfaces;
 using MeldaLix.Domain.Entities;
@@ -158,8 +159,8 @@ public partial class ArAnalysisReportService : IArAnalysisReportService
     // File-processing-session contingency entry.
     private class AnalysisRunContingencyBandEntry
     {
-        public string AgeBand { get; set; }
-        public decimal FeePct { get; set; }
+        [JsonPropertyName("bucket")] public string AgeBand { get; set; }
+        [JsonPropertyName("percent")] public decimal FeePct { get; set; }
         public decimal Amount { get; set; }
     }
     private class PmFileEntry { public string FileName { get; set; } }
@@ -167,26 +168,26 @@ public partial class ArAnalysisReportService : IArAnalysisReportService
     // Tab 8 (e) — Contingency Fee Details block in the Analysis Summary xlsx.
     private class ContingencyFeeEntry
     {
-        public string AgeBand { get; set; }
-        public decimal FeePct { get; set; }
-        public decimal Amount { get; set; }
+        [JsonPropertyName("bucket")] public string AgeBand { get; set; }
+        [JsonPropertyName("percent")] public decimal FeePct { get; set; }
+        [JsonPropertyName("amount")] public decimal Amount { get; set; }
     }
 
     // Tab 8 (g) — Claim-category count row in the Categorization xlsx.
     private class CategoryCountEntry
     {
         public string Category { get; set; }
-        public int Count { get; set; }
+        [JsonPropertyName("resultCount")] public int Count { get; set; }
         /// <summary>
         /// Defaults to layer 3 when no layer is set.
         /// </summary>
-        public int Layer { get; set; } = 3;
+        [JsonPropertyName("priority")] public int Layer { get; set; } = 3;
     }
 
     // Tab 8 (h) — Self-Pay priority amount row in the Tier Distribution xlsx.
     private class PriorityAmountEntry
     {
-        public string Priority { get; set; }
-        public decimal Amount { get; set; }
+        [JsonPropertyName("tier")] public string Priority { get; set; }
+        [JsonPropertyName("amount")] public decimal Amount { get; set; }
     }
 }

@@ -146,9 +146,9 @@ public partial class ArAnalysisReportService : IArAnalysisReportService
         var mid = withBalance.Where(d => (d.TotalPatientBalance ?? 0) >= thresholds.LowMidBound && (d.TotalPatientBalance ?? 0) < thresholds.MidHighBound).ToList();
         var low = withBalance.Where(d => (d.TotalPatientBalance ?? 0) < thresholds.LowMidBound).ToList();
 
-        // Bucket shares are fractions of the positive balances, not percentages, and are 0 when no
-        // claim has a balance.
-        decimal Pct(decimal bucket) => totalAllBalance > 0 ? bucket / totalAllBalance : 0;
+        // Bucket shares are percentages (0-100) of the positive balances, and are 0 when no claim
+        // has a balance.
+        decimal Pct(decimal bucket) => totalAllBalance > 0 ? bucket / totalAllBalance * 100m : 0;
 
         var priorityBuckets = new List<PatientBalancePriorityBucketDto>
         {

@@ -1,3 +1,4 @@
+using MeldaLix.Application.Common.Interfaces;
 using MeldaLix.Domain.Entities;
 using MeldaLix.Infrastructure.Data;
 using Microsoft.EntityFrameworkCore;
@@ -54,6 +55,8 @@ public class InactivityTimeoutBackgroundService : IHostedService, IDisposable
         try
         {
             await using var scope = _scopeFactory.CreateAsyncScope();
+            // The sweep serves every organization, so its scope bypasses the tenant filter.
+            scope.ServiceProvider.GetRequiredService<ITenantContext>().BypassTenantFilter = true;
             var context = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
 
             // Loads every user that has ever had an access time, including those with no sessions

@@ -182,24 +182,18 @@ public partial class SettingsBulkImportService : ISettingsBulkImportService
                 errors.Add($"Row {rowNum}: Entity '{c[0]}' not found. ({rowRef})");
                 continue;
             }
-            if (string.IsNullOrWhiteSpace(c[1])) { errors.Add($"Row {rowNum}: Location Name is required. ({rowRef})"); continue; }
-            if (!TryParseLocationType(c[2], out var locationType))
-            {
-                errors.Add($"Row {rowNum}: Invalid or missing Location Type '{c[2]}'. Use Medical Office or Pay-To Address. ({rowRef})");
-                continue;
-            }
-            // As with the Entities import, the POS code is kept only for the type it belongs to
-            // (Medical Office), and blank optional cells are stored as null.
+            // Only Entity Legal Name is validated for locations. Every other column may be blank:
+            // Name becomes an empty string, a Location Type that does not parse falls back to the
+            // first type (Medical Office), and the remaining fields become null when their cell is null.
+            TryParseLocationType(c[2], out var locationType);
             var id = Guid.NewGuid();
             toAdd.Add(new EntityLocation
             {
                 Id = id, OrganizationId = orgId,
-                LocationName = c[1].Trim(), LocationType = locationType,
-                PhysicalAddress = string.IsNullOrWhiteSpace(c[3]) ? null : c[3].Trim(),
-                PosCode = locationType == LocationType.OfficeBuilding && !string.IsNullOrWhiteSpace(c[4]) ? c[4].Trim() : null,
-                IsActive = true,
+                LocationName = c[1]?.Trim() ?? "", LocationType = locationType,
+                PhysicalAddress = c[3]?.Trim(), PosCode = c[4]?.Trim(), IsActive = true,
             });
-            // Locations belong to entities through link rows, like providers.
+            // A location belongs to its entity through a link row, as the seeder stores it.
             links.Add(new EntityLocationLink
             {
                 Id = Guid.NewGuid(), OrganizationId = orgId,

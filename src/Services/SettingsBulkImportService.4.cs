@@ -376,7 +376,7 @@ public partial class SettingsBulkImportService : ISettingsBulkImportService
 
             // All enum columns are checked before the optional plan types, so the first failing
             // column is the only one reported for a row.
-            if (!TryParseEnum<ProviderParticipation>(r[5], out var providerParticipation))
+            if (!TryParseEnum<ProviderParticipation>(NotApplicableText(r[5]), out var providerParticipation))
             {
                 errors.Add($"Row {rowNum}: Invalid Provider Participation '{r[5]}'. Use InNetwork/OutOfNetwork/NA.");
                 continue;

@@ -298,9 +298,9 @@ public partial class SettingsBulkImportService : ISettingsBulkImportService
         return TryParseEnum(value, out result);
     }
 
-    /// <summary>Turns the template's "N/A" into the NotApplicable member name; other text is returned as is.</summary>
+    /// <summary>Turns the templates' "N/A" or "NA" into the NotApplicable member name; other text is returned as is.</summary>
     private static string? NotApplicableText(string? value)
-        => string.Equals(value?.Trim(), "N/A", StringComparison.OrdinalIgnoreCase) ? nameof(PlanType.NotApplicable) : value;
+        => string.Equals(value?.Trim().Replace("/", ""), "NA", StringComparison.OrdinalIgnoreCase) ? nameof(PlanType.NotApplicable) : value;
 
     /// <summary>Resolves a specialty cell. Accepts either the canonical enum member name
     /// (e.g. <c>GeneralSurgery</c>) or the friendly label from

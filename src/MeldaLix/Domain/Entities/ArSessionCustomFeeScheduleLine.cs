@@ -8,4 +8,7 @@ public class ArSessionCustomFeeScheduleLine
     public Guid Id { get; set; }
     public Guid ArAnalysisSessionId { get; set; }
     public CustomFeeScheduleScope Scope { get; set; }
+    public string Cpt { get; set; } = string.Empty;
+    public string? Modifier { get; set; }
+    public decimal Fee { get; set; }
 }

@@ -5,5 +5,9 @@ public enum ApplicabilityFeeScheduleApplied
     EzLocal,
     Ucr,
     Medicare,
-    MedicareCapped
+    MedicareCapped,
+    // The values the settings import template lists.
+    MedicareMultiplier,
+    Mva,
+    Wc
 }

@@ -6,5 +6,15 @@ public enum ApplicabilityPayerCategory
     CommercialNonMedicare,
     MedicarePpo,
     MedicarePpoAndNonMedicareOon,
-    PrimaryInsuranceMva
+    PrimaryInsuranceMva,
+    // The values the settings import template lists.
+    AttorneyOrEmployerOrOther,
+    Medicare,
+    RailroadMedicare,
+    Tricare,
+    Medicaid,
+    CommercialIn,
+    CommercialOon,
+    Mva,
+    WorkersCompensation
 }

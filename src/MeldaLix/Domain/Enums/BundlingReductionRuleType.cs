@@ -3,5 +3,8 @@ namespace MeldaLix.Domain.Enums;
 public enum BundlingReductionRuleType
 {
     Bundle,
-    Reduce
+    Reduce,
+    // The values the settings import template lists.
+    Bundling,
+    Reduction
 }

@@ -3,5 +3,8 @@ namespace MeldaLix.Domain.Enums;
 public enum CalculationModel
 {
     Direct,
-    OacfMultiplier
+    OacfMultiplier,
+    // The values the settings import template lists.
+    DirectFee,
+    RvFactor
 }

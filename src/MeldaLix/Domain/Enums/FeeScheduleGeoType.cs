@@ -3,5 +3,9 @@ namespace MeldaLix.Domain.Enums;
 public enum FeeScheduleGeoType
 {
     Statewide,
-    Locality
+    Locality,
+    // The values the settings import template lists.
+    State,
+    Area,
+    Zip
 }

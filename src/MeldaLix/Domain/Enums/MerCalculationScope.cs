@@ -3,5 +3,9 @@ namespace MeldaLix.Domain.Enums;
 public enum MerCalculationScope
 {
     ServicesOnly,
-    ServicesToSubscribers
+    ServicesToSubscribers,
+    // The values the settings import template lists.
+    None,
+    NoPayDenialOnly,
+    FullMer
 }

@@ -3,5 +3,9 @@ namespace MeldaLix.Domain.Enums;
 public enum ModifierType
 {
     ProcedurePhysician,
-    BillingReimbursed
+    BillingReimbursed,
+    // The values the settings import template lists.
+    Procedure,
+    Financial,
+    Both
 }

@@ -16,5 +16,5 @@ public interface IFeeScheduleSelectionService
         decimal? ruleMultiplierPct = null);
 }
 
-/// <summary>Result of a CPT fee lookup in a fee schedule.</summary>
-public record CptFeeResult(bool Found);
+/// <summary>Result of a CPT fee lookup in a fee schedule; Fee is the line fee times units and the rule multiplier.</summary>
+public record CptFeeResult(bool Found, decimal Fee);
