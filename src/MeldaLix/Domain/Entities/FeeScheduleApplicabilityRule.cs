@@ -22,5 +22,5 @@ public class FeeScheduleApplicabilityRule
     public DateTime? EffectiveStartDate { get; set; }
     public DateTime? EffectiveEndDate { get; set; }
     public decimal? MultiplierPct { get; set; }
-    public bool IsActive { get; set; }
+    public bool IsActive { get; set; } = true;
 }
