@@ -5,8 +5,11 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace MeldaLix.Infrastructure.Migrations
 {
-    /// <inheritdoc />
-    public partial class InitialCreate : Migration
+    /// <summary>
+    /// Another product's schema (APM_*, DORTATIX_*, VEHICLE_*...), kept as it came. It has no [DbContext] or
+    /// [Migration] attribute, so EF does not list it among ApplicationDbContext's migrations and never runs it.
+    /// </summary>
+    public partial class OtherSchemaInitialCreate : Migration
     {
         /// <inheritdoc />
         protected override void Up(MigrationBuilder migrationBuilder)

@@ -88,7 +88,7 @@ public class FeeScheduleSelectionService : IFeeScheduleSelectionService
             .ToList();
 
         var zip5 = NormalizeZip(request.ServiceZip, 5);
-        var mappings = zip5 == null || !candidates.Any(f => f.GeoType == FeeScheduleGeoType.Locality)
+        var mappings = zip5 == null || !candidates.Any(f => f.GeoType is FeeScheduleGeoType.Locality or FeeScheduleGeoType.Area)
             ? new List<ZipGeoMapping>()
             : await _context.ZipGeoMappings.AsNoTracking()
                 .Where(m => m.Active && m.Zip == zip5 && (request.Year == null || m.Year == request.Year)
@@ -162,15 +162,17 @@ public class FeeScheduleSelectionService : IFeeScheduleSelectionService
     private static FeeScheduleCategory[] GetCategories(ApplicabilityFeeScheduleApplied applied) => applied switch
     {
         ApplicabilityFeeScheduleApplied.Ucr => new[] { FeeScheduleCategory.Ucr },
+        ApplicabilityFeeScheduleApplied.Mva => new[] { FeeScheduleCategory.Mva },
+        ApplicabilityFeeScheduleApplied.Wc => new[] { FeeScheduleCategory.Wc },
         _ => new[] { FeeScheduleCategory.Medicare, FeeScheduleCategory.Rcm }
     };
 
-    /// <summary>0 locality reached through the ZIP's mapping, 1 the state's schedule, 2 national, -1 not applicable.</summary>
+    /// <summary>0 locality (the template's Area) reached through the ZIP's mapping, 1 the state's schedule, 2 national, -1 not applicable.</summary>
     private static int GeographyRank(FeeSchedule schedule, string state, List<ZipGeoMapping> mappings)
     {
         var stateMatches = string.IsNullOrWhiteSpace(schedule.State) || string.Equals(schedule.State.Trim(), state?.Trim(), StringComparison.OrdinalIgnoreCase);
         if (!stateMatches) return -1;
-        if (schedule.GeoType == FeeScheduleGeoType.Locality)
+        if (schedule.GeoType is FeeScheduleGeoType.Locality or FeeScheduleGeoType.Area)
         {
             var fsCategory = schedule.Category == FeeScheduleCategory.Wc ? ZipGeoFsCategory.WcNy : ZipGeoFsCategory.Mpfs;
             return mappings.Any(m => m.FsCategory == fsCategory && !string.IsNullOrWhiteSpace(m.GeoCode)

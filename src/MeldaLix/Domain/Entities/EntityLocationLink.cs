@@ -7,5 +7,6 @@ public class EntityLocationLink
     public Guid OrganizationId { get; set; }
     public Guid EntityId { get; set; }
     public Guid EntityLocationId { get; set; }
+    public DateTime CreatedAt { get; set; }
     public EntityLocation EntityLocation { get; set; } = null!;
 }

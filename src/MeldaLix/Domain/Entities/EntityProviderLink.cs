@@ -7,5 +7,6 @@ public class EntityProviderLink
     public Guid OrganizationId { get; set; }
     public Guid EntityId { get; set; }
     public Guid EntityProviderId { get; set; }
+    public DateTime CreatedAt { get; set; }
     public EntityProvider EntityProvider { get; set; } = null!;
 }
