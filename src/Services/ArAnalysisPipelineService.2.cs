@@ -95,7 +95,7 @@ public partial class ArAnalysisPipelineService : IArAnalysisPipelineService
             if (payer.EntityType != PayerEntityType.Insurance) continue;
 
             // Only payers without a sub-category or with the default one go through the plan gate.
-            if (payer.InsuranceSubCategory is not null and not PlanCategory.NotApplicable) continue;
+            if (payer.InsuranceSubCategory is not null and not PlanCategory.Commercial) continue;
 
             var planIdRaw = (claim.PlanId ?? "").Trim();
             var planNameRaw = (claim.PlanName ?? "").Trim();

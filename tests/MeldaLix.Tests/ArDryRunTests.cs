@@ -189,7 +189,7 @@ public class ArDryRunTests
 
     [Theory]
     [InlineData(null)]
-    [InlineData(PlanCategory.Commercial, Skip = "ArAnalysisPipelineService.2.cs:98 matches plans only for a sub-category of null or NotApplicable; the dry run, facility gate and categorization use Commercial")]
+    [InlineData(PlanCategory.Commercial)]
     public async Task Dry_run_and_the_pipeline_agree_on_which_claims_and_lines_get_no_fee_schedule(PlanCategory? subCategory)
     {
         await using var app = Host();
