@@ -13,7 +13,6 @@ namespace MeldaLix.Infrastructure.Services;
 /// </summary>
 public partial class ArAnalysisPipelineService : IArAnalysisPipelineService
 {
-
     private async Task PauseForPayerNotFoundAsync(
         ARAnalysisSession session,
         List<PayerNotFoundRowDto> rows,

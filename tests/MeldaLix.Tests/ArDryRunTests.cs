@@ -16,19 +16,6 @@ public class ArDryRunTests
 {
     private static readonly Guid Org = Guid.NewGuid();
 
-    private static WebApplication Host()
-    {
-        var dir = Directory.CreateTempSubdirectory("meldalix-dry-").FullName;
-        return TestHost.Create(new Dictionary<string, string?> { ["FileStorageSettings:BasePath"] = dir }, dir);
-    }
-
-    private static IServiceScope Scope(WebApplication app)
-    {
-        var scope = app.Services.CreateScope();
-        scope.ServiceProvider.GetRequiredService<ITenantContext>().CurrentOrganizationId = Org;
-        return scope;
-    }
-
     private record Line(string Claim, string Payer = "Acme", string Plan = "Choice", string Cpt = "99213", string? Modifier = null,
         string State = "NY", string Dos = "2024-05-10", string? Allowed = null, string? Paid = null, string? PatientResp = null);
 
@@ -58,7 +45,7 @@ public class ArDryRunTests
 
     private static async Task<Guid> NewSessionAsync(WebApplication app, byte[]? intake, Action<ARAnalysisSession>? set = null)
     {
-        using var scope = Scope(app);
+        using var scope = app.Services.TenantScope(Org);
         var id = Guid.NewGuid();
         var key = intake == null ? $"ARAnalysis/{id}/Missing.xlsx"
             : (await scope.ServiceProvider.GetRequiredService<IFileStorageService>().UploadAsync(new MemoryStream(intake), "Intake.xlsx", null, $"ARAnalysis/{id}")).Key;
@@ -72,7 +59,7 @@ public class ArDryRunTests
 
     private static async Task<DryRunArAnalysisResult?> DryRunAsync(WebApplication app, Guid sessionId)
     {
-        using var scope = Scope(app);
+        using var scope = app.Services.TenantScope(Org);
         return await scope.ServiceProvider.GetRequiredService<IArDryRunService>().RunDryAnalysisAsync(sessionId);
     }
 
@@ -132,7 +119,7 @@ public class ArDryRunTests
     [Fact]
     public async Task Dry_run_counts_the_claims_and_groups_the_issues_with_their_claims_and_blockers()
     {
-        await using var app = Host();
+        await using var app = TestHost.CreateWithFileStore();
         var (scope, db) = app.Services.OpenDb();
         using (scope)
         {
@@ -162,7 +149,7 @@ public class ArDryRunTests
     [Fact]
     public async Task Completed_reference_data_leaves_only_the_participation_note_and_a_missing_session_or_intake_gives_null()
     {
-        await using var app = Host();
+        await using var app = TestHost.CreateWithFileStore();
         var (scope, db) = app.Services.OpenDb();
         using (scope)
         {
@@ -192,7 +179,7 @@ public class ArDryRunTests
     [InlineData(PlanCategory.Commercial)]
     public async Task Dry_run_and_the_pipeline_agree_on_which_claims_and_lines_get_no_fee_schedule(PlanCategory? subCategory)
     {
-        await using var app = Host();
+        await using var app = TestHost.CreateWithFileStore();
         var (scope, db) = app.Services.OpenDb();
         using (scope)
         {
@@ -219,7 +206,7 @@ public class ArDryRunTests
             });
 
         var groups = Groups((await DryRunAsync(app, id))!);
-        using (var run = Scope(app))   // the categorization run prices the claims and logs the skips
+        using (var run = app.Services.TenantScope(Org))   // the categorization run prices the claims and logs the skips
             Assert.Equal("AwaitingContinueCategorization", (await run.ServiceProvider.GetRequiredService<IArAnalysisPipelineService>().RunAsync(id, CancellationToken.None)).Message);
 
         (scope, db) = app.Services.OpenDb();
@@ -243,7 +230,7 @@ public class ArDryRunTests
     [InlineData("Acme", "Other", "99213", null, null)]                               // unknown plan taken by the unclassified plan (OON)
     public async Task Claim_categorization_and_line_lookup_decide_the_fee_schedule_group(string payer, string plan, string cpt, string? modifier, string? expected)
     {
-        await using var app = Host();
+        await using var app = TestHost.CreateWithFileStore();
         var (scope, db) = app.Services.OpenDb();
         using (scope)
         {
@@ -270,7 +257,7 @@ public class ArDryRunTests
     [Fact]
     public async Task Excluded_and_case_variant_claim_ids_and_the_allowed_amount_tolerance_shape_the_result()
     {
-        await using var app = Host();
+        await using var app = TestHost.CreateWithFileStore();
         var (scope, db) = app.Services.OpenDb();
         using (scope)
         {

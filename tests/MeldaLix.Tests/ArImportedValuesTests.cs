@@ -17,13 +17,6 @@ public class ArImportedValuesTests
 {
     private static readonly Guid Org = Guid.NewGuid();
 
-    private static IServiceScope Scope(WebApplication app)
-    {
-        var scope = app.Services.CreateScope();
-        scope.ServiceProvider.GetRequiredService<ITenantContext>().CurrentOrganizationId = Org;
-        return scope;
-    }
-
     /// <summary>Writes rows ("Header prefix=value|...") under a template's header row.</summary>
     private static MemoryStream Sheet(byte[] template, params string[] rows)
     {
@@ -41,7 +34,7 @@ public class ArImportedValuesTests
 
     private static async Task ImportAsync(WebApplication app, T kind, params string[] rows)
     {
-        using var scope = Scope(app);
+        using var scope = app.Services.TenantScope(Org);
         var import = scope.ServiceProvider.GetRequiredService<ISettingsBulkImportService>();
         var result = await import.ImportAsync(kind, Org, Sheet(import.GetTemplate(kind), rows), "import.xlsx");
         Assert.True(result.Success, string.Join("\n", result.Errors));
@@ -69,8 +62,7 @@ public class ArImportedValuesTests
     [Fact]
     public async Task Run_to_completed_stores_MER_values_from_the_imported_rule_schedule_lines_and_zip_mapping()
     {
-        var dir = Directory.CreateTempSubdirectory("meldalix-imported-").FullName;
-        await using var app = TestHost.Create(new Dictionary<string, string?> { ["FileStorageSettings:BasePath"] = dir }, dir);
+        await using var app = TestHost.CreateWithFileStore();
         const decimal fee99213 = 80m, fee99214 = 120m, mva99213 = 150m, ruleMultiplier = 1.10m, commercialMultiplier = 1.5m;
 
         await ImportAsync(app, T.Payers, "Payer Name=Acme Health|Entity Type=Insurance", "Payer Name=Metro Auto|Entity Type=Insurance");
@@ -90,7 +82,7 @@ public class ArImportedValuesTests
         await ImportAsync(app, T.FeeSchedules, $"Schedule Code=MED-NY-LOC01|{schedule}|Geo Code=01|Geo Name=Manhattan", $"Schedule Code=MED-NY-ALT99|{schedule}|Geo Code=99|Geo Name=Rest of State",
             "Schedule Code=MVA-NY|Category=MVA|State=NY|Geo Type=State|Billing Type=Professional|Years=2025");
 
-        using (var scope = Scope(app))
+        using (var scope = app.Services.TenantScope(Org))
         {
             var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
             var lines = scope.ServiceProvider.GetRequiredService<IFeeScheduleImportService>();
@@ -106,7 +98,7 @@ public class ArImportedValuesTests
         }
 
         var sessionId = Guid.NewGuid();
-        using (var scope = Scope(app))
+        using (var scope = app.Services.TenantScope(Org))
         {
             var intake = Intake(("C1", "Acme Health", "Gold PPO", "99213", 2, 300m, 100m), ("C1", "Acme Health", "Gold PPO", "99214", 1, 200m, 50m),
                 ("C2", "Acme Health", "Gold PPO", "99213", 1, 100m, 0m), ("C3", "Metro Auto", "Auto", "99213", 1, 200m, 0m));
@@ -130,7 +122,7 @@ public class ArImportedValuesTests
         };
         for (var run = 0; ; run++)
         {
-            using var scope = Scope(app);
+            using var scope = app.Services.TenantScope(Org);
             var result = await scope.ServiceProvider.GetRequiredService<IArAnalysisPipelineService>().RunAsync(sessionId, CancellationToken.None);
             if (result.Success) break;
             Assert.True(run < gates.Count && gates.ContainsKey(result.Message!), result.Message);

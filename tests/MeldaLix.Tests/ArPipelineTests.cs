@@ -18,21 +18,6 @@ public class ArPipelineTests
 {
     private static readonly Guid Org = Guid.NewGuid();
 
-    /// <summary>The program's host with a local file store in a temp folder.</summary>
-    private static WebApplication Host()
-    {
-        var dir = Directory.CreateTempSubdirectory("meldalix-ar-").FullName;
-        return TestHost.Create(new Dictionary<string, string?> { ["FileStorageSettings:BasePath"] = dir }, dir);
-    }
-
-    /// <summary>A caller's scope: the tenant is the test organization.</summary>
-    private static IServiceScope Scope(WebApplication app)
-    {
-        var scope = app.Services.CreateScope();
-        scope.ServiceProvider.GetRequiredService<ITenantContext>().CurrentOrganizationId = Org;
-        return scope;
-    }
-
     private record Line(string Claim, string Payer = "Acme", string Plan = "Gold", string Cpt = "99213", decimal Billed = 100, decimal Paid = 0,
         string Patient = "Ann Lee", string? PayDate = null, decimal? InsBalance = null, string Dos = "2025-03-10");
 
@@ -79,7 +64,7 @@ public class ArPipelineTests
     /// <summary>Stores the intake in file storage and adds a session pointing at it.</summary>
     private static async Task<Guid> NewSessionAsync(WebApplication app, byte[] intake, Action<ARAnalysisSession>? set = null)
     {
-        using var scope = Scope(app);
+        using var scope = app.Services.TenantScope(Org);
         var id = Guid.NewGuid();
         var upload = await scope.ServiceProvider.GetRequiredService<IFileStorageService>().UploadAsync(new MemoryStream(intake), "Intake.xlsx", null, $"ARAnalysis/{id}");
         var session = new ARAnalysisSession { Id = id, OrganizationId = Org, SourceType = "Excel", UploadedAt = DateTimeOffset.UtcNow, IntakeFileName = "Intake.xlsx", IntakeFileStoragePath = upload.Key };
@@ -92,7 +77,7 @@ public class ArPipelineTests
 
     private static async Task<string?> RunAsync(WebApplication app, Guid sessionId)
     {
-        using var scope = Scope(app);
+        using var scope = app.Services.TenantScope(Org);
         var result = await scope.ServiceProvider.GetRequiredService<IArAnalysisPipelineService>().RunAsync(sessionId, CancellationToken.None);
         return result.Success ? "Success" : result.Message;
     }
@@ -100,7 +85,7 @@ public class ArPipelineTests
     /// <summary>What the continue command does: acknowledge the stage and save.</summary>
     private static async Task AckAsync(WebApplication app, Guid sessionId, ArAnalysisPipelineStage stage)
     {
-        using var scope = Scope(app);
+        using var scope = app.Services.TenantScope(Org);
         var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
         StageAcknowledgmentHelper.Acknowledge(await db.ARAnalysisSessions.SingleAsync(s => s.Id == sessionId), stage);
         await db.SaveChangesAsync();
@@ -115,7 +100,7 @@ public class ArPipelineTests
     [Fact]
     public async Task Run_stops_at_each_acknowledgment_gate_then_completes_with_details_summaries_and_totals()
     {
-        await using var app = Host();
+        await using var app = TestHost.CreateWithFileStore();
         await SeedReferenceAsync(app);
         var id = await NewSessionAsync(app, Intake(
                 new Line("C1", Cpt: "99213", Billed: 100, Paid: 60, PayDate: "2025-04-01", InsBalance: 40),
@@ -162,7 +147,7 @@ public class ArPipelineTests
     [Fact]
     public async Task Gates_pause_with_their_workbook_a_resolve_file_stored_there_lets_the_next_run_pass_and_an_empty_intake_fails()
     {
-        await using var app = Host();
+        await using var app = TestHost.CreateWithFileStore();
         await SeedReferenceAsync(app);
         var id = await NewSessionAsync(app, Intake(
             new Line("C1", Patient: "Ann Lee"), new Line("C1", Patient: "Anne Lee", Cpt: "99214"),
@@ -185,7 +170,7 @@ public class ArPipelineTests
             var key = step.File(session);
             Assert.NotNull(key);
 
-            using (var scope = Scope(app))
+            using (var scope = app.Services.TenantScope(Org))
             {
                 var storage = scope.ServiceProvider.GetRequiredService<IFileStorageService>();
                 using var ms = new MemoryStream();
@@ -214,7 +199,7 @@ public class ArPipelineTests
     [Fact]
     public async Task Values_come_from_the_rule_schedule_lines_and_zip_mapping_with_skips_logged()
     {
-        await using var app = Host();
+        await using var app = TestHost.CreateWithFileStore();
         await SeedReferenceAsync(app);
         var dos = DateTime.UtcNow.Date.AddDays(-400); // 1-2 years old: 30% contingency band
         var (scope, db) = app.Services.OpenDb();
@@ -286,7 +271,7 @@ public class ArPipelineTests
     [InlineData(FeeScheduleApplicationMode.Standard, true, "AwaitingCustomFeeScheduleUpload", ArValidationStepStatus.AwaitingCustomFeeScheduleUpload)]
     public async Task Fee_schedule_mode_gates_pause_awaiting_input(FeeScheduleApplicationMode mode, bool customStrategy, string code, ArValidationStepStatus status)
     {
-        await using var app = Host();
+        await using var app = TestHost.CreateWithFileStore();
         await SeedReferenceAsync(app);
         var id = await NewSessionAsync(app, Intake(new Line("C1", Plan: "Choice", Billed: 200), new Line("C1", Plan: "Choice", Cpt: "99214")), s =>
         {
@@ -327,7 +312,7 @@ public class ArPipelineTests
     [InlineData("FullyDenied Contractual", NoPayDenialCategory.NotApplicable)]
     public void No_pay_denial_classifies_each_line_by_its_rule_and_the_claim_from_its_lines(string lines, NoPayDenialCategory claimCategory)
     {
-        using var app = Host();
+        using var app = TestHost.CreateWithFileStore();
         var names = lines.Split(' ');
         var result = app.Services.CreateScope().ServiceProvider.GetRequiredService<IArNoPayDenialService>().ComputeForClaim(names.Select(n => Lines[n]).ToList());
         Assert.Equal(claimCategory, result.ClaimCategory);
@@ -342,7 +327,7 @@ public class ArPipelineTests
     [InlineData(50_000.01, "High")]
     public void Priority_tier_follows_the_default_bounds(decimal underpayment, string tier)
     {
-        using var app = Host();
+        using var app = TestHost.CreateWithFileStore();
         var result = app.Services.CreateScope().ServiceProvider.GetRequiredService<IArPriorityTierService>().GetPriorityTier(underpayment);
         Assert.Equal((tier, underpayment, "Default"), (result.PriorityTier, result.ClaimUnderpaymentAmount, result.RuleVersionApplied));
     }
@@ -350,7 +335,7 @@ public class ArPipelineTests
     [Fact]
     public async Task RunInBackground_runs_in_its_own_scope_as_the_sessions_organization_and_marks_a_throwing_run_failed()
     {
-        await using var app = Host();
+        await using var app = TestHost.CreateWithFileStore();
         await SeedReferenceAsync(app);
         var good = await NewSessionAsync(app, Intake(new Line("C1")));
         var garbage = "not a workbook"u8.ToArray();
@@ -380,8 +365,8 @@ public class ArPipelineTests
     [Fact]
     public async Task File_service_gets_generates_and_parses_the_gate_workbooks()
     {
-        await using var app = Host();
-        using var scope = Scope(app);
+        await using var app = TestHost.CreateWithFileStore();
+        using var scope = app.Services.TenantScope(Org);
         var files = scope.ServiceProvider.GetRequiredService<IArAnalysisFileService>();
         var storage = scope.ServiceProvider.GetRequiredService<IFileStorageService>();
         var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
@@ -420,10 +405,10 @@ public class ArPipelineTests
     [InlineData(false)]
     public async Task LogAsync_stores_the_event_with_the_current_user_as_actor_when_there_is_one(bool signedIn)
     {
-        await using var app = Host();
+        await using var app = TestHost.CreateWithFileStore();
         var userId = Guid.NewGuid();
         var sessionId = Guid.NewGuid();
-        using var scope = Scope(app);
+        using var scope = app.Services.TenantScope(Org);
         var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
         db.Users.Add(new User { Id = userId, UserName = "analyst", Email = "analyst@example.test", OrganizationId = Org });
         db.ARAnalysisSessions.Add(new ARAnalysisSession { Id = sessionId, OrganizationId = Org });

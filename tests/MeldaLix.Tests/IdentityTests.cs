@@ -21,8 +21,7 @@ public class IdentityTests
     /// <summary>A scope as a request of the given user sees it: their id as the NameIdentifier claim, their organization as tenant.</summary>
     private static IServiceScope Request(IServiceProvider services, Guid? userId, Guid? organizationId = null)
     {
-        var scope = services.CreateScope();
-        scope.ServiceProvider.GetRequiredService<ITenantContext>().CurrentOrganizationId = organizationId;
+        var scope = services.TenantScope(organizationId);
         scope.ServiceProvider.GetRequiredService<IHttpContextAccessor>().HttpContext = new DefaultHttpContext
         {
             User = userId is null

@@ -51,8 +51,7 @@ public class SettingsImportTests
     /// <summary>Runs in a request-like scope whose tenant is the organization.</summary>
     private static async Task<TR> InScope<TS, TR>(WebApplication app, Func<TS, Task<TR>> f, Guid? org = null) where TS : notnull
     {
-        using var scope = app.Services.CreateScope();
-        scope.ServiceProvider.GetRequiredService<ITenantContext>().CurrentOrganizationId = org ?? Org;
+        using var scope = app.Services.TenantScope(org ?? Org);
         return await f(scope.ServiceProvider.GetRequiredService<TS>());
     }
 

@@ -26,6 +26,21 @@ public static class TestHost
         return builder.Build();
     }
 
+    /// <summary>The program's host with its local file store in the temp content root.</summary>
+    public static WebApplication CreateWithFileStore()
+    {
+        var dir = Directory.CreateTempSubdirectory("meldalix-").FullName;
+        return Create(new Dictionary<string, string?> { ["FileStorageSettings:BasePath"] = dir }, dir);
+    }
+
+    /// <summary>A caller's scope whose tenant is the given organization.</summary>
+    public static IServiceScope TenantScope(this IServiceProvider services, Guid? organizationId)
+    {
+        var scope = services.CreateScope();
+        scope.ServiceProvider.GetRequiredService<ITenantContext>().CurrentOrganizationId = organizationId;
+        return scope;
+    }
+
     /// <summary>Builds and seeds the host, as the program's start does.</summary>
     public static async Task<WebApplication> CreateSeededAsync(IDictionary<string, string?>? settings = null, string? contentRoot = null)
     {
