@@ -1,9 +1,15 @@
+using System.IdentityModel.Tokens.Jwt;
+using System.Text;
 using ClosedXML.Excel;
 using MeldaLix.Application.Common.Interfaces;
+using MeldaLix.Domain.Entities;
 using MeldaLix.Infrastructure.Data;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
+using Microsoft.Extensions.Options;
+using Microsoft.IdentityModel.Tokens;
+using Shared.AppSettings;
 
 namespace MeldaLix.Tests;
 
@@ -43,6 +49,28 @@ public class StartupSeedingTests
             await StartupAdminPermissionsBootstrapper.EnsureModulesAndAdminPermissionsAsync(db, NullLogger.Instance);
             Assert.Equal(counts, (await db.Modules.CountAsync(), await db.RolePermissions.CountAsync(), await db.Roles.CountAsync(), await db.RecoveryServiceFeeTiers.CountAsync()));
         }
+    }
+
+    [Fact]
+    public async Task Shipped_appsettings_sign_tokens_that_validate_and_store_uploads_under_the_content_root()
+    {
+        // The build copies src/appsettings.json beside the tests; this host reads it as the program's start does.
+        await using var app = TestHost.Create(contentRoot: AppContext.BaseDirectory);
+        using var scope = app.Services.CreateScope();
+        var jwt = scope.ServiceProvider.GetRequiredService<IOptions<JwtOptions>>().Value;
+        var token = scope.ServiceProvider.GetRequiredService<IJwtTokenService>()
+            .GenerateAccessToken(new User { Id = Guid.NewGuid(), UserName = "admin", Email = "admin@x.example" });
+        new JwtSecurityTokenHandler().ValidateToken(token, new TokenValidationParameters
+        {
+            ValidIssuer = jwt.Issuer, ValidAudience = jwt.Audience, IssuerSigningKey = new SymmetricSecurityKey(Encoding.ASCII.GetBytes(jwt.Secret)),
+        }, out _);
+
+        var upload = await scope.ServiceProvider.GetRequiredService<IFileStorageService>()
+            .UploadAsync(new MemoryStream("hello"u8.ToArray()), Guid.NewGuid() + ".txt", "text/plain", "shipped-settings");
+        Assert.True(upload.Success, upload.Error);
+        var basePath = app.Configuration["FileStorageSettings:BasePath"];
+        Assert.False(Path.IsPathRooted(basePath));
+        Assert.True(File.Exists(Path.Combine(app.Environment.ContentRootPath, basePath, upload.Key)));
     }
 
     [Fact]
