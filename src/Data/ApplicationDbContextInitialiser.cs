@@ -935,7 +935,7 @@ public class ApplicationDbContextInitialiser
                 Id = Guid.NewGuid(),
                 RoleId = adminRole.Id,
                 ModuleId = module.Id,
-                Action = (int)ModuleActionEnum.View,
+                CanView = true,
                 IsActive = true
             });
         }

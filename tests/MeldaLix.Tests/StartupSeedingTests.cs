@@ -40,6 +40,12 @@ public class StartupSeedingTests
             Assert.All(admins, u => Assert.Equal(adminRole.Id, u.RoleId));
             var permittedModules = await db.RolePermissions.Where(p => p.RoleId == adminRole.Id).Select(p => p.ModuleId).Distinct().CountAsync();
             Assert.Equal(modules.Count, permittedModules);
+            using (var request = app.Services.TenantScope(org.Id))
+            {
+                var profile = (await request.ServiceProvider.GetRequiredService<IProfileService>().GetProfileAsync(org.PrimaryAdministratorUserId!.Value)).Value;
+                Assert.Equal(modules.Count, profile.Permissions.Count(p => p.CanView));
+                Assert.Equal(2, profile.Permissions.Count(p => p.CanCreate && p.CanUpdate && p.CanDelete));
+            }
 
             var tiers = await db.RecoveryServiceFeeTiers.OrderBy(t => t.SortOrder).ToListAsync();
             Assert.Equal(new[] { 20m, 30m, 40m, 50m }, tiers.Select(t => t.FeePct));
