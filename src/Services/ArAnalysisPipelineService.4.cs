@@ -207,10 +207,11 @@ public partial class ArAnalysisPipelineService : IArAnalysisPipelineService
         {
             try
             {
-                // Carries the pending count from the saved summary into the completed summary.
-                // Blank or malformed JSON leaves the count at 0 and does not stop the run.
+                // Carries the pending count from the saved summary into the completed summary, and
+                // on later runs the count already resolved. Blank or malformed JSON leaves the count
+                // at 0 and does not stop the run.
                 var summary = JsonSerializer.Deserialize<ResolutionSummaryDto>(session.ResolutionSummaryJson, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
-                payerClaimsPending = summary?.Payer?.ClaimsPending ?? 0;
+                payerClaimsPending = (summary?.Payer?.ClaimsPending + summary?.Payer?.ClaimsResolved) ?? 0;
             }
             catch { /* ignore */ }
         }
@@ -284,7 +285,7 @@ public partial class ArAnalysisPipelineService : IArAnalysisPipelineService
             try
             {
                 var summary = JsonSerializer.Deserialize<ResolutionSummaryDto>(session.ResolutionSummaryJson, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
-                planClaimsPending = summary?.Plan?.ClaimsPending ?? 0;
+                planClaimsPending = (summary?.Plan?.ClaimsPending + summary?.Plan?.ClaimsResolved) ?? 0;
             }
             catch { /* ignore */ }
         }
@@ -360,7 +361,7 @@ public partial class ArAnalysisPipelineService : IArAnalysisPipelineService
             try
             {
                 var summary = JsonSerializer.Deserialize<ResolutionSummaryDto>(session.ResolutionSummaryJson, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
-                prpClaimsPending = summary?.ProviderParticipation?.ClaimsPending ?? 0;
+                prpClaimsPending = (summary?.ProviderParticipation?.ClaimsPending + summary?.ProviderParticipation?.ClaimsResolved) ?? 0;
             }
             catch { /* ignore */ }
         }

@@ -1,4 +1,5 @@
 using System.Security.Claims;
+using System.Text.Json;
 using ClosedXML.Excel;
 using MeldaLix.Application.Common.Helpers;
 using MeldaLix.Application.Common.Interfaces;
@@ -145,7 +146,7 @@ public class ArPipelineTests
     }
 
     [Fact]
-    public async Task Gates_pause_with_their_workbook_a_resolve_file_stored_there_lets_the_next_run_pass_and_an_empty_intake_fails()
+    public async Task Gates_pause_with_their_workbook_a_resolve_file_stored_there_lets_the_next_run_pass_the_report_keeps_what_each_resolved_and_an_empty_intake_fails()
     {
         await using var app = TestHost.CreateWithFileStore();
         await SeedReferenceAsync(app);
@@ -190,6 +191,12 @@ public class ArPipelineTests
             await AckAsync(app, id, step.Stage);
         }
         Assert.Equal("AwaitingContinueCategorization", await RunAsync(app, id));
+        foreach (var stage in new[] { Stage.CategorizationGuard, Stage.ValueCalculationGuard, Stage.UnderpaymentGuard, Stage.ContingencyRecovery })
+            await AckAsync(app, id, stage);
+        Assert.Equal("Success", await RunAsync(app, id));
+        // The summary the report's Resolution Summary shows: each gate keeps what it resolved through the later runs.
+        var summary = JsonSerializer.Deserialize<ResolutionSummaryDto>((await SessionAsync(app, id)).ResolutionSummaryJson);
+        Assert.Equal((1, 1, 1, 3), (summary.ClaimIntegrity.ClaimsResolved, summary.Payer.ClaimsResolved, summary.Plan.ClaimsResolved, summary.ProviderParticipation.ClaimsResolved));
 
         var empty = await NewSessionAsync(app, Intake());
         Assert.Equal("EmptyFile", await RunAsync(app, empty));
