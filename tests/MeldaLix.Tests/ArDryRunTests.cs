@@ -43,19 +43,8 @@ public class ArDryRunTests
         return ms.ToArray();
     }
 
-    private static async Task<Guid> NewSessionAsync(WebApplication app, byte[]? intake, Action<ARAnalysisSession>? set = null)
-    {
-        using var scope = app.Services.TenantScope(Org);
-        var id = Guid.NewGuid();
-        var key = intake == null ? $"ARAnalysis/{id}/Missing.xlsx"
-            : (await scope.ServiceProvider.GetRequiredService<IFileStorageService>().UploadAsync(new MemoryStream(intake), "Intake.xlsx", null, $"ARAnalysis/{id}")).Key;
-        var session = new ARAnalysisSession { Id = id, OrganizationId = Org, SourceType = "Excel", UploadedAt = DateTimeOffset.UtcNow, IntakeFileName = "Intake.xlsx", IntakeFileStoragePath = key };
-        set?.Invoke(session);
-        var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
-        db.ARAnalysisSessions.Add(session);
-        await db.SaveChangesAsync();
-        return id;
-    }
+    private static Task<Guid> NewSessionAsync(WebApplication app, byte[]? intake, Action<ARAnalysisSession>? set = null) =>
+        TestHost.NewSessionAsync(app, Org, intake, set);
 
     private static async Task<DryRunArAnalysisResult?> DryRunAsync(WebApplication app, Guid sessionId)
     {

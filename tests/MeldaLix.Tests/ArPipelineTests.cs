@@ -62,19 +62,8 @@ public class ArPipelineTests
         }
     }
 
-    /// <summary>Stores the intake in file storage and adds a session pointing at it.</summary>
-    private static async Task<Guid> NewSessionAsync(WebApplication app, byte[] intake, Action<ARAnalysisSession>? set = null)
-    {
-        using var scope = app.Services.TenantScope(Org);
-        var id = Guid.NewGuid();
-        var upload = await scope.ServiceProvider.GetRequiredService<IFileStorageService>().UploadAsync(new MemoryStream(intake), "Intake.xlsx", null, $"ARAnalysis/{id}");
-        var session = new ARAnalysisSession { Id = id, OrganizationId = Org, SourceType = "Excel", UploadedAt = DateTimeOffset.UtcNow, IntakeFileName = "Intake.xlsx", IntakeFileStoragePath = upload.Key };
-        set?.Invoke(session);
-        var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
-        db.ARAnalysisSessions.Add(session);
-        await db.SaveChangesAsync();
-        return id;
-    }
+    private static Task<Guid> NewSessionAsync(WebApplication app, byte[] intake, Action<ARAnalysisSession>? set = null) =>
+        TestHost.NewSessionAsync(app, Org, intake, set);
 
     private static async Task<string?> RunAsync(WebApplication app, Guid sessionId)
     {

@@ -1,4 +1,5 @@
 using MeldaLix.Application.Common.Interfaces;
+using MeldaLix.Domain.Entities;
 using MeldaLix.Infrastructure;
 using MeldaLix.Infrastructure.Data;
 using Microsoft.AspNetCore.Builder;
@@ -55,5 +56,20 @@ public static class TestHost
         var scope = services.CreateScope();
         scope.ServiceProvider.GetRequiredService<ITenantContext>().BypassTenantFilter = true;
         return (scope, scope.ServiceProvider.GetRequiredService<ApplicationDbContext>());
+    }
+
+    /// <summary>Stores the intake in file storage (none leaves the key naming a missing file) and adds a session of the organization pointing at it.</summary>
+    public static async Task<Guid> NewSessionAsync(WebApplication app, Guid organizationId, byte[]? intake, Action<ARAnalysisSession>? set = null)
+    {
+        using var scope = app.Services.TenantScope(organizationId);
+        var id = Guid.NewGuid();
+        var key = intake == null ? $"ARAnalysis/{id}/Missing.xlsx"
+            : (await scope.ServiceProvider.GetRequiredService<IFileStorageService>().UploadAsync(new MemoryStream(intake), "Intake.xlsx", null, $"ARAnalysis/{id}")).Key;
+        var session = new ARAnalysisSession { Id = id, OrganizationId = organizationId, SourceType = "Excel", UploadedAt = DateTimeOffset.UtcNow, IntakeFileName = "Intake.xlsx", IntakeFileStoragePath = key };
+        set?.Invoke(session);
+        var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+        db.ARAnalysisSessions.Add(session);
+        await db.SaveChangesAsync();
+        return id;
     }
 }
