@@ -78,7 +78,7 @@ public class LocalFileStorageService : IFileStorageService
         {
             var fullBasePath = Path.GetFullPath(_settings.BasePath);
             var fullPath = Path.GetFullPath(Path.Combine(_settings.BasePath, key.Replace('/', Path.DirectorySeparatorChar)));
-            if (!fullPath.StartsWith(fullBasePath, StringComparison.OrdinalIgnoreCase))
+            if (!fullPath.StartsWith(Path.TrimEndingDirectorySeparator(fullBasePath) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             {
                 _logger.LogWarning("OpenRead path escaped base. Key: {Key}, BasePath: {BasePath}, ResolvedFullPath: {FullPath}", key, fullBasePath, fullPath);
                 return null;
@@ -102,7 +102,7 @@ public class LocalFileStorageService : IFileStorageService
                 return Task.FromResult(new FileOperationResult(false, "Key is required"));
             var fullBasePath = Path.GetFullPath(_settings.BasePath);
             var fullPath = Path.GetFullPath(Path.Combine(_settings.BasePath, key.Replace('/', Path.DirectorySeparatorChar)));
-            if (!fullPath.StartsWith(fullBasePath, StringComparison.OrdinalIgnoreCase))
+            if (!fullPath.StartsWith(Path.TrimEndingDirectorySeparator(fullBasePath) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             {
                 _logger.LogWarning("Delete path escaped base. Key: {Key}, BasePath: {BasePath}, ResolvedFullPath: {FullPath}", key, fullBasePath, fullPath);
                 return Task.FromResult(new FileOperationResult(false, "Invalid path."));

@@ -108,15 +108,17 @@ public class StorageAndEmailTests
     [InlineData("../outside.txt")]
     [InlineData("docs/../../outside.txt")]
     [InlineData("{absolute}")]
+    [InlineData("../store-other/outside.txt")]
     public async Task Local_storage_refuses_a_key_that_escapes_the_base_path(string key)
     {
         var root = Directory.CreateTempSubdirectory("meldalix-files-").FullName;
-        var outside = Path.Combine(root, "outside.txt");
+        key = key.Replace("{absolute}", Path.Combine(root, "outside.txt"));
+        var outside = Path.GetFullPath(key, Path.Combine(root, "store"));
+        Directory.CreateDirectory(Path.GetDirectoryName(outside)!);
         await File.WriteAllTextAsync(outside, "secret");
         await using var app = TestHost.Create(new Dictionary<string, string?> { ["FileStorageSettings:BasePath"] = Path.Combine(root, "store") });
         using var scope = app.Services.CreateScope();
         var storage = scope.ServiceProvider.GetRequiredService<IFileStorageService>();
-        key = key.Replace("{absolute}", outside);
 
         Assert.Null(await storage.OpenReadAsync(key));
         Assert.Equal(new FileOperationResult(false, "Invalid path."), await storage.DeleteAsync(key));
