@@ -79,7 +79,7 @@ public class ArNoPayDenialService : IArNoPayDenialService
             return NoPayDenialCategory.FullOutstanding;
         if (paid == 0 && AreEqual(adj, billed) && pt == 0 && ins == 0 && wo == 0 && hasPayDate)
             return NoPayDenialCategory.FullyDenied;
-        if (paid == 0 && ins == 0 && AreEqual(pt, billed) && AreEqual(adj, billed) && wo == 0 && hasPayDate)
+        if (paid == 0 && ins == 0 && AreEqual(pt, billed) && adj == 0 && wo == 0 && hasPayDate)
             return NoPayDenialCategory.PatientResponsibility;
         if (paid == 0 && pt == 0 && ins == 0 && AreEqual(wo, billed))
             return NoPayDenialCategory.Contractual;

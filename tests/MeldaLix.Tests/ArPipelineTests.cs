@@ -289,7 +289,7 @@ public class ArPipelineTests
         ["Adjusted"] = new(100, 50, 0, 30, 20, null, "2025-04-01"),
         ["FullOutstanding"] = new(100, 0, 100, null, null, null, null),
         ["FullyDenied"] = new(100, 0, 0, 100, 0, 0, "2025-04-01"),
-        ["PatientResponsibility"] = new(100, 0, 0, 100, 100, 0, "2025-04-01"),
+        ["PatientResponsibility"] = new(100, 0, 0, 0, 100, 0, "2025-04-01"),
         ["Contractual"] = new(100, 0, 0, null, 0, 100, null),
         ["NotApplicable"] = new(100, 10, 0, 0, 0, 0, null),
     };
