@@ -65,8 +65,7 @@ public class ArAnalysisPdfReportService : IArAnalysisPdfReportService
             .ThenBy(l => l.SourceRowIndex)
             .ToListAsync(cancellationToken);
 
-        // Skip logs are loaded and passed into RenderBody, but no body section shown here reads
-        // them.
+        // Skip logs feed the closing Calculation Diagnostics section.
         var skipLogs = await _context.ArMerSkipLogs
             .AsNoTracking()
             .Where(s => s.ArAnalysisSessionId == sessionId)
@@ -175,6 +174,7 @@ public class ArAnalysisPdfReportService : IArAnalysisPdfReportService
             column.Item().Element(c => RenderDenialClassification(c, claimDetails, lineDetails));
             column.Item().Element(c => RenderClaimDetailsTable(c, claimDetails));
             column.Item().Element(c => RenderCptLineDetailsTable(c, lineDetails));
+            column.Item().Element(c => RenderCalculationDiagnostics(c, skipLogs));
         });
     }
 
