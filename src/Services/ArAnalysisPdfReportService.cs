@@ -867,14 +867,13 @@ public class ArAnalysisPdfReportService : IArAnalysisPdfReportService
         var uploadDate = r.AnalysisSummary.UploadedAt.UtcDateTime.Date;
 
         // Tier bounds must stay contiguous so a claim counts in at most one tier. The last tier
-        // starts after 3 years despite its "4+ years" label, and int.MaxValue leaves it
-        // open-ended.
+        // starts after 3 years, and int.MaxValue leaves it open-ended.
         var tiers = new (string label, int minYears, int maxYears, decimal feePct)[]
         {
             ("Up to 1 year", 0, 1, 0.20m),
             ("1 to 2 years", 1, 2, 0.30m),
             ("2 to 3 years", 2, 3, 0.40m),
-            ("4+ years", 3, int.MaxValue, 0.50m),
+            ("3+ years", 3, int.MaxValue, 0.50m),
         };
 
         // Totals are summed from the same per-tier values shown in the rows, so the totals row

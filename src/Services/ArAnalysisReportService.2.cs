@@ -336,7 +336,7 @@ public partial class ArAnalysisReportService : IArAnalysisReportService
             ("Up to 1 year", 0, 1, 0.20m),
             ("1 to 2 years", 1, 2, 0.30m),
             ("2 to 3 years", 2, 3, 0.40m),
-            ("4+ years", 3, int.MaxValue, 0.50m),
+            ("3+ years", 3, int.MaxValue, 0.50m),
         };
 
         // The rate is stored as a whole-number percent, so 75 becomes 0.75. When no rate is
