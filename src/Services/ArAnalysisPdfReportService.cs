@@ -897,10 +897,11 @@ public class ArAnalysisPdfReportService : IArAnalysisPdfReportService
                 // Years are approximated by 365.25-day units. For example, a service 730 days
                 // before upload gives 730 / 365.25 ≈ 1.999, which lands in "1 to 2 years".
                 var years = (uploadDate - dos.Date).TotalDays / 365.25;
-                // The lower bound is exclusive and the upper inclusive. A claim dated on the
-                // upload day (0 years) or after it (negative years) falls in no tier, while
-                // exactly 1.0 years lands in "Up to 1 year".
-                return years > lo && years <= hi;
+                // The lower bound is exclusive, except 0 for the first tier, and the upper
+                // inclusive. A claim dated on the upload day (0 years) or exactly 1.0 years before
+                // it lands in "Up to 1 year", while one dated after it (negative years) falls in
+                // no tier.
+                return (lo == 0 ? years >= 0 : years > lo) && years <= hi;
             }).ToList();
 
             var underpayment = tierClaims.Sum(d => d.ClaimUnderpayment);

@@ -359,10 +359,10 @@ public partial class ArAnalysisReportService : IArAnalysisReportService
                 // Age is measured in years of 365.25 days. For example, 730 days gives about 1.999
                 // years, which lands in the "1 to 2 years" tier.
                 var ageYears = (uploadDate - dos.Date).TotalDays / 365.25;
-                // Each tier is open at the bottom and closed at the top. A claim of exactly 1.0
-                // years goes to "Up to 1 year". A claim aged zero or less (service on or after the
-                // upload date) matches no tier.
-                return ageYears > lo && ageYears <= hi;
+                // Each tier is open at the bottom, except 0 for the first tier, and closed at the
+                // top. A claim of exactly 1.0 years, or of zero (service on the upload date), goes
+                // to "Up to 1 year". A claim aged less than zero matches no tier.
+                return (lo == 0 ? ageYears >= 0 : ageYears > lo) && ageYears <= hi;
             }).ToList();
             var under = group.Sum(d => d.ClaimUnderpayment);
             var maxRev = under * fee;
