@@ -121,10 +121,10 @@ public class GoogleCloudStorageService : IFileStorageService
     {
         if (string.IsNullOrWhiteSpace(key)) return null;
         // Leading slashes are dropped before the prefix check, so "/RCM360/a" and "a" both resolve
-        // to "RCM360/a". The check ignores case, so "rcm360/a" is kept as is rather than prefixed
-        // again.
+        // to "RCM360/a". Object names are case-sensitive, so "rcm360/a" is prefixed to
+        // "RCM360/rcm360/a".
         key = key.TrimStart('/');
-        if (!key.StartsWith(KeyPrefix, StringComparison.OrdinalIgnoreCase))
+        if (!key.StartsWith(KeyPrefix, StringComparison.Ordinal))
             key = KeyPrefix + key;
 
         try
@@ -153,7 +153,7 @@ public class GoogleCloudStorageService : IFileStorageService
     {
         if (string.IsNullOrWhiteSpace(key)) return null;
         key = key.TrimStart('/');
-        if (!key.StartsWith(KeyPrefix, StringComparison.OrdinalIgnoreCase))
+        if (!key.StartsWith(KeyPrefix, StringComparison.Ordinal))
             key = KeyPrefix + key;
 
         try
@@ -178,7 +178,7 @@ public class GoogleCloudStorageService : IFileStorageService
         if (string.IsNullOrWhiteSpace(key))
             return new FileOperationResult(false, "Key is required.");
         key = key.TrimStart('/');
-        if (!key.StartsWith(KeyPrefix, StringComparison.OrdinalIgnoreCase))
+        if (!key.StartsWith(KeyPrefix, StringComparison.Ordinal))
             key = KeyPrefix + key;
 
         try

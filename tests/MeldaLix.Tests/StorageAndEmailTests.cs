@@ -142,7 +142,7 @@ public class StorageAndEmailTests
     [Theory]
     [InlineData("reports/a b.pdf", "/meldalix-bucket/RCM360/reports/a%20b.pdf")]
     [InlineData("/RCM360/reports/x.pdf", "/meldalix-bucket/RCM360/reports/x.pdf")]
-    [InlineData("rcm360/x.pdf", "/meldalix-bucket/rcm360/x.pdf")]
+    [InlineData("rcm360/x.pdf", "/meldalix-bucket/RCM360/rcm360/x.pdf")]
     public async Task Google_storage_signs_urls_locally_under_the_key_prefix(string key, string expectedPath)
     {
         await using var app = TestHost.Create(new Dictionary<string, string?>
