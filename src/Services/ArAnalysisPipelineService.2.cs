@@ -76,10 +76,10 @@ public partial class ArAnalysisPipelineService : IArAnalysisPipelineService
         foreach (var payer in payers)
         {
             if (string.IsNullOrEmpty(payer.Aliases)) continue;
-            // The indexer assignment lets an alias overwrite an existing entry, including another
-            // payer's display name, and a later payer with the same alias replaces an earlier one.
+            // TryAdd never overwrites, so an alias matching another payer's display name (or an
+            // earlier alias) resolves to the existing entry, as in the provider pass.
             foreach (var alias in payer.Aliases.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
-                payerLookup[alias.Trim()] = payer;
+                payerLookup.TryAdd(alias.Trim(), payer);
         }
 
         foreach (var claim in inScope)
@@ -115,14 +115,14 @@ public partial class ArAnalysisPipelineService : IArAnalysisPipelineService
             Plan? matched = null;
             if (!string.IsNullOrEmpty(planIdRaw))
             {
-                // A prefix match accepts longer identifiers, so PlanId "ABC12345" matches
-                // PlanIdPrefix "ABC". The first matching catalog row wins, so catalog order
-                // decides between overlapping prefixes.
+                // An exact PlanIdPrefix match wins; otherwise a prefix match accepts longer
+                // identifiers, so PlanId "ABC12345" matches PlanIdPrefix "ABC". The first matching
+                // catalog row wins, so catalog order decides between overlapping prefixes.
                 matched = planInCatalog.FirstOrDefault(pl =>
-                              pl.PlanIdPrefix != null &&
-                              planIdRaw.StartsWith(pl.PlanIdPrefix, StringComparison.OrdinalIgnoreCase))
+                              string.Equals(pl.PlanIdPrefix, planIdRaw, StringComparison.OrdinalIgnoreCase))
                           ?? planInCatalog.FirstOrDefault(pl =>
-                              string.Equals(pl.PlanIdPrefix, planIdRaw, StringComparison.OrdinalIgnoreCase));
+                              pl.PlanIdPrefix != null &&
+                              planIdRaw.StartsWith(pl.PlanIdPrefix, StringComparison.OrdinalIgnoreCase));
             }
             if (matched is null && !string.IsNullOrEmpty(planNameRaw))
             {
@@ -291,9 +291,9 @@ public partial class ArAnalysisPipelineService : IArAnalysisPipelineService
             // Pull the plan row to surface PlanIdPrefix + PlanType for admin lookup.
             string? planIdPrefix = null;
             string? planType = null;
-            // This lookup is keyed by the catalog's display name, but payerName is the claim's raw
-            // text. A claim that named its payer by an alias gets null PlanIdPrefix and PlanType.
-            if (!string.IsNullOrEmpty(planName) && planByPayerAndName.TryGetValue((payerName, planName), out var plan))
+            // This lookup is keyed by the catalog's display name, while payerName is the claim's raw
+            // text, so it goes through the resolved payer's name to serve alias-named claims too.
+            if (!string.IsNullOrEmpty(planName) && planByPayerAndName.TryGetValue((payerLookup[payerName].PayerName.Trim(), planName), out var plan))
             {
                 planIdPrefix = plan.PlanIdPrefix;
                 planType = plan.PlanType.ToString();

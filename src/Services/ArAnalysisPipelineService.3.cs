@@ -74,8 +74,8 @@ public partial class ArAnalysisPipelineService : IArAnalysisPipelineService
             if (string.IsNullOrWhiteSpace(r.LocationName))
                 continue;
 
-            // The trimmed name is both the lookup key and the group key, so an alias-matched row
-            // groups under the alias text it was billed with, not the canonical payer name.
+            // The trimmed name is the lookup key; the group key is the matched payer's canonical
+            // name, so rows billed under an alias group with the payer's other rows.
             string payerName = r.PrimaryPayerName.Trim();
             // Unknown payers are skipped rather than reported, so only recognised insurance payers
             // reach the pending list.
@@ -88,7 +88,7 @@ public partial class ArAnalysisPipelineService : IArAnalysisPipelineService
             if (rowPayer.InsuranceSubCategory is not null and not PlanCategory.Commercial)
                 continue;
 
-            (string Facility, string Payer, string? Plan) key = (r.LocationName.Trim(), payerName, r.PlanName?.Trim());
+            (string Facility, string Payer, string? Plan) key = (r.LocationName.Trim(), rowPayer.PayerName.Trim(), r.PlanName?.Trim());
             if (!groups.TryGetValue(key, out List<ArIntakeRowDto>? bucket))
             {
                 bucket = new List<ArIntakeRowDto>();
@@ -126,8 +126,8 @@ public partial class ArAnalysisPipelineService : IArAnalysisPipelineService
 
             string? prefix = null;
             string? planType = null;
-            // The plan lookup uses the group's key, which may be an alias, so a plan stored under
-            // the canonical payer name is not found for alias-named groups.
+            // The plan lookup uses the group's key, the canonical payer name the plans are stored
+            // under.
             if (!string.IsNullOrEmpty(k.Plan) &&
                 planLookup.TryGetValue((k.Payer, k.Plan), out Plan? plan2))
             {

@@ -873,8 +873,9 @@ public partial class ArAnalysisPipelineService : IArAnalysisPipelineService
                 }
 
                 var lineDetails = new List<ArAnalysisClaimLineDetail>();
-                // Uses the same CPT filter and order as the MER inputs, so line results can be
-                // matched to rows by index. Changing either filter breaks this match.
+                // Uses the same CPT filter and order as the MER inputs, so MER line results can be
+                // matched to rows by index. Changing either filter breaks this match. No-pay/denial
+                // results cover every claim row, so they are matched by the row's place in claimRows.
                 var currentClaimRows = claimRows.Where(r => !string.IsNullOrWhiteSpace(r.CptHcpcs)).ToList();
                 for (var i = 0; i < currentClaimRows.Count; i++)
                 {
@@ -882,7 +883,8 @@ public partial class ArAnalysisPipelineService : IArAnalysisPipelineService
                     // A missing or shorter result list leaves the extra lines with MER values of 0
                     // or null.
                     var lr = merResult?.LineResults is { } lines && i < lines.Count ? lines[i] : null;
-                    var ncr = noPayDenialLines is { } ncLines && i < ncLines.Count ? ncLines[i] : null;
+                    var ncIndex = claimRows.IndexOf(row);
+                    var ncr = noPayDenialLines is { } ncLines && ncIndex < ncLines.Count ? ncLines[ncIndex] : null;
                     // Allowed amount falls back to payment plus patient responsibility when the
                     // row has no allowed amount. It is null only when all three fields are
                     // missing.

@@ -20,13 +20,13 @@ public class ArPipelineTests
     private static readonly Guid Org = Guid.NewGuid();
 
     private record Line(string Claim, string Payer = "Acme", string Plan = "Gold", string Cpt = "99213", decimal Billed = 100, decimal Paid = 0,
-        string Patient = "Ann Lee", string? PayDate = null, decimal? InsBalance = null, string Dos = "2025-03-10");
+        string Patient = "Ann Lee", string? PayDate = null, decimal? InsBalance = null, string Dos = "2025-03-10", string? PlanId = null);
 
     private static readonly string[] Headers =
     {
         "Client Claim ID", "Client Entity Name", "Billing Provider Name", "Rendering Provider Name", "Patient Name", "DOB", "Date of Service",
         "Primary Payer Name", "Responsible Payer Name", "Responsible Plan Name", "CPT", "Units", "Billed Amount", "Insurance Payment Amount",
-        "Insurance Payment Date", "Insurance Balance Amount", "Location Name", "State", "Zip Code", "POS",
+        "Insurance Payment Date", "Insurance Balance Amount", "Location Name", "State", "Zip Code", "POS", "Responsible Plan ID #",
     };
 
     private static byte[] Intake(params Line[] lines)
@@ -38,7 +38,7 @@ public class ArPipelineTests
         {
             var l = lines[r];
             object?[] values = { l.Claim, "Clinic", "Clinic Billing", "Dr A", l.Patient, "1980-01-01", l.Dos, l.Payer, l.Payer, l.Plan, l.Cpt, "1",
-                l.Billed, l.Paid, l.PayDate, l.InsBalance, "Main Office", "NY", "10001", "11" };
+                l.Billed, l.Paid, l.PayDate, l.InsBalance, "Main Office", "NY", "10001", "11", l.PlanId };
             for (var c = 0; c < values.Length; c++)
                 if (values[c] != null) ws.Cell(r + 2, c + 1).Value = Convert.ToString(values[c], System.Globalization.CultureInfo.InvariantCulture);
         }
@@ -47,17 +47,20 @@ public class ArPipelineTests
         return ms.ToArray();
     }
 
-    /// <summary>Payers Acme (Insurance; plans Gold = Medicare, Choice = Commercial without OON benefits) and Law Firm (Attorney).</summary>
+    /// <summary>Payers Acme (Insurance, alias Acme Health; plans Gold = Medicare, Choice = Commercial without OON benefits, then plan ID
+    /// prefixes X = Medicaid and X100 = Tricare) and Law Firm (Attorney).</summary>
     private static async Task SeedReferenceAsync(WebApplication app)
     {
         var (scope, db) = app.Services.OpenDb();
         using (scope)
         {
-            var acme = new Payer { Id = Guid.NewGuid(), OrganizationId = Org, PayerName = "Acme", EntityType = PayerEntityType.Insurance, Status = PayerStatus.Active };
+            var acme = new Payer { Id = Guid.NewGuid(), OrganizationId = Org, PayerName = "Acme", Aliases = "Acme Health", EntityType = PayerEntityType.Insurance, Status = PayerStatus.Active };
             db.Payers.AddRange(acme, new Payer { Id = Guid.NewGuid(), OrganizationId = Org, PayerName = "Law Firm", EntityType = PayerEntityType.Attorney, Status = PayerStatus.Active });
             db.Plans.AddRange(
                 new Plan { Id = Guid.NewGuid(), OrganizationId = Org, PayerId = acme.Id, PlanName = "Gold", PlanCategory = PlanCategory.Medicare, Status = PayerStatus.Active },
-                new Plan { Id = Guid.NewGuid(), OrganizationId = Org, PayerId = acme.Id, PlanName = "Choice", PlanCategory = PlanCategory.Commercial, Status = PayerStatus.Active });
+                new Plan { Id = Guid.NewGuid(), OrganizationId = Org, PayerId = acme.Id, PlanName = "Choice", PlanCategory = PlanCategory.Commercial, Status = PayerStatus.Active },
+                new Plan { Id = new Guid("00000000-0000-0000-0000-000000000001"), OrganizationId = Org, PayerId = acme.Id, PlanName = "Broad", PlanIdPrefix = "X", PlanCategory = PlanCategory.Medicaid, Status = PayerStatus.Active },
+                new Plan { Id = new Guid("00000000-0000-0000-0000-000000000002"), OrganizationId = Org, PayerId = acme.Id, PlanName = "Exact", PlanIdPrefix = "X100", PlanCategory = PlanCategory.Tricare, Status = PayerStatus.Active });
             await db.SaveChangesAsync();
         }
     }
@@ -258,6 +261,36 @@ public class ArPipelineTests
             var skips = await db.ArMerSkipLogs.Where(l => l.ArAnalysisSessionId == id).Select(l => new { l.ClientClaimId, l.CptHcpcs, l.Reason }).ToListAsync();
             Assert.Contains(new { ClientClaimId = (string?)"V1", CptHcpcs = (string?)"99999", Reason = ArMerSkipReason.CptNotInFeeSchedule }, skips);
             Assert.Contains(new { ClientClaimId = (string?)"V2", CptHcpcs = (string?)null, Reason = ArMerSkipReason.NoMatchingApplicabilityRule }, skips);
+        }
+    }
+
+    [Fact]
+    public async Task Categorization_takes_an_exact_plan_id_over_a_prefix_each_coded_lines_own_no_pay_result_and_one_facility_combo_for_a_payer_and_its_alias()
+    {
+        await using var app = TestHost.CreateWithFileStore();
+        await SeedReferenceAsync(app);
+        var id = await NewSessionAsync(app, Intake(
+                new Line("C1", Cpt: "", Paid: 60, PayDate: "2025-04-01", InsBalance: 40),  // no CPT, paid
+                new Line("C1", InsBalance: 100),                                            // outstanding
+                new Line("C2", Payer: "Acme Health"),
+                new Line("C3", Plan: "", PlanId: "X100")),
+            s =>
+            {
+                s.ProviderParticipationStatusMapJson = """{"dr a|acme|gold":"IN","dr a|acme health|gold":"IN","dr a|acme|":"IN"}""";
+                foreach (var stage in new[] { Stage.ConflictResolution, Stage.PayerValidation, Stage.PlanValidation, Stage.ProviderParticipation })
+                    StageAcknowledgmentHelper.Acknowledge(s, stage);
+            });
+
+        Assert.Equal("AwaitingContinueCategorization", await RunAsync(app, id));
+
+        var facilityCombos = JsonSerializer.Deserialize<Dictionary<string, string>>((await SessionAsync(app, id)).FacilityParticipationStatusMapJson!)!.Keys.Order();
+        Assert.Equal(new[] { "main office|acme|", "main office|acme|gold" }, facilityCombos);
+        var (scope, db) = app.Services.OpenDb();
+        using (scope)
+        {
+            var claims = await db.ArAnalysisClaimDetails.Include(c => c.LineDetails).Where(c => c.ArAnalysisSessionId == id).OrderBy(c => c.ClientClaimId).ToListAsync();
+            Assert.Equal(new[] { "Medicare", "Medicare", "Tricare" }, claims.Select(c => c.PlanCategory));
+            Assert.Equal((NoPayDenialCategory.FullOutstanding, "99213"), (claims[0].LineDetails.Single().NoPayDenialCategory, claims[0].LineDetails.Single().CptHcpcs));
         }
     }
 
