@@ -132,7 +132,7 @@ public class ArDryRunService : IArDryRunService
                 },
                 $"{participationPendingCount} provider-payer-plan combination(s) will require participation status input during processing.",
                 "No action needed now. Participation status will be collected via Excel during the pipeline.",
-                DryRunActionType.AutoResolves));
+                DryRunActionType.AutoResolves) with { AffectedClaimCount = participationPendingCount });
         }
 
         // 5. Fee Schedule Resolution + CPT Line Matching (single pass through intake)
@@ -247,7 +247,7 @@ public class ArDryRunService : IArDryRunService
         {
             if (p.Aliases == null) continue;
             foreach (var alias in p.Aliases.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
-                payerByName[alias.Trim()] = p;
+                payerByName.TryAdd(alias.Trim(), p);
         }
 
         var details = new List<DryRunIssueDetail>();
@@ -279,7 +279,7 @@ public class ArDryRunService : IArDryRunService
         {
             if (p.Aliases == null) continue;
             foreach (var alias in p.Aliases.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
-                payerByName[alias.Trim()] = p;
+                payerByName.TryAdd(alias.Trim(), p);
         }
 
         var planLookup = new Dictionary<(string PayerName, string? PlanId), (Guid PayerId, Guid PlanId, Plan Plan)>(
@@ -308,15 +308,15 @@ public class ArDryRunService : IArDryRunService
 
             Plan? matched = null;
 
-            // Step 1: Prefix match by Plan ID, then exact Plan ID
+            // Step 1: Exact Plan ID, then prefix match by Plan ID
             if (!string.IsNullOrEmpty(planIdRaw))
             {
-                // Any plan whose prefix starts the intake Plan ID wins before exact equality is
-                // tried. With prefixes "AB" and "ABC" and Plan ID "ABC9", whichever comes first in
-                // the list is chosen.
-                matched = payerPlans.FirstOrDefault(pl =>
-                    pl.PlanIdPrefix != null && planIdRaw.StartsWith(pl.PlanIdPrefix, StringComparison.OrdinalIgnoreCase))
-                    ?? payerPlans.FirstOrDefault(pl => string.Equals(pl.PlanIdPrefix, planIdRaw, StringComparison.OrdinalIgnoreCase));
+                // An exact prefix equal to the intake Plan ID wins; otherwise any plan whose prefix
+                // starts it. With prefixes "AB" and "ABC" and Plan ID "ABC9", whichever comes first
+                // in the list is chosen.
+                matched = payerPlans.FirstOrDefault(pl => string.Equals(pl.PlanIdPrefix, planIdRaw, StringComparison.OrdinalIgnoreCase))
+                    ?? payerPlans.FirstOrDefault(pl =>
+                        pl.PlanIdPrefix != null && planIdRaw.StartsWith(pl.PlanIdPrefix, StringComparison.OrdinalIgnoreCase));
             }
 
             // Step 2: Exact match by Plan Name
@@ -357,6 +357,12 @@ public class ArDryRunService : IArDryRunService
     {
         var payerByName = payers.GroupBy(p => p.PayerName.Trim(), StringComparer.OrdinalIgnoreCase)
             .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
+        foreach (var p in payers)
+        {
+            if (p.Aliases == null) continue;
+            foreach (var alias in p.Aliases.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+                payerByName.TryAdd(alias.Trim(), p);
+        }
 
         var combos = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
@@ -385,7 +391,7 @@ public class ArDryRunService : IArDryRunService
         {
             if (p.Aliases == null) continue;
             foreach (var alias in p.Aliases.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
-                payerByName[alias.Trim()] = p;
+                payerByName.TryAdd(alias.Trim(), p);
         }
 
         // Get existing participation records
@@ -488,7 +494,7 @@ public class ArDryRunService : IArDryRunService
         {
             if (p.Aliases == null) continue;
             foreach (var alias in p.Aliases.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
-                payerByName[alias.Trim()] = p;
+                payerByName.TryAdd(alias.Trim(), p);
         }
 
         var participations = await _context.RenderingProviderPlanParticipations
@@ -528,17 +534,17 @@ public class ArDryRunService : IArDryRunService
             var payerPlans = plans.Where(pl => pl.PayerId == payer.Id).ToList();
             Plan? matchedPlan = null;
 
-            // Plan matching: prefix-first, then case-insensitive exact Plan ID, then exact
+            // Plan matching: case-insensitive exact Plan ID, then prefix, then exact
             // Plan Name, then unclassified fallback.
             if (!string.IsNullOrEmpty(planIdRaw))
             {
-                // Prefix match is tried before exact Plan ID equality, and the first plan in list
+                // Exact Plan ID equality is tried before a prefix match, and the first plan in list
                 // order wins. This is the same order CheckPlanNotFound uses, so both checks pick
                 // the same plan for a row.
                 matchedPlan = payerPlans.FirstOrDefault(pl =>
-                    pl.PlanIdPrefix != null && planIdRaw.StartsWith(pl.PlanIdPrefix, StringComparison.OrdinalIgnoreCase))
+                    string.Equals(pl.PlanIdPrefix, planIdRaw, StringComparison.OrdinalIgnoreCase))
                     ?? payerPlans.FirstOrDefault(pl =>
-                        string.Equals(pl.PlanIdPrefix, planIdRaw, StringComparison.OrdinalIgnoreCase));
+                        pl.PlanIdPrefix != null && planIdRaw.StartsWith(pl.PlanIdPrefix, StringComparison.OrdinalIgnoreCase));
             }
             if (matchedPlan == null && !string.IsNullOrEmpty(planNameRaw))
             {

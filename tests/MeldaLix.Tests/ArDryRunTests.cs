@@ -130,7 +130,7 @@ public class ArDryRunTests
         Assert.Equal((DryRunIssueSeverity.Warning, 2, "C1,C3"), groups["INSURANCE_SUBCATEGORY_MISSING"]);
         Assert.Equal((DryRunIssueSeverity.Warning, 1, "C1"), groups["NO_APPLICABILITY_RULE"]);
         Assert.Equal((DryRunIssueSeverity.Warning, 1, "C4:97110"), groups["FEE_SCHEDULE_LINE_MISMATCH"]);
-        Assert.Equal((DryRunIssueSeverity.Info, 1), (groups["PROVIDER_PARTICIPATION_PENDING"].Severity, groups["PROVIDER_PARTICIPATION_PENDING"].Count));
+        Assert.Equal((DryRunIssueSeverity.Info, 3), (groups["PROVIDER_PARTICIPATION_PENDING"].Severity, groups["PROVIDER_PARTICIPATION_PENDING"].Count));
         Assert.Equal(6, groups.Count);
         Assert.Equal(result.IssueGroups.Sum(g => g.AffectedClaimCount), result.AffectedClaimCount);
     }
