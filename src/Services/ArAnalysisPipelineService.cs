@@ -291,7 +291,7 @@ public partial class ArAnalysisPipelineService : IArAnalysisPipelineService
         {
             var wsRow = row.WorksheetRow();
             var clm = GetCell(wsRow, GetCol("Client Claim ID"));
-            // Rows without a Client Claim ID are dropped entirely and do not advance RowIndex.
+            // Rows without a Client Claim ID are dropped entirely; RowIndex is the sheet row number.
             if (string.IsNullOrWhiteSpace(clm)) continue;
 
             // A missing Primary or Secondary Plan column yields null, while a present but blank
@@ -317,7 +317,7 @@ public partial class ArAnalysisPipelineService : IArAnalysisPipelineService
                 GetCol("Modifiers"));
 
             result.Add(new ArIntakeRowDto(
-                RowIndex: result.Count + 2,
+                RowIndex: wsRow.RowNumber(),
                 ClientClaimId: clm,
                 ClientEntityName: GetCell(wsRow, GetCol("Client Entity Name")),
                 BillingProviderName: GetCell(wsRow, GetCol("Billing Provider Name")),
@@ -505,8 +505,8 @@ public partial class ArAnalysisPipelineService : IArAnalysisPipelineService
             $"ARAnalysis/{session.Id}",
             ct);
 
-        // On a failed upload the session is still paused, but no conflict path, count or claim ID
-        // list is recorded, so earlier values of those fields remain.
+        // A failed upload throws, so the session is not paused without its conflict file; the
+        // caller's failure handling reports it.
         if (uploadResult.Success && uploadResult.Key is not null)
         {
             session.ConflictFileStoragePath = uploadResult.Key;
@@ -524,6 +524,8 @@ public partial class ArAnalysisPipelineService : IArAnalysisPipelineService
 
             session.ConflictingClaimIdsJson = JsonSerializer.Serialize(affectedClaimIds);
         }
+        else
+            throw new InvalidOperationException($"Claim integrity conflict file upload failed: {uploadResult.Error}");
 
         // Status changes and the stored conflict data are saved together in a single
         // SaveChangesAsync.
