@@ -346,9 +346,13 @@ public class SettingsImportTests
     [InlineData(T.GroupPlanParticipations, "Dr. Ann Lee||Acme PPO||someday", "Row 2: Invalid Effective From date 'someday'")]
     [InlineData(T.GroupPlanParticipations, "Dr. Ann Lee||Acme PPO|||||;Dr. Ann Lee||", "Row 3: Plan Name is required")]
     [InlineData(T.CptHcpcsCodes, "99213|Visit||CPT;99214|Visit||CPX", "Row 3: Invalid Code Type 'CPX'")]
-    // Row 3 updates the code row 2 stored: a date that is not a date is an error, not a cleared date.
+    // Row 3 updates what row 2 stored: a date that is not a date is an error, not a cleared date.
     [InlineData(T.CptHcpcsCodes, "99213|Visit||CPT|No|2024-01-01;99213|Visit||CPT|No|someday", "Row 3: Invalid Effective From date 'someday'")]
     [InlineData(T.IcdCodes, "A01.1|Fever||||2024-12-31;A01.1|Fever||||someday", "Row 3: Invalid Effective To date 'someday'")]
+    [InlineData(T.NdcCodes, "1-2-3|Drug|||2024-01-01;1-2-3|Drug|||someday", "Row 3: Invalid Effective From date 'someday'")]
+    [InlineData(T.BundlingReductionRules, "99213|36415||No|Bundling|||2024-12-31;99213|36415||No|Bundling|||someday", "Row 3: Invalid Effective To date 'someday'")]
+    [InlineData(T.ProcedureGroupingRules, "EM|Visits|99213||2024-01-01;EM|Visits|99213||someday", "Row 3: Invalid Effective From date 'someday'")]
+    [InlineData(T.ApplicabilityRules, "1|Set|Rule||Commercial|InNetwork|Medicare|UCR|None||||2024-01-01;1|Set|Rule||Commercial|InNetwork|Medicare|UCR|None||||someday", "Row 3: Invalid Effective From date 'someday'")]
     [InlineData(T.Modifiers, "LT|Left|Procedure;RT|Right|Physician", "Row 3: Invalid Modifier Type 'Physician'")]
     [InlineData(T.FinancialModifiers, "50|1.5;80|0", "Row 3: Factor is required and must be a number greater than 0")]
     [InlineData(T.BundlingReductionRules, "99213|36415||No|Bundling;97110|97140|half|No|Reduction", "Row 3: Reduction Factor must be a number")]
