@@ -115,10 +115,12 @@ public partial class SettingsBulkImportService : ISettingsBulkImportService
         var (rows, errors) = ReadRows(fileStream, 1);
         if (errors.Count > 0) return new BulkImportResult(false, 0, errors, 0);
 
-        // Unlike fee schedules, stored codes are not grouped here, so two stored codes that differ
-        // only in case or spacing make ToDictionary throw.
+        // As with fee schedules, stored codes that differ only in case or spacing share a key and
+        // only the first one is updated; blank codes are never matched.
         var existing = (await _context.AddOnCodes.ToListAsync(ct))
-            .ToDictionary(c => c.Code.Trim().ToUpperInvariant(), c => c);
+            .Where(c => !string.IsNullOrWhiteSpace(c.Code))
+            .GroupBy(c => c.Code.Trim().ToUpperInvariant())
+            .ToDictionary(g => g.Key, g => g.First());
 
         int added = 0, updated = 0;
         for (int i = 0; i < rows.Count; i++)

@@ -318,6 +318,20 @@ public class SettingsImportTests
         }
     }
 
+    [Fact]
+    public async Task Add_on_import_runs_over_stored_codes_that_differ_only_in_case_or_spacing()
+    {
+        await using var app = TestHost.Create();
+        var (scope, db) = app.Services.OpenDb();
+        using (scope)
+        {
+            db.AddOnCodes.AddRange(new MeldaLix.Domain.Entities.AddOnCode { Id = Guid.NewGuid(), Code = "G2211" }, new MeldaLix.Domain.Entities.AddOnCode { Id = Guid.NewGuid(), Code = " g2211 " });
+            await db.SaveChangesAsync();
+        }
+        await Ok(app, T.AddOnCodes, "g2211;99292", 2);
+        Assert.Equal(3, await Stored(app, T.AddOnCodes));
+    }
+
     // ── job 4: a harmless mistake stores nothing ──────────────────────────────
 
     [Theory]
