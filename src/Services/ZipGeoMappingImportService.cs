@@ -129,6 +129,8 @@ public class ZipGeoMappingImportService : IZipGeoMappingImportService
         ws.Cell(1, 4).Value = "GeographyName";
         ws.Cell(1, 5).Value = "Year";
         if (includeQuarter) ws.Cell(1, 6).Value = "Quarter";
+        // The ZIP column is text, so a ZIP typed with a leading zero (e.g. 07001) keeps it.
+        ws.Column(2).Style.NumberFormat.Format = "@";
         using var ms = new MemoryStream();
         workbook.SaveAs(ms);
         return ms.ToArray();

@@ -475,6 +475,9 @@ public class SettingsImportTests
         Assert.Equal(["State", "ZIP", "GeographyCode", "GeographyName", "Year", "Quarter"], headers[0]);
         Assert.Equal(headers[0][..5], headers[1]);
         Assert.Equal(headers[1], headers[2]);
+        // The ZIP column is formatted as text, so a spreadsheet keeps a typed ZIP's leading zero.
+        Assert.All(await InScope<IZipGeoMappingImportService, string[]>(app, s => Task.FromResult(new[] { s.GetMedicareZipGeoTemplate(), s.GetMVAZipGeoTemplate(), s.GetWCZipGeoTemplate() }
+            .Select(t => new XLWorkbook(new MemoryStream(t)).Worksheet(1).Cell(2, 2).Style.NumberFormat.Format).ToArray())), f => Assert.Equal("@", f));
 
         Assert.Equal(2, (await ImportZips(app, ZipGeoFsCategory.Mpfs, s => s.GetMedicareZipGeoTemplate(), "NY|10001|01|Manhattan|2025|2;NJ|07001|01|North Jersey|2025|")).ImportedCount);
         Assert.Equal(2, (await ImportZips(app, ZipGeoFsCategory.WcNy, s => s.GetWCZipGeoTemplate(), "NY|10001|36|New York|2025;NY|11201|36|New York|2025")).ImportedCount);
