@@ -1245,9 +1245,9 @@ public class ArAnalysisFileService : IArAnalysisFileService
             {
                 if (providerColIdx < 0 && (string.Equals(header, "Rendering Provider Name", StringComparison.OrdinalIgnoreCase) || header.StartsWith("Rendering Provider", StringComparison.OrdinalIgnoreCase)))
                     providerColIdx = colIdx;
-                // Only "Primary Payer" headers are matched here. A plain "Payer Name" column, as
-                // written by the participation template, is not recognised by this method.
-                if (payerColIdx < 0 && (string.Equals(header, "Primary Payer Name", StringComparison.OrdinalIgnoreCase) || header.StartsWith("Primary Payer", StringComparison.OrdinalIgnoreCase)))
+                // The participation file's "Payer Name" and the intake's "Primary Payer Name" are
+                // both matched, as in the other participation parsers.
+                if (payerColIdx < 0 && (string.Equals(header, "Payer Name", StringComparison.OrdinalIgnoreCase) || string.Equals(header, "Primary Payer Name", StringComparison.OrdinalIgnoreCase) || header.StartsWith("Payer", StringComparison.OrdinalIgnoreCase)))
                     payerColIdx = colIdx;
                 if (planColIdx < 0 && (string.Equals(header, "Responsible Plan Name", StringComparison.OrdinalIgnoreCase) || string.Equals(header, "Plan Name", StringComparison.OrdinalIgnoreCase)))
                     planColIdx = colIdx;

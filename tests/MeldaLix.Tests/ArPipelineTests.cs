@@ -426,6 +426,7 @@ public class ArPipelineTests
         Assert.Equal(new[] { ("C2", "Nobody Health") }, await Read(files.GetPayerNotFoundFileAsync(id, default), "Payer-NotFound.xlsx", files.ParsePayerNotFoundResolveRows));
         Assert.Equal(new (string, string, string?, string?)[] { ("C3", "Acme", "Silver", "S-1") }, await Read(files.GetPlanNotFoundFileAsync(id, default), "Plan-NotFound.xlsx", files.ParsePlanNotFoundResolveRows));
         Assert.Equal(new (string, string, string?, string?)[] { ("Dr A", "Acme", "Gold", "OON") }, await Read(files.GetProviderParticipationNotFoundFileAsync(id, default), "RenderingProviderParticipation-Pending.xlsx", files.ParseRenderingProviderParticipationResolveRows));
+        Assert.Equal(new (string, string, string?)[] { ("Dr A", "Acme", "Gold") }, await Read(files.GetProviderParticipationNotFoundFileAsync(id, default), "RenderingProviderParticipation-Pending.xlsx", files.ParseProviderParticipationFileToGetProviderPayerPlanKeys));
         Assert.Equal(new (string, string, string?, string)[] { ("Main Office", "Acme", "Gold", "OON") }, await Read(files.GetFacilityParticipationNotFoundFileAsync(id, default), "FacilityParticipation-NotFound.xlsx", files.ParseFacilityParticipationResolveRows));
     }
 
