@@ -266,9 +266,10 @@ public partial class SettingsBulkImportService : ISettingsBulkImportService
         if (string.IsNullOrWhiteSpace(value)) return false;
         // Spaces, hyphens and slashes are removed so entries like "Custom" in any case or
         // "Ambulatory-Surgery Center" match member names. Enum.TryParse also accepts numeric text,
-        // so "2" parses to whatever member has that value.
+        // so "2" parses to whatever member has that value; a number with no member, or a
+        // comma-separated list of names, is rejected.
         var normalized = value.Trim().Replace(" ", "").Replace("-", "").Replace("/", "");
-        return Enum.TryParse(normalized, ignoreCase: true, out result);
+        return !normalized.Contains(',') && Enum.TryParse(normalized, ignoreCase: true, out result) && Enum.IsDefined(result);
     }
 
     /// <summary>
