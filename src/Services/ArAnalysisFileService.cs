@@ -468,7 +468,7 @@ public class ArAnalysisFileService : IArAnalysisFileService
                 if (payerColIdx < 0 && (string.Equals(header, "Primary Payer Name", StringComparison.OrdinalIgnoreCase) || header.StartsWith("Primary Payer", StringComparison.OrdinalIgnoreCase))) payerColIdx = colIdx;
             }
             // Missing required headers return the error text with empty lists. A parse failure
-            // instead returns the lists gathered so far, with no error.
+            // instead returns the lists gathered so far, with the read error.
             if (idColIdx < 0 || actionColIdx < 0)
                 return (excludedIds, payerNamesInFile, "The file must contain column headers 'Client Claim ID' and 'Action'. Use the downloaded template and do not rename or remove columns.");
 
@@ -492,11 +492,10 @@ public class ArAnalysisFileService : IArAnalysisFileService
                 }
             }
         }
-        catch
+        catch (Exception ex)
         {
-            // Parsing failed
+            return (excludedIds, payerNamesInFile, "Failed to read file: " + ex.Message);
         }
-        // Reaching here after an exception still reports no error message.
         return (excludedIds, payerNamesInFile, null);
     }
 
