@@ -28,8 +28,7 @@ public class ZipGeoMappingImportService : IZipGeoMappingImportService
         for (int rowIndex = 0; rowIndex < dataRows.Count; rowIndex++)
         {
             var row = dataRows[rowIndex].WorksheetRow();
-            // This assumes the used range starts on row 1, so data index 0 is Excel row 2.
-            int excelRow = rowIndex + 2;
+            int excelRow = row.RowNumber();
 
             var state   = GetCellString(row, 0);
             var zip     = GetCellString(row, 1);
