@@ -99,6 +99,10 @@ public class ApplicationDbContext : DbContext, IApplicationDbContext
         builder.Entity<Plan>().HasQueryFilter(e => _tenantContext.BypassTenantFilter || e.OrganizationId == _tenantContext.CurrentOrganizationId);
         builder.Entity<EntityPlanParticipation>().HasQueryFilter(e => _tenantContext.BypassTenantFilter || e.OrganizationId == _tenantContext.CurrentOrganizationId);
         builder.Entity<FacilityPlanParticipation>().HasQueryFilter(e => _tenantContext.BypassTenantFilter || e.OrganizationId == _tenantContext.CurrentOrganizationId);
+        // Group and rendering participations carry no OrganizationId of their own; they are scoped
+        // through the organization of their plan and of their provider.
+        builder.Entity<GroupProviderPlanParticipation>().HasQueryFilter(e => _tenantContext.BypassTenantFilter || e.Plan!.OrganizationId == _tenantContext.CurrentOrganizationId);
+        builder.Entity<RenderingProviderPlanParticipation>().HasQueryFilter(e => _tenantContext.BypassTenantFilter || e.EntityProvider.OrganizationId == _tenantContext.CurrentOrganizationId);
         builder.Entity<OrganizationSetting>().HasQueryFilter(e => _tenantContext.BypassTenantFilter || e.OrganizationId == _tenantContext.CurrentOrganizationId);
         // Users, Roles and UserSessions also accept rows with a null OrganizationId. These rows
         // are shared across all tenants, for example system-wide roles or users not yet tied to an

@@ -259,6 +259,9 @@ public class SettingsImportTests
         // Another organization's rows are not found by this organization's import.
         var other = await Import(app, T.Plans, "Acme Health|Other PPO||||Commercial", Guid.NewGuid());
         Assert.Contains("Payer 'Acme Health' not found", Assert.Single(other.Errors));
+        // Nor are its participations listed under another organization.
+        Assert.Equal((0, 0), await InScope<IApplicationDbContext, (int, int)>(app, async db =>
+            (await db.RenderingProviderPlanParticipations.CountAsync(), await db.GroupProviderPlanParticipations.CountAsync()), Guid.NewGuid()));
     }
 
     [Fact]
