@@ -99,10 +99,9 @@ public static partial class StartupAdminPermissionsBootstrapper
         ILogger logger,
         CancellationToken cancellationToken = default)
     {
-        await EnsureTopLevelAndChildModulesAsync(context, logger, cancellationToken);
-        // Runs after the child pass, which may already have inserted the new name; in that case
-        // the legacy row stays and both rows get admin permissions.
+        // Runs before the child pass, so a legacy row is renamed before the new name is inserted.
         await ApplyModuleRenamesAsync(context, logger, cancellationToken);
+        await EnsureTopLevelAndChildModulesAsync(context, logger, cancellationToken);
         await EnsureSettingsChildModulesAsync(context, logger, cancellationToken);
         // Must precede the top-up, which returns early when no Administrator role exists.
         await EnsureAdministratorRoleAndAssignmentAsync(context, logger, cancellationToken);

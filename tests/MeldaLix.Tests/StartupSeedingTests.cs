@@ -54,6 +54,14 @@ public class StartupSeedingTests
             var counts = (await db.Modules.CountAsync(), await db.RolePermissions.CountAsync(), await db.Roles.CountAsync(), await db.RecoveryServiceFeeTiers.CountAsync());
             await StartupAdminPermissionsBootstrapper.EnsureModulesAndAdminPermissionsAsync(db, NullLogger.Instance);
             Assert.Equal(counts, (await db.Modules.CountAsync(), await db.RolePermissions.CountAsync(), await db.Roles.CountAsync(), await db.RecoveryServiceFeeTiers.CountAsync()));
+
+            // A database still holding a module's legacy name has that row renamed, not a second row added.
+            var ar = modules.Single(m => m.Name == "AR Recovery Analysis");
+            ar.Name = "Insurance AR Analysis";
+            await db.SaveChangesAsync();
+            await StartupAdminPermissionsBootstrapper.EnsureModulesAndAdminPermissionsAsync(db, NullLogger.Instance);
+            Assert.Equal(ar.Id, (await db.Modules.SingleAsync(m => m.Name == "AR Recovery Analysis" || m.Name == "Insurance AR Analysis")).Id);
+            Assert.Equal("AR Recovery Analysis", ar.Name);
         }
     }
 
