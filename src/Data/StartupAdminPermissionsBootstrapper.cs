@@ -91,7 +91,7 @@ public static partial class StartupAdminPermissionsBootstrapper
         ("<=1y",   0,  12, 20m, 0),
         ("1-2y",  12,  24, 30m, 1),
         ("2-3y",  24,  36, 40m, 2),
-        ("4+y",   36, null, 50m, 3),
+        ("3y+",   36, null, 50m, 3),
     ];
 
     public static async Task EnsureModulesAndAdminPermissionsAsync(
