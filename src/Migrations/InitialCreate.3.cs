@@ -331,7 +331,7 @@ namespace MeldaLix.Infrastructure.Migrations
                 name: "DORTATIX_INS_ADMIN_LOANCODE",
                 columns: table => new
                 {
-                    LOA_CODE = table.Column<string>(type: "nvarchar(max)", nullable: false),
+                    LOA_CODE = table.Column<string>(type: "nvarchar(6)", maxLength: 6, nullable: false),
                     ADDRESS = table.Column<string>(type: "nvarchar(max)", nullable: true),
                     CITY = table.Column<string>(type: "nvarchar(max)", nullable: true),
                     STATE_CODE = table.Column<string>(type: "nvarchar(max)", nullable: true),
@@ -376,8 +376,8 @@ namespace MeldaLix.Infrastructure.Migrations
                 name: "DORTATIX_INS_ADMIN_LOANCODE_ADDRESS",
                 columns: table => new
                 {
-                    LOA_CODE = table.Column<string>(type: "nvarchar(max)", nullable: false),
-                    ADDRESS_TYPE = table.Column<string>(type: "nvarchar(max)", nullable: false),
+                    LOA_CODE = table.Column<string>(type: "nvarchar(6)", maxLength: 6, nullable: false),
+                    ADDRESS_TYPE = table.Column<string>(type: "nvarchar(450)", nullable: false),
                     ADDRESS_LINE_ONE = table.Column<string>(type: "nvarchar(max)", nullable: true),
                     ADDRESS_LINE_TWO = table.Column<string>(type: "nvarchar(max)", nullable: true),
                     POST_OFFICE = table.Column<string>(type: "nvarchar(max)", nullable: true),
@@ -404,8 +404,8 @@ namespace MeldaLix.Infrastructure.Migrations
                 name: "DORTATIX_INS_ADMIN_LOANCODE_ADDRESS_SUB",
                 columns: table => new
                 {
-                    LOA_CODE = table.Column<string>(type: "nvarchar(max)", nullable: false),
-                    ADDRESS_TYPE = table.Column<string>(type: "nvarchar(max)", nullable: false),
+                    LOA_CODE = table.Column<string>(type: "nvarchar(6)", maxLength: 6, nullable: false),
+                    ADDRESS_TYPE = table.Column<string>(type: "nvarchar(450)", nullable: false),
                     ADDRESS_LINE_ONE = table.Column<string>(type: "nvarchar(max)", nullable: true),
                     ADDRESS_LINE_TWO = table.Column<string>(type: "nvarchar(max)", nullable: true),
                     POST_OFFICE = table.Column<string>(type: "nvarchar(max)", nullable: true),
@@ -464,8 +464,8 @@ namespace MeldaLix.Infrastructure.Migrations
                 name: "DORTATIX_IROB_MAP",
                 columns: table => new
                 {
-                    LOA_CODE = table.Column<string>(type: "nvarchar(max)", nullable: false),
-                    IROB_NUMBER = table.Column<string>(type: "nvarchar(max)", nullable: false),
+                    LOA_CODE = table.Column<string>(type: "nvarchar(6)", maxLength: 6, nullable: false),
+                    IROB_NUMBER = table.Column<string>(type: "nvarchar(450)", nullable: false),
                     BillingOfficeDetail = table.Column<string>(type: "nvarchar(max)", nullable: true),
                     BillingUnit = table.Column<string>(type: "nvarchar(max)", nullable: true),
                     CR_USER = table.Column<string>(type: "nvarchar(20)", nullable: true),
@@ -646,14 +646,14 @@ namespace MeldaLix.Infrastructure.Migrations
                     table.PrimaryKey("PK_DORTATIX_CUST_COMPANY_ADDRESS_SUB", x => new { x.CUST_CODE, x.ADDRESS_TYPE });
                 });
 
-            // CUST_CODE is both the key and nvarchar(max). AGE is decimal(18,0), so it holds whole
-            // numbers only. STATE_CODE is limited to 2 characters, the same length as
-            // DORTATIX_STATE.STATE_CODE.
+            // CUST_CODE is the key, limited to 5 characters as in DORTATIX_CUST_COMPANY. AGE is
+            // decimal(18,0), so it holds whole numbers only. STATE_CODE is limited to 2 characters,
+            // the same length as DORTATIX_STATE.STATE_CODE.
             migrationBuilder.CreateTable(
                 name: "DORTATIX_CUST_PERSONAL",
                 columns: table => new
                 {
-                    CUST_CODE = table.Column<string>(type: "nvarchar(max)", nullable: false),
+                    CUST_CODE = table.Column<string>(type: "nvarchar(5)", nullable: false),
                     CUST_NAME = table.Column<string>(type: "nvarchar(max)", nullable: true),
                     CUST_PESA = table.Column<string>(type: "nvarchar(max)", nullable: true),
                     ADDRESS1 = table.Column<string>(type: "nvarchar(max)", nullable: true),
@@ -724,7 +724,7 @@ namespace MeldaLix.Infrastructure.Migrations
                 name: "DORTATIX_INS_ADMIN_LOANCODE_ADDRESS_LMT",
                 columns: table => new
                 {
-                    LOA_CODE = table.Column<string>(type: "nvarchar(max)", nullable: false),
+                    LOA_CODE = table.Column<string>(type: "nvarchar(6)", maxLength: 6, nullable: false),
                     ADDRESS_TYPE = table.Column<string>(type: "nvarchar(450)", nullable: false),
                     ADDRESS_LINE_ONE = table.Column<string>(type: "nvarchar(max)", nullable: true),
                     ADDRESS_LINE_TWO = table.Column<string>(type: "nvarchar(max)", nullable: true),
@@ -752,8 +752,8 @@ namespace MeldaLix.Infrastructure.Migrations
                 name: "DORTATIX_INS_ADMIN_LOANCODE_MRO",
                 columns: table => new
                 {
-                    LOA_CODE = table.Column<string>(type: "nvarchar(max)", nullable: false),
-                    MRO_CODE = table.Column<string>(type: "nvarchar(max)", nullable: false)
+                    LOA_CODE = table.Column<string>(type: "nvarchar(6)", maxLength: 6, nullable: false),
+                    MRO_CODE = table.Column<string>(type: "nvarchar(12)", maxLength: 12, nullable: false)
                 },
                 constraints: table =>
                 {

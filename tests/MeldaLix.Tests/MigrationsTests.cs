@@ -1,5 +1,6 @@
 using System.Text.RegularExpressions;
 using MeldaLix.Infrastructure.Data;
+using MeldaLix.Infrastructure.Migrations;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
@@ -79,4 +80,15 @@ public class MigrationsTests
         Assert.All(db.Model.GetRelationalModel().Tables, t => Assert.Contains($"DROP TABLE [{t.Name}];", script));
         Assert.Contains("WHERE [MigrationId] = N'20260601000000_InitialCreate';", script);
     });
+
+    [Fact]
+    public void Other_schema_puts_no_nvarchar_max_column_in_a_primary_key_or_index()
+    {
+        // SQL Server rejects an nvarchar(max) column as a key column.
+        var ops = new OtherSchemaInitialCreate().UpOperations;
+        var types = ops.OfType<CreateTableOperation>().SelectMany(t => t.Columns).ToDictionary(c => (c.Table, c.Name), c => c.ColumnType);
+        var keys = ops.OfType<CreateTableOperation>().Where(t => t.PrimaryKey != null).SelectMany(t => t.PrimaryKey!.Columns.Select(c => (t.Name, c)))
+            .Concat(ops.OfType<CreateIndexOperation>().SelectMany(i => i.Columns.Select(c => (i.Table, c))));
+        Assert.DoesNotContain(keys, k => types[k] == "nvarchar(max)");
+    }
 }
