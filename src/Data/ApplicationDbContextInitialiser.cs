@@ -1105,7 +1105,7 @@ public class ApplicationDbContextInitialiser
         }
         await _context.SaveChangesAsync();
 
-        // Seed Entities (groups): one per client name (case-insensitive), skipped when the legal name already exists
+        // Seed Entities (groups): one per client name (case-insensitive), skipped when it is already a legal name or DBA
         var clientEntityRows = rows
             .Select(r => (Name: GetFirstValue(r, "Client Entity Name", "Practice Name", "Client Name").Trim(), R: r))
             .Where(x => !string.IsNullOrEmpty(x.Name))
@@ -1117,9 +1117,11 @@ public class ApplicationDbContextInitialiser
         var entitiesByKey = existingEntitiesForSeed
             .GroupBy(e => e.LegalName, StringComparer.OrdinalIgnoreCase)
             .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
-        // The skip check compares the client name with the legal names already stored. A row whose
-        // "Client Entity Name" is empty but whose "Practice Name" is filled uses the practice name
-        // here.
+        foreach (var known in existingEntitiesForSeed.Where(e => !string.IsNullOrEmpty(e.Dba)))
+            entitiesByKey.TryAdd(known.Dba!, known);
+        // The skip check compares the client name with the legal names already stored, then with
+        // the DBAs, which hold the client name an entity was seeded under. A row whose "Client
+        // Entity Name" is empty but whose "Practice Name" is filled uses the practice name here.
         foreach (var (name, r) in clientEntityRows)
         {
             if (!entitiesByKey.ContainsKey(name))
@@ -1151,10 +1153,12 @@ public class ApplicationDbContextInitialiser
         }
         await _context.SaveChangesAsync();
         // Reloading after the save brings in the entities just inserted. Every later step finds an
-        // entity by matching the client name against its legal name, ignoring case.
+        // entity by matching the client name against its legal name, or else its DBA, ignoring case.
         var entities = await _context.Entities.Where(e => e.OrganizationId == orgId).ToListAsync();
         var entitiesByLegalName = entities.GroupBy(e => e.LegalName, StringComparer.OrdinalIgnoreCase)
             .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
+        foreach (var known in entities.Where(e => !string.IsNullOrEmpty(e.Dba)))
+            entitiesByLegalName.TryAdd(known.Dba!, known);
 
         // Seed EntityProviders and EntityProviderLinks
         var existingProviders = new HashSet<string>(StringComparer.OrdinalIgnoreCase); // "{entityId}|{providerName}"
@@ -1163,7 +1167,7 @@ public class ApplicationDbContextInitialiser
             var clientName = GetFirstValue(r, "Client Entity Name", "Practice Name", "Client Name");
             var providerName = GetFirstValue(r, "Rendering Provider Name", "Billing Provider Name", "Provider", "LSP_Org", "Provider Name");
             if (string.IsNullOrEmpty(clientName) || string.IsNullOrEmpty(providerName)) continue;
-            // Rows whose client name is not the legal name of some entity are skipped.
+            // Rows whose client name is not the legal name or DBA of some entity are skipped.
             if (!entitiesByLegalName.TryGetValue(clientName, out var existingEnt)) continue;
             var key = $"{existingEnt.Id}|{providerName}";
             if (!existingProviders.Add(key)) continue;

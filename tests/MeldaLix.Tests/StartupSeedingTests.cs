@@ -3,6 +3,7 @@ using System.Text;
 using ClosedXML.Excel;
 using MeldaLix.Application.Common.Interfaces;
 using MeldaLix.Domain.Entities;
+using MeldaLix.Infrastructure;
 using MeldaLix.Infrastructure.Data;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -109,12 +110,14 @@ public class StartupSeedingTests
         using (var wb = new XLWorkbook())
         {
             var ws = wb.AddWorksheet("Data");
-            string[] headers = ["Client Entity Name", "Rendering Provider Name", "Location Name", "City", "State", "Zip Code", "POS", "Responsible Payer Name", "Responsible Plan Name", "Responsible Plan ID #"];
+            string[] headers = ["Client Entity Name", "Rendering Provider Name", "Location Name", "City", "State", "Zip Code", "POS", "Responsible Payer Name", "Responsible Plan Name", "Responsible Plan ID #", "Practice Name", "LegalName"];
             for (var c = 0; c < headers.Length; c++) ws.Cell(1, c + 1).Value = headers[c];
             string[][] rows =
             [
-                ["Acme Medical PC", "Dr. Ann Lee", "Main Office", "Albany", "NY", "12207", "11", "Acme Health", "Acme PPO", "ACP"],
-                ["Acme Medical PC", "Dr. Bo Chan", "Main Office", "Albany", "NY", "12207", "11", "Acme Health", "Acme HMO", "ACH"],
+                ["Acme Medical PC", "Dr. Ann Lee", "Main Office", "Albany", "NY", "12207", "11", "Acme Health", "Acme PPO", "ACP", "", ""],
+                ["Acme Medical PC", "Dr. Bo Chan", "Main Office", "Albany", "NY", "12207", "11", "Acme Health", "Acme HMO", "ACH", "", ""],
+                // A practice whose legal name differs from the name its rows go by.
+                ["", "Dr. Cy Park", "Bay Office", "Troy", "NY", "12180", "11", "", "", "", "Bay Clinic", "Bay Clinic LLC"],
             ];
             for (var r = 0; r < rows.Length; r++)
                 for (var c = 0; c < headers.Length; c++) ws.Cell(r + 2, c + 1).Value = rows[r][c];
@@ -122,6 +125,7 @@ public class StartupSeedingTests
         }
 
         await using var app = await TestHost.CreateSeededAsync(contentRoot: root);
+        await app.Services.InitialiseDatabaseAsync();   // a second start seeds nothing twice
         var (scope, db) = app.Services.OpenDb();
         using (scope)
         {
@@ -134,6 +138,10 @@ public class StartupSeedingTests
             var plans = await db.Plans.Where(p => p.PayerId == payer.Id).Select(p => p.PlanName).ToListAsync();
             Assert.Equal(new[] { "Acme HMO", "Acme PPO" }, plans.Order());
             Assert.Equal(2, await db.RenderingProviderPlanParticipations.CountAsync(p => p.Plan.PayerId == payer.Id));
+            var bay = await db.Entities.SingleAsync(e => e.Dba == "Bay Clinic");
+            Assert.Equal("Bay Clinic LLC", bay.LegalName);
+            Assert.Equal("Dr. Cy Park", await db.EntityProviderLinks.Where(l => l.EntityId == bay.Id).Select(l => l.EntityProvider.ProviderName).SingleAsync());
+            Assert.Equal("Bay Office", await db.EntityLocationLinks.Where(l => l.EntityId == bay.Id).Select(l => l.EntityLocation.LocationName).SingleAsync());
         }
     }
 }
