@@ -1004,10 +1004,9 @@ public class ApplicationDbContextInitialiser
 
             var headerRow = used.FirstRow();
             var headers = new List<string>();
-            // Only non-empty header cells are collected. Because data cells are then read by
-            // position within the used range, a blank header cell between filled ones shifts every
-            // later column onto the wrong header.
-            foreach (var cell in headerRow.CellsUsed())
+            // Every header cell of the used range is collected, blank ones too, because data cells
+            // are then read by position within the used range.
+            foreach (var cell in headerRow.Cells())
                 headers.Add(cell.GetString().Trim());
 
             for (var r = 2; r <= used.RowCount(); r++)
