@@ -1292,9 +1292,8 @@ public class ApplicationDbContextInitialiser
         foreach (var r in rows)
         {
             var clientName = GetFirstValue(r, "Client Entity Name", "Practice Name", "Client Name");
-            // Unlike the provider step, the "LSP_Org" alias is not read here. A provider created
-            // only from that column is never given a participation.
-            var providerName = GetFirstValue(r, "Rendering Provider Name", "Billing Provider Name", "Provider", "Provider Name");
+            // The provider step's aliases, so the provider is looked up under the name it was created with.
+            var providerName = GetFirstValue(r, "Rendering Provider Name", "Billing Provider Name", "Provider", "LSP_Org", "Provider Name");
             var payerName = GetFirstValue(r, "Responsible Payer Name", "Payer Name", "LSP_Payer", "Payer");
             var planNameVal = GetFirstValue(r, "Responsible Plan Name", "Plan Name");
             if (string.IsNullOrEmpty(clientName) || string.IsNullOrEmpty(providerName) || string.IsNullOrEmpty(payerName) || !entitiesByLegalName.TryGetValue(clientName, out var ent)) continue;
