@@ -266,6 +266,9 @@ public class ApplicationDbContextInitialiser
             await _context.SaveChangesAsync();
         }
 
+        // Legacy module names are renamed first, so the pass below does not add their new names as
+        // second rows.
+        await StartupAdminPermissionsBootstrapper.ApplyModuleRenamesAsync(_context, _logger, CancellationToken.None);
         // Add any missing controller modules (handles upgrades on existing databases)
         await EnsureControllerModulesExistAsync();
 

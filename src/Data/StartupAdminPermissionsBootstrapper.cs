@@ -191,7 +191,7 @@ public static partial class StartupAdminPermissionsBootstrapper
     /// <see cref="ModuleRenames"/> pass — runs before the settings-children
     /// pass.
     /// </summary>
-    private static async Task ApplyModuleRenamesAsync(
+    internal static async Task ApplyModuleRenamesAsync(
         ApplicationDbContext context,
         ILogger logger,
         CancellationToken cancellationToken)

@@ -56,13 +56,17 @@ public class StartupSeedingTests
             await StartupAdminPermissionsBootstrapper.EnsureModulesAndAdminPermissionsAsync(db, NullLogger.Instance);
             Assert.Equal(counts, (await db.Modules.CountAsync(), await db.RolePermissions.CountAsync(), await db.Roles.CountAsync(), await db.RecoveryServiceFeeTiers.CountAsync()));
 
-            // A database still holding a module's legacy name has that row renamed, not a second row added.
+            // A database still holding a module's legacy name has that row renamed, not a second row added,
+            // by the bootstrapper and by the whole start.
             var ar = modules.Single(m => m.Name == "AR Recovery Analysis");
-            ar.Name = "Insurance AR Analysis";
-            await db.SaveChangesAsync();
-            await StartupAdminPermissionsBootstrapper.EnsureModulesAndAdminPermissionsAsync(db, NullLogger.Instance);
-            Assert.Equal(ar.Id, (await db.Modules.SingleAsync(m => m.Name == "AR Recovery Analysis" || m.Name == "Insurance AR Analysis")).Id);
-            Assert.Equal("AR Recovery Analysis", ar.Name);
+            foreach (var start in new Func<Task>[] { () => StartupAdminPermissionsBootstrapper.EnsureModulesAndAdminPermissionsAsync(db, NullLogger.Instance), () => app.Services.InitialiseDatabaseAsync() })
+            {
+                ar.Name = "Insurance AR Analysis";
+                await db.SaveChangesAsync();
+                await start();
+                Assert.Equal(new[] { new { ar.Id, Name = "AR Recovery Analysis" } },
+                    await db.Modules.AsNoTracking().Where(m => m.Name == "AR Recovery Analysis" || m.Name == "Insurance AR Analysis").Select(m => new { m.Id, m.Name }).ToArrayAsync());
+            }
         }
     }
 
