@@ -235,8 +235,7 @@ public partial class SettingsBulkImportService : ISettingsBulkImportService
                 errors.Add($"Row {rowNum}: Invalid Code Type '{row[3]}'. Use CPT or HCPCS.");
                 continue;
             }
-            if (!string.IsNullOrWhiteSpace(row[5]) && ParseDate(row[5]) == null) { errors.Add($"Row {rowNum}: Invalid Effective From date '{row[5]}'. Use yyyy-MM-dd format."); continue; }
-            if (!string.IsNullOrWhiteSpace(row[6]) && ParseDate(row[6]) == null) { errors.Add($"Row {rowNum}: Invalid Effective To date '{row[6]}'. Use yyyy-MM-dd format."); continue; }
+            if (InvalidDateError(row[5], row[6], rowNum) is { } dateError) { errors.Add(dateError); continue; }
 
             // Codes match case-insensitively after trimming. For example, " 99213 " and "99213"
             // refer to the same record.
@@ -311,8 +310,7 @@ public partial class SettingsBulkImportService : ISettingsBulkImportService
 
             if (string.IsNullOrWhiteSpace(code)) { errors.Add($"Row {rowNum}: Code is required."); continue; }
             if (string.IsNullOrWhiteSpace(row[1])) { errors.Add($"Row {rowNum}: Description is required."); continue; }
-            if (!string.IsNullOrWhiteSpace(row[4]) && ParseDate(row[4]) == null) { errors.Add($"Row {rowNum}: Invalid Effective From date '{row[4]}'. Use yyyy-MM-dd format."); continue; }
-            if (!string.IsNullOrWhiteSpace(row[5]) && ParseDate(row[5]) == null) { errors.Add($"Row {rowNum}: Invalid Effective To date '{row[5]}'. Use yyyy-MM-dd format."); continue; }
+            if (InvalidDateError(row[4], row[5], rowNum) is { } dateError) { errors.Add(dateError); continue; }
 
             // A blank version defaults to "ICD-10", so rows without a version match ICD-10
             // records.

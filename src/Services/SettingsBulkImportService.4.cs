@@ -33,8 +33,7 @@ public partial class SettingsBulkImportService : ISettingsBulkImportService
             string ndcCode = r[0];
             if (string.IsNullOrWhiteSpace(ndcCode)) { errors.Add($"Row {rowNum}: NDC Code is required."); continue; }
             if (string.IsNullOrWhiteSpace(r[1])) { errors.Add($"Row {rowNum}: Description is required."); continue; }
-            if (!string.IsNullOrWhiteSpace(r[4]) && ParseDate(r[4]) == null) { errors.Add($"Row {rowNum}: Invalid Effective From date '{r[4]}'. Use yyyy-MM-dd format."); continue; }
-            if (!string.IsNullOrWhiteSpace(r[5]) && ParseDate(r[5]) == null) { errors.Add($"Row {rowNum}: Invalid Effective To date '{r[5]}'. Use yyyy-MM-dd format."); continue; }
+            if (InvalidDateError(r[4], r[5], rowNum) is { } dateError) { errors.Add(dateError); continue; }
 
             var key = ndcCode.Trim().ToUpperInvariant();
 
@@ -242,8 +241,7 @@ public partial class SettingsBulkImportService : ISettingsBulkImportService
                 errors.Add($"Row {rowNum}: Invalid Rule Type '{r[4]}'. Use Bundling or Reduction.");
                 continue;
             }
-            if (!string.IsNullOrWhiteSpace(r[6]) && ParseDate(r[6]) == null) { errors.Add($"Row {rowNum}: Invalid Effective From date '{r[6]}'. Use yyyy-MM-dd format."); continue; }
-            if (!string.IsNullOrWhiteSpace(r[7]) && ParseDate(r[7]) == null) { errors.Add($"Row {rowNum}: Invalid Effective To date '{r[7]}'. Use yyyy-MM-dd format."); continue; }
+            if (InvalidDateError(r[6], r[7], rowNum) is { } dateError) { errors.Add(dateError); continue; }
 
             var key = $"{r[0].Trim().ToUpperInvariant()}|{r[1].Trim().ToUpperInvariant()}|{ruleType}";
 
@@ -308,8 +306,7 @@ public partial class SettingsBulkImportService : ISettingsBulkImportService
             if (string.IsNullOrWhiteSpace(r[0])) { errors.Add($"Row {rowNum}: Group Code is required."); continue; }
             if (string.IsNullOrWhiteSpace(r[1])) { errors.Add($"Row {rowNum}: Group Name is required."); continue; }
             if (string.IsNullOrWhiteSpace(r[2])) { errors.Add($"Row {rowNum}: CPT/HCPCS Code is required."); continue; }
-            if (!string.IsNullOrWhiteSpace(r[4]) && ParseDate(r[4]) == null) { errors.Add($"Row {rowNum}: Invalid Effective From date '{r[4]}'. Use yyyy-MM-dd format."); continue; }
-            if (!string.IsNullOrWhiteSpace(r[5]) && ParseDate(r[5]) == null) { errors.Add($"Row {rowNum}: Invalid Effective To date '{r[5]}'. Use yyyy-MM-dd format."); continue; }
+            if (InvalidDateError(r[4], r[5], rowNum) is { } dateError) { errors.Add(dateError); continue; }
 
             // A missing or unreadable sort order quietly becomes 0 and is not reported as an
             // error.
@@ -420,8 +417,7 @@ public partial class SettingsBulkImportService : ISettingsBulkImportService
                 { errors.Add($"Row {rowNum}: Invalid Primary Plan Type '{r[16]}'."); continue; }
                 primaryPlanType = ppt;
             }
-            if (!string.IsNullOrWhiteSpace(r[12]) && ParseDate(r[12]) == null) { errors.Add($"Row {rowNum}: Invalid Effective From date '{r[12]}'. Use yyyy-MM-dd format."); continue; }
-            if (!string.IsNullOrWhiteSpace(r[13]) && ParseDate(r[13]) == null) { errors.Add($"Row {rowNum}: Invalid Effective To date '{r[13]}'. Use yyyy-MM-dd format."); continue; }
+            if (InvalidDateError(r[12], r[13], rowNum) is { } dateError) { errors.Add(dateError); continue; }
 
             // As with other sort orders, text that fails to parse becomes 0 without an error.
             int sortOrder = ParseInt(r[0]) ?? 0;
