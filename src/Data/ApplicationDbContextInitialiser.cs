@@ -727,7 +727,7 @@ public class ApplicationDbContextInitialiser
             ("99213", (string?)null, 125.00m, (decimal?)null, (PctcIndicator?)null),
             ("99214", (string?)null, 185.00m, (decimal?)null, (PctcIndicator?)null),
             ("99215", (string?)null, 275.00m, (decimal?)null, (PctcIndicator?)null),
-            ("99285", (string?)"25", 450.00m, (decimal?)null, (PctcIndicator?)PctcIndicator.Global),
+            ("99285", "25", 450.00m, (decimal?)null, (PctcIndicator?)PctcIndicator.Global),
         });
 
         // MVA schedule
