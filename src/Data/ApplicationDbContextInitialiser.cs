@@ -645,7 +645,7 @@ public class ApplicationDbContextInitialiser
     private void SeedFeeSchedulesAndLines()
     {
         // Every schedule in this batch gets the same CreatedAt timestamp.
-        var start = DateTime.UtcNow;
+        var createdAt = DateTime.UtcNow;
         // Create sample fee schedules: RCM, UCR, MVA, WC
         var rcmSchedule = new FeeSchedule
         {
@@ -662,7 +662,7 @@ public class ApplicationDbContextInitialiser
             CalculationModel = CalculationModel.Direct,
             MultiplierPct = 1.00m,
             Status = FeeScheduleStatus.Active,
-            CreatedAt = start
+            CreatedAt = createdAt
         };
         _context.FeeSchedules.Add(rcmSchedule);
 
@@ -691,7 +691,7 @@ public class ApplicationDbContextInitialiser
             CalculationModel = CalculationModel.Direct,
             MultiplierPct = 1.00m,
             Status = FeeScheduleStatus.Active,
-            CreatedAt = start
+            CreatedAt = createdAt
         };
         _context.FeeSchedules.Add(rcmSchedule2);
 
@@ -718,7 +718,7 @@ public class ApplicationDbContextInitialiser
             MultiplierPct = 1.00m,
             FallbackCategory = FeeScheduleCategory.Rcm,
             Status = FeeScheduleStatus.Active,
-            CreatedAt = start
+            CreatedAt = createdAt
         };
         _context.FeeSchedules.Add(rcmSchedule3);
 
@@ -747,7 +747,7 @@ public class ApplicationDbContextInitialiser
             AdoptFeeScheduleId = rcmSchedule.Id,
             MultiplierPct = 1.25m,
             Status = FeeScheduleStatus.Active,
-            CreatedAt = start
+            CreatedAt = createdAt
         };
         _context.FeeSchedules.Add(mvaSchedule);
 
@@ -773,7 +773,7 @@ public class ApplicationDbContextInitialiser
             CalculationModel = CalculationModel.OacfMultiplier,
             MultiplierPct = 1.00m,
             Status = FeeScheduleStatus.Active,
-            CreatedAt = start
+            CreatedAt = createdAt
         };
         _context.FeeSchedules.Add(wcSchedule);
 
@@ -958,7 +958,7 @@ public class ApplicationDbContextInitialiser
         };
 
         // The last tuple element pairs the geo name with the year.
-        foreach (var (name, fsCategory, state, zip, mappingType, source, geoCode, year) in zipMappings)
+        foreach (var (name, fsCategory, state, zip, mappingType, source, geoCode, geoNameAndYear) in zipMappings)
         {
             _context.ZipGeoMappings.Add(new ZipGeoMapping
             {
@@ -970,8 +970,8 @@ public class ApplicationDbContextInitialiser
                 MappingType = mappingType,
                 Source = source,
                 GeoCode = geoCode,
-                GeoName = year.Item1,
-                Year = year.Item2,
+                GeoName = geoNameAndYear.Item1,
+                Year = geoNameAndYear.Item2,
                 Active = true
             });
         }
@@ -1282,13 +1282,13 @@ public class ApplicationDbContextInitialiser
         await _context.SaveChangesAsync();
 
         // Seed RenderingProviderPlanParticipations
-        var allPayers2 = await _context.Payers.Where(p => p.OrganizationId == orgId).ToDictionaryAsync(p => p.Id, p => p);
+        var payersById = await _context.Payers.Where(p => p.OrganizationId == orgId).ToDictionaryAsync(p => p.Id, p => p);
         var allPlans = await _context.Plans.Where(p => p.OrganizationId == orgId).ToListAsync();
         // The dictionary is keyed by payer name, not by payer id. Only plans whose PayerId points
         // at a payer of this organization are kept, so a plan with no payer, or with a payer from
         // another organization, can never be matched to a row.
-        var plansByPayerId = allPlans.Where(pl => pl.PayerId.HasValue && allPayers2.ContainsKey(pl.PayerId.Value))
-            .GroupBy(pl => allPayers2[pl.PayerId!.Value].PayerName, StringComparer.OrdinalIgnoreCase)
+        var plansByPayerName = allPlans.Where(pl => pl.PayerId.HasValue && payersById.ContainsKey(pl.PayerId.Value))
+            .GroupBy(pl => payersById[pl.PayerId!.Value].PayerName, StringComparer.OrdinalIgnoreCase)
             .ToDictionary(g => g.Key, g => g.ToList(), StringComparer.OrdinalIgnoreCase);
         // These keys are "{providerId}|{planId}" and dedupe participations within this run.
         var existingParticipations = new HashSet<string>(StringComparer.OrdinalIgnoreCase); // "{providerId}|{planId}"
@@ -1304,7 +1304,7 @@ public class ApplicationDbContextInitialiser
             // another entity is not used.
             var provider = await _context.EntityProviders
                 .FirstOrDefaultAsync(ep => ep.ProviderName == providerName && ep.EntityLinks.Any(l => l.EntityId == ent.Id));
-            if (provider == null || !plansByPayerId.TryGetValue(payerName, out var payerPlans)) continue;
+            if (provider == null || !plansByPayerName.TryGetValue(payerName, out var payerPlans)) continue;
             // When the row names a plan that this payer does not have, or names no plan at all,
             // the payer's first loaded plan is used instead. A provider can therefore be linked to
             // a plan the row never mentioned.
