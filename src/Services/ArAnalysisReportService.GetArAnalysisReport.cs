@@ -71,24 +71,24 @@ public partial class ArAnalysisReportService : IArAnalysisReportService
 
         // Build no-pay / denial summary from claim line details.
         var noPayDenialSummary = new NoPayDenialSummaryDto(
-            ComputeDenialAmounts(lineDetails, NoPayDenialCategory.FullOutstanding),
-            ComputeDenialAmounts(lineDetails, NoPayDenialCategory.FullyDenied),
-            ComputeDenialAmounts(lineDetails, NoPayDenialCategory.PatientResponsibility),
-            ComputeDenialAmounts(lineDetails, NoPayDenialCategory.Contractual),
-            ComputeDenialAmounts(lineDetails, NoPayDenialCategory.Adjusted),
-            ComputeDenialAmounts(lineDetails, NoPayDenialCategory.Paid),
-            ComputeDenialAmounts(lineDetails, NoPayDenialCategory.Mixed),
-            ComputeDenialClaimAmounts(lineDetails, NoPayDenialCategory.FullOutstanding),
-            ComputeDenialClaimAmounts(lineDetails, NoPayDenialCategory.FullyDenied),
-            ComputeDenialClaimAmounts(lineDetails, NoPayDenialCategory.PatientResponsibility),
-            ComputeDenialClaimAmounts(lineDetails, NoPayDenialCategory.Contractual),
-            ComputeDenialClaimAmounts(lineDetails, NoPayDenialCategory.Adjusted),
-            ComputeDenialClaimAmounts(lineDetails, NoPayDenialCategory.Paid),
-            ComputeDenialLineAmounts(lineDetails, NoPayDenialCategory.FullOutstanding),
-            ComputeDenialLineAmounts(lineDetails, NoPayDenialCategory.FullyDenied),
-            ComputeDenialLineAmounts(lineDetails, NoPayDenialCategory.PatientResponsibility),
-            ComputeDenialLineAmounts(lineDetails, NoPayDenialCategory.Contractual),
-            ComputeDenialLineAmounts(lineDetails, NoPayDenialCategory.Mixed));
+            CountClaimsInDenialCategory(lineDetails, NoPayDenialCategory.FullOutstanding),
+            CountClaimsInDenialCategory(lineDetails, NoPayDenialCategory.FullyDenied),
+            CountClaimsInDenialCategory(lineDetails, NoPayDenialCategory.PatientResponsibility),
+            CountClaimsInDenialCategory(lineDetails, NoPayDenialCategory.Contractual),
+            CountClaimsInDenialCategory(lineDetails, NoPayDenialCategory.Adjusted),
+            CountClaimsInDenialCategory(lineDetails, NoPayDenialCategory.Paid),
+            CountClaimsInDenialCategory(lineDetails, NoPayDenialCategory.Mixed),
+            CountLinesInDenialCategory(lineDetails, NoPayDenialCategory.FullOutstanding),
+            CountLinesInDenialCategory(lineDetails, NoPayDenialCategory.FullyDenied),
+            CountLinesInDenialCategory(lineDetails, NoPayDenialCategory.PatientResponsibility),
+            CountLinesInDenialCategory(lineDetails, NoPayDenialCategory.Contractual),
+            CountLinesInDenialCategory(lineDetails, NoPayDenialCategory.Adjusted),
+            CountLinesInDenialCategory(lineDetails, NoPayDenialCategory.Paid),
+            SumBilledInDenialCategory(lineDetails, NoPayDenialCategory.FullOutstanding),
+            SumBilledInDenialCategory(lineDetails, NoPayDenialCategory.FullyDenied),
+            SumBilledInDenialCategory(lineDetails, NoPayDenialCategory.PatientResponsibility),
+            SumBilledInDenialCategory(lineDetails, NoPayDenialCategory.Contractual),
+            SumBilledInDenialCategory(lineDetails, NoPayDenialCategory.Mixed));
 
         // Deserialize persisted resolution-summary JSON.
         var resolutionSummary = ParseResolutionSummaryJson(session.ResolutionSummaryJson);
@@ -190,14 +190,14 @@ public partial class ArAnalysisReportService : IArAnalysisReportService
     }
 
     /// <summary>Number of distinct claims with at least one line in the category.</summary>
-    private static int ComputeDenialAmounts(List<ArAnalysisClaimLineDetail> lines, NoPayDenialCategory category) =>
+    private static int CountClaimsInDenialCategory(List<ArAnalysisClaimLineDetail> lines, NoPayDenialCategory category) =>
         lines.Where(l => l.NoPayDenialCategory == category).Select(l => l.ClaimDetailId).Distinct().Count();
 
     /// <summary>Number of lines in the category.</summary>
-    private static int ComputeDenialClaimAmounts(List<ArAnalysisClaimLineDetail> lines, NoPayDenialCategory category) =>
+    private static int CountLinesInDenialCategory(List<ArAnalysisClaimLineDetail> lines, NoPayDenialCategory category) =>
         lines.Count(l => l.NoPayDenialCategory == category);
 
     /// <summary>Billed amount of the lines in the category.</summary>
-    private static decimal ComputeDenialLineAmounts(List<ArAnalysisClaimLineDetail> lines, NoPayDenialCategory category) =>
+    private static decimal SumBilledInDenialCategory(List<ArAnalysisClaimLineDetail> lines, NoPayDenialCategory category) =>
         lines.Where(l => l.NoPayDenialCategory == category).Sum(l => l.BilledAmount);
 }
