@@ -129,7 +129,7 @@ public partial class ArAnalysisReportService : IArAnalysisReportService
         // The aging buckets and the summary receive this percent form, while the projection and
         // contingency math below use the fraction; passing the fraction to the buckets would
         // shrink their figures a hundredfold.
-        var primaryAverageRecoveryRate = recoveryRate * 100m;
+        var recoveryRatePct = recoveryRate * 100m;
         // Underpayment of 2,000 at rate 0.65 projects 1,300 recovered.
         var recoveryProjectedAmount = totalClaimUnderpayment * recoveryRate;
         var totalUnderpaymentPercent = totalBilledAmount > decimal.Zero
@@ -141,7 +141,7 @@ public partial class ArAnalysisReportService : IArAnalysisReportService
         var recoveryProjectionSummary = new RecoveryProjectionSummaryDto(
             MaxPotentialRecovery: totalClaimUnderpayment,
             RiskAdjustedRecovery: recoveryProjectedAmount,
-            HistoricalCollectionRatePct: primaryAverageRecoveryRate,
+            HistoricalCollectionRatePct: recoveryRatePct,
             TotalUnderpaymentPercent: totalUnderpaymentPercent,
             AdjustedRecoveryPct: projectedRecoveryPercent);
 
@@ -152,7 +152,7 @@ public partial class ArAnalysisReportService : IArAnalysisReportService
         var unpaidContingencyFee = totalContingencyFee * recoveryRate;
 
         // A/R aging buckets by claim date (UploadedAt as analysis anchor).
-        var arAgingBuckets = BuildArAgingBuckets(claimDetails, session.UploadedAt, primaryAverageRecoveryRate);
+        var arAgingBuckets = BuildArAgingBuckets(claimDetails, session.UploadedAt, recoveryRatePct);
 
         var priorEstimation = BuildPriorEstimation(session);
 

@@ -129,11 +129,11 @@ public partial class ArAnalysisReportService : IArAnalysisReportService
         decimal totalPaidToMember = claimDetails.Sum(d => d.TotalPaidToMember ?? 0);
         // This count tests TotalPaidToMember, not TotalPatientBalance, so it can differ from the
         // number of claims in the priority buckets below.
-        int patientsWithBalance = claimDetails.Count(d => (d.TotalPaidToMember ?? 0) > 0);
+        int ptmClaimCount = claimDetails.Count(d => (d.TotalPaidToMember ?? 0) > 0);
 
         decimal? collectionRate = totalResp > 0 ? totalPaid / totalResp : null;
-        decimal? outstandingBalancePct = totalResp > 0 ? totalBalance / totalResp : null;
-        decimal? writeOffPct = totalResp > 0 ? totalWriteOff / totalResp : null;
+        decimal? outstandingRatio = totalResp > 0 ? totalBalance / totalResp : null;
+        decimal? writeOffRatio = totalResp > 0 ? totalWriteOff / totalResp : null;
 
         var thresholds = ArPriorityTierThresholds.PatientBalanceDefault;
 
@@ -163,10 +163,10 @@ public partial class ArAnalysisReportService : IArAnalysisReportService
             TotalOpenPatientBalance: totalBalance,
             TotalPatientWriteOff: totalWriteOff,
             TotalPaidToMember: totalPaidToMember,
-            PtmClaimCount: patientsWithBalance,
+            PtmClaimCount: ptmClaimCount,
             PatientCollectionRatio: collectionRate,
-            PatientOutstandingRatio: outstandingBalancePct,
-            PatientWriteOffRatio: writeOffPct,
+            PatientOutstandingRatio: outstandingRatio,
+            PatientWriteOffRatio: writeOffRatio,
             BalancePriorityDistribution: priorityBuckets);
     }
 
