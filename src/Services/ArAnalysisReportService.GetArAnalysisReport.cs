@@ -28,10 +28,8 @@ public partial class ArAnalysisReportService : IArAnalysisReportService
 
         var pmSourceFileNames = ParsePmSourceFilesJson(session.PmSourceFilesJson);
 
-        var sessionName = session.SessionName;
-
         var summary = new ArAnalysisSummaryDto(
-            SessionName: sessionName,
+            SessionName: session.SessionName,
             PracticeName: session.PracticeName,
             UploadedBy: session.User?.UserName ?? session.UploadedByUserId.ToString(),
             UploadedAt: session.UploadedAt,
@@ -157,7 +155,7 @@ public partial class ArAnalysisReportService : IArAnalysisReportService
         var priorEstimation = BuildPriorEstimation(session);
 
         // Missing passed and underbilled counts on the session are reported as zero.
-        var arAnalysisReport = new ArAnalysisReportDto(
+        return new ArAnalysisReportDto(
             summary,
             session.ClaimsPassedCount ?? 0,
             totalClaimUnderpayment,
@@ -185,8 +183,6 @@ public partial class ArAnalysisReportService : IArAnalysisReportService
         {
             PriorEstimation = priorEstimation,
         };
-
-        return arAnalysisReport;
     }
 
     /// <summary>Number of distinct claims with at least one line in the category.</summary>
