@@ -507,9 +507,6 @@ public class ArAnalysisFileService : IArAnalysisFileService
         var stream = await _fileStorage.OpenReadAsync(intakeFileStoragePath, cancellationToken);
         if (stream == null)
             return result;
-        // The stream is kept so the finally block can dispose it on every path, including the
-        // early returns inside the try.
-        var fileStream = stream;
         try
         {
             using var workbook = new XLWorkbook(stream);
@@ -547,7 +544,7 @@ public class ArAnalysisFileService : IArAnalysisFileService
         }
         finally
         {
-            await fileStream.DisposeAsync();
+            await stream.DisposeAsync();
         }
         return result;
     }
@@ -1174,7 +1171,6 @@ public class ArAnalysisFileService : IArAnalysisFileService
         var stream = await _fileStorage.OpenReadAsync(intakeFileStoragePath, cancellationToken);
         if (stream == null)
             return result;
-        var fileStream = stream;
         try
         {
             using var workbook = new XLWorkbook(stream);
@@ -1219,7 +1215,7 @@ public class ArAnalysisFileService : IArAnalysisFileService
         finally
         {
             // Disposal runs even after an early return or a swallowed exception.
-            await fileStream.DisposeAsync();
+            await stream.DisposeAsync();
         }
         return result;
     }
@@ -1281,7 +1277,6 @@ public class ArAnalysisFileService : IArAnalysisFileService
         var stream = await _fileStorage.OpenReadAsync(intakeFileStoragePath, cancellationToken);
         if (stream == null)
             return result;
-        var fileStream = stream;
         try
         {
             using var workbook = new XLWorkbook(stream);
@@ -1327,7 +1322,7 @@ public class ArAnalysisFileService : IArAnalysisFileService
         }
         finally
         {
-            await fileStream.DisposeAsync();
+            await stream.DisposeAsync();
         }
         return result;
     }
