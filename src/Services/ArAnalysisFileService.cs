@@ -395,7 +395,7 @@ public class ArAnalysisFileService : IArAnalysisFileService
                 var renderingName = renderingColIdx >= 0 ? GetCellString(wsRow, renderingColIdx) : "";
                 var patientName = patientColIdx >= 0 ? GetCellString(wsRow, patientColIdx) : "";
                 var patientDob = dobColIdx >= 0 ? GetCellString(wsRow, dobColIdx) : "";
-                var dateOfServiceFromDos = dateOfServiceColIdx >= 0 ? GetCellString(wsRow, dateOfServiceColIdx) : "";
+                var dateOfService = dateOfServiceColIdx >= 0 ? GetCellString(wsRow, dateOfServiceColIdx) : "";
                 var primaryPayerName = payerColIdx >= 0 ? GetCellString(wsRow, payerColIdx) : "";
                 // Optional columns that are absent give null here, but a present column with an
                 // empty cell gives an empty string.
@@ -412,7 +412,7 @@ public class ArAnalysisFileService : IArAnalysisFileService
                     renderingName,
                     patientName,
                     patientDob,
-                    dateOfServiceFromDos,
+                    dateOfService,
                     primaryPayerName,
                     primaryPlanName,
                     secondaryPayerName,
