@@ -331,7 +331,7 @@ public class ArAnalysisFileService : IArAnalysisFileService
         return ParseExcelForExclusions(fileStream, "Client Claim ID", "Action");
     }
 
-    /// <summary>Parse Claim Integrity Conflicts file (Option A): rows with Action = Resolve → (ClientClaimId, ClientEntityName, BillingProviderName, RenderingProviderName, PatientName, PatientDob, DateOfService, PrimaryPayerName, PrimaryPlanName, SecondaryPayerName, SecondaryPlanName, LocationName, ConflictReason) for DataProcessing row filtering and manual entry update. Any Exclude or empty → not in list; row stays as-is.</summary>
+    /// <summary>Parse Claim Integrity Conflicts file: rows with Action = Resolve → (ClientClaimId, ClientEntityName, BillingProviderName, RenderingProviderName, PatientName, PatientDob, DateOfService, PrimaryPayerName, PrimaryPlanName, SecondaryPayerName, SecondaryPlanName, LocationName, ConflictReason) for DataProcessing row filtering and manual entry update. Any Exclude or empty → not in list; row stays as-is.</summary>
     public IReadOnlyList<ClaimIntegrityConflictRowDto> ParseClaimIntegrityResolveRows(Stream fileStream)
     {
         var result = new List<ClaimIntegrityConflictRowDto>();

@@ -10,9 +10,6 @@ using QuestPDF.Infrastructure;
 
 namespace MeldaLix.Infrastructure.Services;
 
-/// <summary>
-/// Layout matches <c>AR_RECOVERY_Analysis_Export_v3_Model.html</c> Full Report KPI ordering.
-/// </summary>
 public class ArAnalysisPdfReportService : IArAnalysisPdfReportService
 {
     private readonly IArAnalysisReportService _reportService;
@@ -178,7 +175,7 @@ public class ArAnalysisPdfReportService : IArAnalysisPdfReportService
         });
     }
 
-    /// <summary>Section band used across the HTML analysis report (blue header + border).</summary>
+    /// <summary>Section band (blue header + border).</summary>
     private static void Section(ColumnDescriptor col, string title, Action<ColumnDescriptor> body)
     {
         // Every section is drawn as a title band followed by a body column; the body is only
@@ -708,7 +705,7 @@ public class ArAnalysisPdfReportService : IArAnalysisPdfReportService
         });
     }
 
-    // ── 10. Resolution Summary (v3 §5) ──────────────────────────────────────
+    // ── 10. Resolution Summary ──────────────────────────────────────────────
 
     private static void RenderResolutionSummary(IContainer container, ArAnalysisReportDto r)
     {
@@ -781,7 +778,7 @@ public class ArAnalysisPdfReportService : IArAnalysisPdfReportService
         });
     }
 
-    // ── 11. Denial Classification (HTML §"Denial Classification" section) ──
+    // ── 11. Denial Classification ──
 
     private static void RenderDenialClassification(
         IContainer container,
@@ -849,7 +846,7 @@ public class ArAnalysisPdfReportService : IArAnalysisPdfReportService
         });
     }
 
-    // ── 10. Recovery Tier Breakdown (HTML §"Recovery Tier Breakdown (v3 §10)") ──
+    // ── 10. Recovery Tier Breakdown ──
 
     private static void RenderRecoveryTierBreakdown(
         IContainer container,
@@ -1358,7 +1355,7 @@ public class ArAnalysisPdfReportService : IArAnalysisPdfReportService
     private static string FmtNullable(decimal? value) =>
         value.HasValue ? Fmt(value.Value) : "—";
 
-    // Palette from AR_RECOVERY_Analysis_Export_v3_Model.html
+    // Palette
     private const string AccentBlue = "#0066CC";       // section title, table header text
     private const string SectionBandColor = "#1F3A5F"; // section header background band
     private const string MutedText = "#64748B";

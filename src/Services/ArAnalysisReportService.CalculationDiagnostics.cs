@@ -165,7 +165,7 @@ public partial class ArAnalysisReportService : IArAnalysisReportService
     }
     private class PmFileEntry { public string FileName { get; set; } }
 
-    // Tab 8 (e) — Contingency Fee Details block in the Analysis Summary xlsx.
+    // Contingency Fee Details block in the Analysis Summary xlsx.
     private class ContingencyFeeEntry
     {
         [JsonPropertyName("bucket")] public string AgeBand { get; set; }
@@ -173,7 +173,7 @@ public partial class ArAnalysisReportService : IArAnalysisReportService
         [JsonPropertyName("amount")] public decimal Amount { get; set; }
     }
 
-    // Tab 8 (g) — Claim-category count row in the Categorization xlsx.
+    // Claim-category count row in the Categorization xlsx.
     private class CategoryCountEntry
     {
         public string Category { get; set; }
@@ -184,7 +184,7 @@ public partial class ArAnalysisReportService : IArAnalysisReportService
         [JsonPropertyName("priority")] public int Layer { get; set; } = 3;
     }
 
-    // Tab 8 (h) — Self-Pay priority amount row in the Tier Distribution xlsx.
+    // Self-Pay priority amount row in the Tier Distribution xlsx.
     private class PriorityAmountEntry
     {
         [JsonPropertyName("tier")] public string Priority { get; set; }
