@@ -217,7 +217,7 @@ public partial class ArAnalysisReportService : IArAnalysisReportService
             var cell = sheet.Cell(row, i + 1);
             cell.Value = columns[i];
             cell.Style.Font.Bold = true;
-            cell.Style.Font.FontColor = XLColor.FromHtml("#0066CC");
+            cell.Style.Font.FontColor = XLColor.FromHtml(AccentBlue);
             cell.Style.Fill.BackgroundColor = XLColor.FromHtml(TableHeaderBg);
             cell.Style.Border.BottomBorder = XLBorderStyleValues.Thin;
             cell.Style.Border.BottomBorderColor = XLColor.FromHtml(BorderGrey);

@@ -99,7 +99,7 @@ public partial class ArAnalysisReportService : IArAnalysisReportService
         // The upload time is formatted with the server's current culture, so month names follow
         // that setting.
         subtitleCell.Value = $"{session.PracticeName} — {session.UploadedAt:MMM dd, yyyy - h:mm tt}";
-        subtitleCell.Style.Font.FontColor = XLColor.FromHtml("#0066CC");
+        subtitleCell.Style.Font.FontColor = XLColor.FromHtml(AccentBlue);
         subtitleCell.Style.Font.FontSize = 11;
         subtitleCell.Style.Font.Italic = true;
         summary.Range(2, 1, 2, 4).Merge();
