@@ -60,7 +60,7 @@ public class ArReportTests
                 c.OrganizationId = org.Id;
                 foreach (var l in c.LineDetails) l.OrganizationId = org.Id;
             }
-            // The JSON shapes are those ArAnalysisPipelineService.4 writes.
+            // The JSON shapes are those ArAnalysisPipelineService.RunAsync writes.
             var layers = new (int Layer, Func<ArAnalysisClaimDetail, string?> Key)[]
                 { (1, c => c.PayerEntityType), (2, c => c.PlanCategory), (3, c => c.CommercialSubCategory), (4, c => c.ServiceType) };
             var breakdown = layers.SelectMany(l => claims.Where(c => l.Key(c) != null).GroupBy(l.Key)
