@@ -299,8 +299,7 @@ public partial class ArAnalysisPipelineService : IArAnalysisPipelineService
     }
 
     /// <summary>
-    /// Returns the newest non-null ItemsNotFound count for the stage, or null if there is none. The
-    /// stage is compared as int inside the query.
+    /// Returns the newest non-null ItemsNotFound count for the stage, or null if there is none.
     /// </summary>
     private async Task<int?> GetLastItemsNotFoundAsync(
         Guid sessionId,
@@ -309,7 +308,7 @@ public partial class ArAnalysisPipelineService : IArAnalysisPipelineService
         await _context.ARAnalysisStageSummaries.AsNoTracking()
             .Where(s =>
                 s.ARAnalysisSessionId == sessionId &&
-                (int)s.Stage == (int)stage &&
+                s.Stage == stage &&
                 s.ItemsNotFound != null)
             .OrderByDescending(s => s.CreatedAt)
             .Select(s => (int?)s.ItemsNotFound)

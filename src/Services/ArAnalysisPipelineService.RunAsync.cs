@@ -153,8 +153,8 @@ public partial class ArAnalysisPipelineService : IArAnalysisPipelineService
         }
 
         // Phase 2: Payer & Plan Validation
-        var payers = await _context.Payers.AsNoTracking().Where(p => p.OrganizationId == session.OrganizationId && (int)p.Status == 1).ToListAsync(cancellationToken);
-        var plans = await _context.Plans.AsNoTracking().Where(p => p.OrganizationId == session.OrganizationId && (int)p.Status == 1).Include(p => p.Payer).ToListAsync(cancellationToken);
+        var payers = await _context.Payers.AsNoTracking().Where(p => p.OrganizationId == session.OrganizationId && p.Status == PayerStatus.Active).ToListAsync(cancellationToken);
+        var plans = await _context.Plans.AsNoTracking().Where(p => p.OrganizationId == session.OrganizationId && p.Status == PayerStatus.Active).Include(p => p.Payer).ToListAsync(cancellationToken);
         if (!string.IsNullOrEmpty(session.PayerNotFoundFileStoragePath))
         {
             await using var payerResolveStream = await _fileStorage.OpenReadAsync(session.PayerNotFoundFileStoragePath, cancellationToken);
