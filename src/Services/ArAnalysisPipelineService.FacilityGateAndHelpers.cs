@@ -129,10 +129,10 @@ public partial class ArAnalysisPipelineService : IArAnalysisPipelineService
             // The plan lookup uses the group's key, the canonical payer name the plans are stored
             // under.
             if (!string.IsNullOrEmpty(k.Plan) &&
-                planLookup.TryGetValue((k.Payer, k.Plan), out Plan? plan2))
+                planLookup.TryGetValue((k.Payer, k.Plan), out Plan? plan))
             {
-                prefix = plan2.PlanIdPrefix;
-                planType = plan2.PlanType.ToString();
+                prefix = plan.PlanIdPrefix;
+                planType = plan.PlanType.ToString();
             }
 
             rows.Add(new FacilityParticipationPendingRowDto(

@@ -727,7 +727,7 @@ public partial class ArAnalysisPipelineService : IArAnalysisPipelineService
                                 var cptLineInputs = group.Where(r => !string.IsNullOrWhiteSpace(r.CptHcpcs)).Select(r => new ArMerCptLineInput(r.CptHcpcs.Trim(), r.Modifiers, (ParseDecimal(r.Units) > 0 ? ParseDecimal(r.Units) : 1), ParseDecimal(r.BilledAmount), ParseDecimal(r.InsurancePayment))).ToList();
                                 if (cptLineInputs.Count > 0)
                                 {
-                                    DateTime? serviceDate = DateTime.TryParse(representative.DateOfService, out var dos2) ? dos2 : null;
+                                    DateTime? serviceDate = DateTime.TryParse(representative.DateOfService, out var dos) ? dos : null;
                                     // Without a plan, these claims are calculated as in-network
                                     // with a fixed 0.50 OON benefit value and no commercial
                                     // multiplier.
@@ -802,7 +802,7 @@ public partial class ArAnalysisPipelineService : IArAnalysisPipelineService
                         var cptLineInputs = group.Where(r => !string.IsNullOrWhiteSpace(r.CptHcpcs)).Select(r => new ArMerCptLineInput(r.CptHcpcs.Trim(), r.Modifiers, (ParseDecimal(r.Units) > 0 ? ParseDecimal(r.Units) : 1), ParseDecimal(r.BilledAmount), ParseDecimal(r.InsurancePayment))).ToList();
                         if (cptLineInputs.Count > 0)
                         {
-                            DateTime? serviceDate = DateTime.TryParse(representative.DateOfService, out var dos3) ? dos3 : null;
+                            DateTime? serviceDate = DateTime.TryParse(representative.DateOfService, out var dos) ? dos : null;
                             var merCtx = new ArMerClaimContext(
                                 aggregateLabel,
                                 false,
