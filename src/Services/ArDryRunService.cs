@@ -591,12 +591,12 @@ public class ArDryRunService : IArDryRunService
                 {
                     // The first matching participation record decides. Its status sets both the
                     // OON flag and the participation text shown in the detail.
-                    var pt = participations.First(pp =>
+                    var participationRecord = participations.First(pp =>
                         TrimLowerCase(pp.EntityProvider.ProviderName) == renderingKey &&
                         TrimLowerCase(pp.Plan?.Payer?.PayerName ?? "") == payerKey &&
                         pp.Plan?.Id == matchedPlan.Id);
-                    isOon = pt.ParticipationStatus == ParticipationStatus.OutOfNetwork;
-                    participation = pt.ParticipationStatus.ToString();
+                    isOon = participationRecord.ParticipationStatus == ParticipationStatus.OutOfNetwork;
+                    participation = participationRecord.ParticipationStatus.ToString();
                 }
             }
 
@@ -815,11 +815,11 @@ public class ArDryRunService : IArDryRunService
         using var wb = new XLWorkbook(stream);
         var ws = wb.Worksheet(1);
         // An empty first worksheet yields no rows, which makes the run return null.
-        var firstRow = ws.RangeUsed();
-        if (firstRow == null) return list;
+        var range = ws.RangeUsed();
+        if (range == null) return list;
 
         // Find intake column indices from header row
-        var headerCells = firstRow.FirstRow().CellsUsed()
+        var headerCells = range.FirstRow().CellsUsed()
             .Select((c, i) => (Index: c.Address.ColumnNumber - 1, Text: (c.GetString() ?? "").Trim()))
             .OrderBy(t => t.Index)
             .ToList();
@@ -834,14 +834,14 @@ public class ArDryRunService : IArDryRunService
         }
 
         // The header row of the used range is skipped.
-        foreach (var row in firstRow.Rows().Skip(1).ToList())
+        foreach (var row in range.Rows().Skip(1).ToList())
         {
             var r = row.WorksheetRow();
             var claimId = Cell(r, GetCol("Client Claim ID"));
             // Rows without a Client Claim ID are dropped, and so never count as claims.
             if (string.IsNullOrWhiteSpace(claimId)) continue;
 
-            var mod1 = CombineModifiers(r, GetCol("Modifier 1"), GetCol("Modifier 2"), GetCol("Modifier 3"), GetCol("Modifier 4"), GetCol("Modifiers"));
+            var modifiers = CombineModifiers(r, GetCol("Modifier 1"), GetCol("Modifier 2"), GetCol("Modifier 3"), GetCol("Modifier 4"), GetCol("Modifiers"));
 
             // The row number counts only kept rows plus 2, so it assumes the header is row 1. Rows
             // dropped for lacking a claim ID shift the numbers of later rows.
@@ -871,7 +871,7 @@ public class ArDryRunService : IArDryRunService
                 Cell(r, GetCol("Zip Code")),
                 GetCol("CPT") >= 0 ? Cell(r, GetCol("CPT"))
                     : (GetCol("CPT/HCPCS") >= 0 ? Cell(r, GetCol("CPT/HCPCS")) : null),
-                mod1,
+                modifiers,
                 GetCol("Units") >= 0 ? Cell(r, GetCol("Units")) : null,
                 GetCol("Allowed Amount") >= 0 ? Cell(r, GetCol("Allowed Amount")) : null,
                 GetCol("Insurance Payment Date") >= 0 ? Cell(r, GetCol("Insurance Payment Date")) : null,
