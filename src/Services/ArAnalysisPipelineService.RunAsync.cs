@@ -1011,7 +1011,7 @@ public partial class ArAnalysisPipelineService : IArAnalysisPipelineService
             return new ArPipelineResult(false, "AwaitingContinueCategorization");
         }
 
-        // Stage 2b: Value Calculation guard — pause for acknowledgment only
+        // Value Calculation guard — pause for acknowledgment only
         if (!StageAcknowledgmentHelper.IsAcknowledged(session, ArAnalysisPipelineStage.ValueCalculationGuard))
         {
             session.ValueCalculationStatus = ArValidationStepStatus.Completed;
@@ -1027,7 +1027,7 @@ public partial class ArAnalysisPipelineService : IArAnalysisPipelineService
         // Passed is set in memory only and is saved by whichever SaveChangesAsync runs next.
         session.ValueCalculationStatus = ArValidationStepStatus.Passed;
 
-        // Stage 3: Underpayment guard — pause for acknowledgment only
+        // Underpayment guard — pause for acknowledgment only
         if (!StageAcknowledgmentHelper.IsAcknowledged(session, ArAnalysisPipelineStage.UnderpaymentGuard))
         {
             session.UnderpaymentStatus = ArValidationStepStatus.Completed;
@@ -1041,7 +1041,7 @@ public partial class ArAnalysisPipelineService : IArAnalysisPipelineService
         }
         session.UnderpaymentStatus = ArValidationStepStatus.Passed;
 
-        // Stage 4: Contingency recovery — pause at completion
+        // Contingency recovery — pause at completion
         if (!StageAcknowledgmentHelper.IsAcknowledged(session, ArAnalysisPipelineStage.ContingencyRecovery))
         {
             session.RecoveryCalculationStatus = ArValidationStepStatus.Completed;
@@ -1051,7 +1051,7 @@ public partial class ArAnalysisPipelineService : IArAnalysisPipelineService
             await _progressNotifier.NotifyStageChangedAsync(sessionId, "Contingency Recovery", "AwaitingContinue", null, cancellationToken);
             return new ArPipelineResult(false, "AwaitingContinueContingencyRecovery");
         }
-        // Stage 5: Completed — final step
+        // Completed — final step
         session.RecoveryCalculationStatus = ArValidationStepStatus.Passed;
         session.SessionStatus = ArAnalysisSessionStatus.Completed;
         session.CurrentStage = "Completed";
