@@ -883,8 +883,8 @@ public partial class ArAnalysisPipelineService : IArAnalysisPipelineService
                     // A missing or shorter result list leaves the extra lines with MER values of 0
                     // or null.
                     var lr = merResult?.LineResults is { } lines && i < lines.Count ? lines[i] : null;
-                    var ncIndex = claimRows.IndexOf(row);
-                    var ncr = noPayDenialLines is { } ncLines && ncIndex < ncLines.Count ? ncLines[ncIndex] : null;
+                    var claimRowIndex = claimRows.IndexOf(row);
+                    var noPayDenialLine = noPayDenialLines is { } noPayLines && claimRowIndex < noPayLines.Count ? noPayLines[claimRowIndex] : null;
                     // Allowed amount falls back to payment plus patient responsibility when the
                     // row has no allowed amount. It is null only when all three fields are
                     // missing.
@@ -916,7 +916,7 @@ public partial class ArAnalysisPipelineService : IArAnalysisPipelineService
                         CptUnderpaymentFs = lr?.CptUnderpaymentFs ?? 0,
                         CptUnderpaymentAllowed = lr?.CptUnderpaymentAllowed ?? 0,
                         CptUnderpaymentOon = lr?.CptUnderpaymentOon,
-                        NoPayDenialCategory = ncr?.Category ?? NoPayDenialCategory.NotApplicable,
+                        NoPayDenialCategory = noPayDenialLine?.Category ?? NoPayDenialCategory.NotApplicable,
                     });
                 }
 
