@@ -451,7 +451,7 @@ public partial class ArAnalysisPipelineService : IArAnalysisPipelineService
                 var planKey = string.IsNullOrWhiteSpace(first.PlanId) ? "name:" + first.PlanName?.Trim() : "id:" + first.PlanId.Trim();
                 if (!planMatched.TryGetValue((payerName, planKey), out var planIds))
                     continue;
-                var matchedPlan = plans.FirstOrDefault(p => p.Id == planIds.Item2);
+                var matchedPlan = plans.FirstOrDefault(p => p.Id == planIds.planId);
                 if (matchedPlan == null || matchedPlan.PlanCategory != PlanCategory.Commercial)
                     continue;
                 // A plan without OON benefits always counts as in-network. With OON benefits, the
@@ -588,7 +588,7 @@ public partial class ArAnalysisPipelineService : IArAnalysisPipelineService
                 Plan? planFromGroup = null;
                 if (planMatched.TryGetValue((payerName, planKey), out var planIds))
                 {
-                    planFromGroup = plans.FirstOrDefault(p => p.Id == planIds.Item2);
+                    planFromGroup = plans.FirstOrDefault(p => p.Id == planIds.planId);
                 }
 
                 decimal claimUnderpayment = 0, claimMerFs = 0;
