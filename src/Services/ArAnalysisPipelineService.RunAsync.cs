@@ -202,7 +202,7 @@ public partial class ArAnalysisPipelineService : IArAnalysisPipelineService
             await _progressNotifier.NotifyStageChangedAsync(sessionId, "Payer & Plan Validation", "ActionRequired", "Payer not found", cancellationToken);
             return new ArPipelineResult(false, "EnrichmentPending");
         }
-        var payerClaimsPending = 0;
+        var payerClaimsResolved = 0;
         if (!string.IsNullOrWhiteSpace(session.ResolutionSummaryJson))
         {
             try
@@ -211,11 +211,11 @@ public partial class ArAnalysisPipelineService : IArAnalysisPipelineService
                 // on later runs the count already resolved. Blank or malformed JSON leaves the count
                 // at 0 and does not stop the run.
                 var summary = JsonSerializer.Deserialize<ResolutionSummaryDto>(session.ResolutionSummaryJson, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
-                payerClaimsPending = (summary?.Payer?.ClaimsPending + summary?.Payer?.ClaimsResolved) ?? 0;
+                payerClaimsResolved = (summary?.Payer?.ClaimsPending + summary?.Payer?.ClaimsResolved) ?? 0;
             }
             catch { /* ignore */ }
         }
-        UpdateResolutionSummary(session, null, null, new StepResolutionSummary(byClcid.Count, 0, payerClaimsPending, excludedSet.Count, byClcid.Count), null, null);
+        UpdateResolutionSummary(session, null, null, new StepResolutionSummary(byClcid.Count, 0, payerClaimsResolved, excludedSet.Count, byClcid.Count), null, null);
         session.PayerValidationStatus = ArValidationStepStatus.Completed;
         await _context.SaveChangesAsync(cancellationToken);
         var payerLast = await GetLastItemsNotFoundAsync(session.Id, ArAnalysisPipelineStage.PayerValidation, cancellationToken);
@@ -279,17 +279,17 @@ public partial class ArAnalysisPipelineService : IArAnalysisPipelineService
             await _progressNotifier.NotifyStageChangedAsync(sessionId, "Payer & Plan Validation", "ActionRequired", "Plan not found", cancellationToken);
             return new ArPipelineResult(false, "EnrichmentPending");
         }
-        var planClaimsPending = 0;
+        var planClaimsResolved = 0;
         if (!string.IsNullOrWhiteSpace(session.ResolutionSummaryJson))
         {
             try
             {
                 var summary = JsonSerializer.Deserialize<ResolutionSummaryDto>(session.ResolutionSummaryJson, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
-                planClaimsPending = (summary?.Plan?.ClaimsPending + summary?.Plan?.ClaimsResolved) ?? 0;
+                planClaimsResolved = (summary?.Plan?.ClaimsPending + summary?.Plan?.ClaimsResolved) ?? 0;
             }
             catch { /* ignore */ }
         }
-        UpdateResolutionSummary(session, null, null, null, new StepResolutionSummary(byClcid.Count, 0, planClaimsPending, excludedSet.Count, byClcid.Count), null);
+        UpdateResolutionSummary(session, null, null, null, new StepResolutionSummary(byClcid.Count, 0, planClaimsResolved, excludedSet.Count, byClcid.Count), null);
         session.PlanValidationStatus = ArValidationStepStatus.Completed;
         await _context.SaveChangesAsync(cancellationToken);
         var planLast = await GetLastItemsNotFoundAsync(session.Id, ArAnalysisPipelineStage.PlanValidation, cancellationToken);
@@ -355,17 +355,17 @@ public partial class ArAnalysisPipelineService : IArAnalysisPipelineService
             await _progressNotifier.NotifyStageChangedAsync(sessionId, "Provider Participation Validation", "ActionRequired", "Provider participation not found", cancellationToken);
             return new ArPipelineResult(false, "EnrichmentPending");
         }
-        var prpClaimsPending = 0;
+        var prpClaimsResolved = 0;
         if (!string.IsNullOrWhiteSpace(session.ResolutionSummaryJson))
         {
             try
             {
                 var summary = JsonSerializer.Deserialize<ResolutionSummaryDto>(session.ResolutionSummaryJson, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
-                prpClaimsPending = (summary?.ProviderParticipation?.ClaimsPending + summary?.ProviderParticipation?.ClaimsResolved) ?? 0;
+                prpClaimsResolved = (summary?.ProviderParticipation?.ClaimsPending + summary?.ProviderParticipation?.ClaimsResolved) ?? 0;
             }
             catch { /* ignore */ }
         }
-        UpdateResolutionSummary(session, null, null, null, null, new StepResolutionSummary(byClcid.Count, 0, prpClaimsPending, excludedSet.Count, byClcid.Count));
+        UpdateResolutionSummary(session, null, null, null, null, new StepResolutionSummary(byClcid.Count, 0, prpClaimsResolved, excludedSet.Count, byClcid.Count));
         // Payer and plan steps are promoted to Passed only once provider participation has also
         // finished.
         session.PayerValidationStatus = ArValidationStepStatus.Passed;
