@@ -311,7 +311,7 @@ public partial class ArAnalysisPipelineService : IArAnalysisPipelineService
                 s.Stage == stage &&
                 s.ItemsNotFound != null)
             .OrderByDescending(s => s.CreatedAt)
-            .Select(s => (int?)s.ItemsNotFound)
+            .Select(s => s.ItemsNotFound)
             .FirstOrDefaultAsync(cancellationToken);
 
     /// <summary>

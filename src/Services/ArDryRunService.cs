@@ -578,7 +578,7 @@ public class ArDryRunService : IArDryRunService
             // The plan's OON-benefits flag is the default. A matching participation record below
             // replaces it for Commercial plans where participation applies.
             var isOon = planCategory == PlanCategory.Commercial && (matchedPlan?.OonBenefits ?? false);
-            var participation = (string?)null;
+            string? participation = null;
 
             if (planCategory == PlanCategory.Commercial && matchedPlan?.ProviderParticipationApplicable == true)
             {
