@@ -274,8 +274,8 @@ public partial class SettingsBulkImportService : ISettingsBulkImportService
 
     // ── Group-Participations ──────────────────────────────────────────────────
 
-    // The 7-column Group Plan Participations template is read by the fuller importer in .6; this
-    // name stays as a forward to it.
+    // The 7-column Group Plan Participations template is read by the fuller importer in
+    // SettingsBulkImportService.GroupParticipations.cs; this name stays as a forward to it.
     private async Task<BulkImportResult> ImportGroupParticipationsAsync(
         Guid orgId, Stream fileStream, CancellationToken ct)
         => await ImportGroupProviderPlanParticipationsAsync(orgId, fileStream, ct);
