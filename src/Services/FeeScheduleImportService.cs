@@ -97,7 +97,7 @@ public class FeeScheduleImportService : IFeeScheduleImportService
 
             seenKeys.Add(key);
 
-            var rv = GetCellDecimal(row, isUcr ? 3 : 3);
+            var rv = GetCellDecimal(row, 3);
             var fee50 = isUcr ? GetCellDecimal(row, 4) : null;
             var fee60 = isUcr ? GetCellDecimal(row, 5) : null;
             var fee70 = isUcr ? GetCellDecimal(row, 6) : null;
