@@ -269,7 +269,7 @@ public partial class SettingsBulkImportService : ISettingsBulkImportService
                 .Where(p => p.EntityProvider.OrganizationId == forOrgId)
                 .Select(p => new { p.EntityProviderId, p.PlanId })
                 .ToListAsync(ct))
-                .Select(p => (p.EntityProviderId, (Guid?)p.PlanId))
+                .Select(p => (p.EntityProviderId, p.PlanId))
                 .ToHashSet());
 
     // ── Group-Participations ──────────────────────────────────────────────────
