@@ -71,9 +71,9 @@ public sealed class MimeKitEmailService : IEmailService
                 {
                     if (att is null || att.Content is null || att.Content.Length == 0)
                         continue;
-                    var ct = string.IsNullOrWhiteSpace(att.MimeType) ? "application/octet-stream" : att.MimeType;
+                    var mimeType = string.IsNullOrWhiteSpace(att.MimeType) ? "application/octet-stream" : att.MimeType;
                     var namePart = string.IsNullOrWhiteSpace(att.FileName) ? "attachment" : att.FileName;
-                    builder.Attachments.Add(namePart, att.Content, ContentType.Parse(ct));
+                    builder.Attachments.Add(namePart, att.Content, ContentType.Parse(mimeType));
                 }
             }
             mime.Body = builder.ToMessageBody();
