@@ -61,13 +61,13 @@ public class InactivityTimeoutBackgroundService : IHostedService, IDisposable
 
             // Loads every user that has ever had an access time, including those with no sessions
             // left.
-            var usersWithActiveSessions = await context.Users
+            var usersWithLastAccess = await context.Users
                 .Where(u => u.LastAccessAt != null)
                 .ToListAsync();
 
             const int defaultTimeoutMinutes = 30;
 
-            foreach (var user in usersWithActiveSessions)
+            foreach (var user in usersWithLastAccess)
             {
                 if (user.LastAccessAt is null)
                     continue;
