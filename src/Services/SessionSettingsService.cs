@@ -24,11 +24,11 @@ namespace MeldaLix.Infrastructure.Services
             // An unknown userId and a user without an organization both skip the settings lookup.
             if (user?.OrganizationId != null)
             {
-                var org = await _context.OrganizationSettings.AsNoTracking().FirstOrDefaultAsync(s => s.OrganizationId == user.OrganizationId.Value, cancellationToken);
-                // A matching settings row whose InactivityTimeoutMinutes is null falls back to the
-                // configured default too, not only a missing row. Example: no
-                // "Session:DefaultInactivityTimeoutMinutes" key yields 30.
-                return org?.InactivityTimeoutMinutes ?? _config.GetValue<int>("Session:DefaultInactivityTimeoutMinutes", 30);
+                var orgSetting = await _context.OrganizationSettings.AsNoTracking().FirstOrDefaultAsync(s => s.OrganizationId == user.OrganizationId.Value, cancellationToken);
+                // InactivityTimeoutMinutes is not nullable, so only a missing settings row falls back
+                // to the configured default. Example: no "Session:DefaultInactivityTimeoutMinutes"
+                // key yields 30.
+                return orgSetting?.InactivityTimeoutMinutes ?? _config.GetValue<int>("Session:DefaultInactivityTimeoutMinutes", 30);
             }
 
             // Fallback to global config
