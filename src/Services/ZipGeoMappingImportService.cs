@@ -86,7 +86,8 @@ public class ZipGeoMappingImportService : IZipGeoMappingImportService
         var existingMappings = await _context.ZipGeoMappings
             .Where(z => z.FsCategory == fsCategory)
             .ToListAsync(cancellationToken);
-        // The key must be built exactly as at 55 and 89, with a null code as an empty segment.
+        // The key must be built exactly as for the file rows above and in the loop below, with a
+        // null code as an empty segment.
         // ToDictionary throws if the category already holds two rows with the same key.
         var existingLookup = existingMappings.ToDictionary(z => $"{z.State}|{z.Zip}|{z.GeoCode ?? ""}|{z.Year}", z => z);
 
