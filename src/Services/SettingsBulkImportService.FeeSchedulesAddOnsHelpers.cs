@@ -9,7 +9,7 @@ namespace MeldaLix.Infrastructure.Services;
 
 public partial class SettingsBulkImportService : ISettingsBulkImportService
 {
-    // ───────────────────────── RATE SCHEDULES + ADD-ON CODES ─────────────────────────
+    // ───────────────────────── FEE SCHEDULES + ADD-ON CODES ─────────────────────────
 
     private async Task<BulkImportResult> ImportFeeSchedulesAsync(Stream fileStream, CancellationToken ct)
     {
@@ -377,15 +377,15 @@ public partial class SettingsBulkImportService : ISettingsBulkImportService
             .ToList();
     }
 
-    /// <summary>Parses a date cell, accepting both real Excel DateTime values (handled
-    /// upstream in <see cref="GetCellString"/>) and fallback formats like yyyy-MM-dd,
-    /// MM/dd/yyyy, and Excel serial numbers (1 to 2,958,465).</summary>
     /// <summary>The row error for a filled Effective From or To cell that is not a date, or null.</summary>
     private static string? InvalidDateError(string from, string to, int rowNum)
         => !string.IsNullOrWhiteSpace(from) && ParseDate(from) == null ? $"Row {rowNum}: Invalid Effective From date '{from}'. Use yyyy-MM-dd format."
         : !string.IsNullOrWhiteSpace(to) && ParseDate(to) == null ? $"Row {rowNum}: Invalid Effective To date '{to}'. Use yyyy-MM-dd format."
         : null;
 
+    /// <summary>Parses a date cell, accepting both real Excel DateTime values (handled
+    /// upstream in <see cref="GetCellString"/>) and fallback formats like yyyy-MM-dd,
+    /// MM/dd/yyyy, and Excel serial numbers (1 to 2,958,465).</summary>
     private static DateTime? ParseDate(string? value)
     {
         if (string.IsNullOrWhiteSpace(value)) return null;
