@@ -1,6 +1,6 @@
 namespace MeldaLix.Domain.Enums;
 
-/// <summary>Status of payers and plans; Active is compared as the integer 1.</summary>
+/// <summary>Status of payers and plans.</summary>
 public enum PayerStatus
 {
     Active = 1
