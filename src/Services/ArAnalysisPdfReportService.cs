@@ -205,7 +205,7 @@ public class ArAnalysisPdfReportService : IArAnalysisPdfReportService
         });
     }
 
-    // ── 1. Analysis Summary ──────────────────────────────────────────────────
+    // ── Analysis Summary ──────────────────────────────────────────────────
 
     private static void RenderAnalysisSummary(IContainer container, ArAnalysisSummaryDto s, int claimsPassed)
     {
@@ -253,7 +253,7 @@ public class ArAnalysisPdfReportService : IArAnalysisPdfReportService
         table.Cell().Border(0.5f).BorderColor("#E2E8F0").Padding(3).Text(v2).FontSize(8);
     }
 
-    // ── 2. Portfolio Overview KPIs ───────────────────────────────────────────
+    // ── Portfolio Overview KPIs ───────────────────────────────────────────
 
     private static void RenderPortfolioKpis(IContainer container, ArAnalysisReportDto r)
     {
@@ -305,7 +305,7 @@ public class ArAnalysisPdfReportService : IArAnalysisPdfReportService
         });
     }
 
-    // ── 3. Valuation KPIs ────────────────────────────────────────────────────
+    // ── Valuation KPIs ────────────────────────────────────────────────────
 
     private static void RenderValuationKpis(IContainer container, ArAnalysisReportDto r)
     {
@@ -334,7 +334,7 @@ public class ArAnalysisPdfReportService : IArAnalysisPdfReportService
         });
     }
 
-    // ── 4. Service Type KPIs ─────────────────────────────────────────────────
+    // ── Service Type KPIs ─────────────────────────────────────────────────
 
     private static void RenderServiceTypeTable(IContainer container, ArAnalysisReportDto r)
     {
@@ -357,7 +357,7 @@ public class ArAnalysisPdfReportService : IArAnalysisPdfReportService
         });
     }
 
-    // ── 5. Claim Categorization KPIs ─────────────────────────────────────────
+    // ── Claim Categorization KPIs ─────────────────────────────────────────
 
     private static void RenderClaimCategorizationTables(IContainer container, ArAnalysisReportDto r)
     {
@@ -428,7 +428,7 @@ public class ArAnalysisPdfReportService : IArAnalysisPdfReportService
         });
     }
 
-    // ── 6. No Payment / Denial KPIs ──────────────────────────────────────────
+    // ── No Payment / Denial KPIs ──────────────────────────────────────────
 
     private static void RenderNoPayDenialSummary(IContainer container, ArAnalysisReportDto r)
     {
@@ -484,7 +484,7 @@ public class ArAnalysisPdfReportService : IArAnalysisPdfReportService
         });
     }
 
-    // ── 7. Insurance Collection Priority KPIs ───────────────────────────────
+    // ── Insurance Collection Priority KPIs ───────────────────────────────
 
     private static void RenderInsurancePriorityTable(IContainer container, ArAnalysisReportDto r)
     {
@@ -575,7 +575,7 @@ public class ArAnalysisPdfReportService : IArAnalysisPdfReportService
         });
     }
 
-    // ── 8. Patient Balance Priority Classification ──────────────────────────
+    // ── Patient Balance Priority Classification ──────────────────────────
 
     private static void RenderPatientBalanceTable(IContainer container, ArAnalysisReportDto r)
     {
@@ -625,7 +625,7 @@ public class ArAnalysisPdfReportService : IArAnalysisPdfReportService
         });
     }
 
-    // ── 9. AR Aging KPIs ─────────────────────────────────────────────────────
+    // ── AR Aging KPIs ─────────────────────────────────────────────────────
 
     private static void RenderAgingTable(IContainer container, ArAnalysisReportDto r)
     {
@@ -672,7 +672,7 @@ public class ArAnalysisPdfReportService : IArAnalysisPdfReportService
         });
     }
 
-    // ── 9. Recovery Projection Summary ───────────────────────────────────────
+    // ── Recovery Projection Summary ───────────────────────────────────────
 
     private static void RenderRecoveryProjection(IContainer container, ArAnalysisReportDto r)
     {
@@ -705,7 +705,7 @@ public class ArAnalysisPdfReportService : IArAnalysisPdfReportService
         });
     }
 
-    // ── 10. Resolution Summary ──────────────────────────────────────────────
+    // ── Resolution Summary ──────────────────────────────────────────────
 
     private static void RenderResolutionSummary(IContainer container, ArAnalysisReportDto r)
     {
@@ -778,7 +778,7 @@ public class ArAnalysisPdfReportService : IArAnalysisPdfReportService
         });
     }
 
-    // ── 11. Denial Classification ──
+    // ── Denial Classification ──
 
     private static void RenderDenialClassification(
         IContainer container,
@@ -846,7 +846,7 @@ public class ArAnalysisPdfReportService : IArAnalysisPdfReportService
         });
     }
 
-    // ── 10. Recovery Tier Breakdown ──
+    // ── Recovery Tier Breakdown ──
 
     private static void RenderRecoveryTierBreakdown(
         IContainer container,
@@ -969,7 +969,7 @@ public class ArAnalysisPdfReportService : IArAnalysisPdfReportService
         });
     }
 
-    // ── 11. Claim Details (flat per-claim table) ──
+    // ── Claim Details (flat per-claim table) ──
 
     private static void RenderClaimDetailsTable(
         IContainer container,
@@ -1109,7 +1109,7 @@ public class ArAnalysisPdfReportService : IArAnalysisPdfReportService
         });
     }
 
-    // ── 12. Claim Line Item Details (flat per-CPT-line table) ──
+    // ── Claim Line Item Details (flat per-CPT-line table) ──
 
     private static void RenderCptLineDetailsTable(
         IContainer container,
@@ -1248,7 +1248,7 @@ public class ArAnalysisPdfReportService : IArAnalysisPdfReportService
         });
     }
 
-    // ── 12. Calculation Diagnostics (skip log) ──────────────────────────────
+    // ── Calculation Diagnostics (skip log) ──────────────────────────────
 
     private static void RenderCalculationDiagnostics(IContainer container, IReadOnlyList<ArMerSkipLog> skipLogs)
     {
