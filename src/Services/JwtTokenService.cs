@@ -58,7 +58,7 @@ public class JwtTokenService : IJwtTokenService
 
         if (!string.IsNullOrEmpty(user.Role))
         {
-            claims.Add(new Claim("http://schemas.microsoft.com/ws/2008/06/identity/claims/role", user.Role));
+            claims.Add(new Claim(ClaimTypes.Role, user.Role));
         }
 
         return claims;
