@@ -140,7 +140,7 @@ public partial class ArAnalysisPipelineService : IArAnalysisPipelineService
         await EmitStageSummaryAsync(session, ArAnalysisPipelineStage.ConflictResolution, byClcid.Count, conflictsDetected, conflictSkipped, byClcid.Count, 0, null, byClcid.Count, null, cancellationToken);
         UpdateResolutionSummary(session, null, new StepResolutionSummary(totalIntakeClaims, 0, conflictSkipped, excludedCount, byClcid.Count), null, null, null);
         // Writes back the value just read, so a null count is stored as 0.
-        session.ConflictsDetectedCount = conflictsDetected != 0 ? conflictsDetected : 0;
+        session.ConflictsDetectedCount = conflictsDetected;
         session.CurrentStage = "Payer & Plan Validation";
         await _context.SaveChangesAsync(cancellationToken);
         await _progressNotifier.NotifyStageChangedAsync(sessionId, "Claim integrity (conflicts)", "Completed", null, cancellationToken);
