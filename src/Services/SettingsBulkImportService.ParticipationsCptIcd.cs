@@ -243,14 +243,14 @@ public partial class SettingsBulkImportService : ISettingsBulkImportService
 
             // An existing code is overwritten from the row. Blank description and date cells
             // replace stored values with null.
-            if (existing.TryGetValue(upperCode, out var existing_record))
+            if (existing.TryGetValue(upperCode, out var existingRecord))
             {
-                existing_record.ShortDescription = row[1].Trim();
-                existing_record.LongDescription = row[2]?.Trim();
-                existing_record.CodeType = codeType;
-                existing_record.IsAddOn = ParseBool(row[4]);
-                existing_record.EffectiveStartDate = ParseDate(row[5]);
-                existing_record.EffectiveEndDate = ParseDate(row[6]);
+                existingRecord.ShortDescription = row[1].Trim();
+                existingRecord.LongDescription = row[2]?.Trim();
+                existingRecord.CodeType = codeType;
+                existingRecord.IsAddOn = ParseBool(row[4]);
+                existingRecord.EffectiveStartDate = ParseDate(row[5]);
+                existingRecord.EffectiveEndDate = ParseDate(row[6]);
                 updated++;
             }
             else
@@ -317,13 +317,13 @@ public partial class SettingsBulkImportService : ISettingsBulkImportService
             var version = string.IsNullOrWhiteSpace(row[2]) ? "ICD-10" : row[2].Trim();
             var key = code.Trim().ToUpperInvariant() + "|" + version.ToUpperInvariant();
 
-            if (existing.TryGetValue(key, out var existing_record))
+            if (existing.TryGetValue(key, out var existingRecord))
             {
-                existing_record.Description = row[1].Trim();
+                existingRecord.Description = row[1].Trim();
                 // Is Billable defaults to true when the cell gives no value.
-                existing_record.IsBillable = ParseBool(row[3], defaultValue: true);
-                existing_record.EffectiveStartDate = ParseDate(row[4]);
-                existing_record.EffectiveEndDate = ParseDate(row[5]);
+                existingRecord.IsBillable = ParseBool(row[3], defaultValue: true);
+                existingRecord.EffectiveStartDate = ParseDate(row[4]);
+                existingRecord.EffectiveEndDate = ParseDate(row[5]);
                 updated++;
             }
             else
