@@ -32,7 +32,7 @@ namespace MeldaLix.Infrastructure.Services
                 .Select(s => new { s.OrganizationId })
                 .FirstOrDefaultAsync(cancellationToken);
 
-            // Returns null when no session has this id, including a deleted or foreign-tenant one.
+            // Returns null when no session has this id; a session of another tenant is found too.
             return session?.OrganizationId;
         }
     }
