@@ -47,8 +47,7 @@ public class LocalFileStorageService : IFileStorageService
             await using var fileStream = File.Create(fullFilePath);
             await content.CopyToAsync(fileStream, cancellationToken);
             var size = fileStream.Position;
-            var key = relativePath;
-            return new FileUploadResult(true, key, BuildUrl(key), size, contentType, null);
+            return new FileUploadResult(true, relativePath, BuildUrl(relativePath), size, contentType, null);
         }
         catch (Exception ex)
         {
