@@ -436,7 +436,7 @@ public class ArAnalysisFileService : IArAnalysisFileService
     /// <summary>Parse uploaded Payer-NotFound file with validation. Returns (excluded ids, error message). If required columns are missing, errorMessage is set and excluded list is empty; call sites should not apply exclusions in that case. Uses first column whose header starts with required name.</summary>
     public (IReadOnlyList<string> ExcludedIds, string? ErrorMessage) TryParsePayerNotFoundExclusions(Stream fileStream)
     {
-        // All four values come from a single read of the stream. The stream cannot be read a
+        // All three values come from a single read of the stream. The stream cannot be read a
         // second time here, because the workbook has already consumed it.
         var (excluded, hasId, hasAction) = ParseExcelForExclusionsWithValidation(fileStream, "Client Claim ID", "Action");
         // On missing headers the excluded list is always empty, because the helper returns before
