@@ -274,8 +274,8 @@ public class ArAnalysisPdfReportService : IArAnalysisPdfReportService
                         cd.RelativeColumn(1);
                     });
 
-                    // Nine tiles in three columns make three full rows; an odd count would leave
-                    // the last row short.
+                    // Nine tiles in three columns make three full rows; a count that is not a
+                    // multiple of three would leave the last row short.
                     KpiTile(t, "Total Billed", Fmt(r.TotalBilledAmount), AccentBlue);
                     KpiTile(t, "Total Underbilled", Fmt(r.TotalUnderbilledAmount), "#F59E0B");
                     KpiTile(t, "Total Insurance Paid", Fmt(r.TotalPaidAmount), "#10B981");
@@ -1356,7 +1356,7 @@ public class ArAnalysisPdfReportService : IArAnalysisPdfReportService
         value.HasValue ? Fmt(value.Value) : "—";
 
     // Palette
-    private const string AccentBlue = "#0066CC";       // section title, table header text
+    private const string AccentBlue = "#0066CC";       // report title, table header text
     private const string SectionBandColor = "#1F3A5F"; // section header background band
     private const string MutedText = "#64748B";
     private const string BodyText = "#1F2937";
