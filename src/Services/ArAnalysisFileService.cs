@@ -876,7 +876,8 @@ public class ArAnalysisFileService : IArAnalysisFileService
                 // Only IN or OON are accepted here, and OUT is not mapped. The value is
                 // uppercased, so "oon" is stored as "OON".
                 if (string.Equals(participationStatus, "IN", StringComparison.OrdinalIgnoreCase) || string.Equals(participationStatus, "OON", StringComparison.OrdinalIgnoreCase))
-                    result.Add((facility, payer, string.IsNullOrEmpty(plan) ? null : plan, participationStatus.ToUpperInvariant()));            }
+                    result.Add((facility, payer, string.IsNullOrEmpty(plan) ? null : plan, participationStatus.ToUpperInvariant()));
+            }
         }
         catch { }
         return result;
