@@ -24,8 +24,8 @@ public partial class SettingsBulkImportService : ISettingsBulkImportService
         // 0 Provider Name/NPI | 1 Payer Name | 2 Plan Name | 3 Participation Status
         // 4 Effective From | 5 Effective To | 6 Source
         var (rows, errors) = ReadRows(fileStream, expectedColumns: 7);
-        // File-level errors such as a wrong column count stop the import before any database query
-        // runs.
+        // File-level errors such as an unreadable file or an empty sheet stop the import before any
+        // database query runs.
         if (errors.Count > 0)
             return new BulkImportResult(false, 0, errors);
 

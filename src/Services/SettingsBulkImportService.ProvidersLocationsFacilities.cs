@@ -16,8 +16,8 @@ public partial class SettingsBulkImportService : ISettingsBulkImportService
     {
         const int ExpectedCols = 5; // Entity Legal Name, Provider Name, NPI, Credential, Specialty
         var (rows, errors) = ReadRows(fileStream, ExpectedCols);
-        // Structural errors from reading the file, such as a wrong column count, stop the import
-        // before any database lookups are made.
+        // Structural errors from reading the file, such as an unreadable file or an empty sheet,
+        // stop the import before any database lookups are made.
         if (errors.Count > 0)
             return new BulkImportResult(false, 0, errors, 0);
 
