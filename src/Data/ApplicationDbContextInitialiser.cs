@@ -676,7 +676,7 @@ public class ApplicationDbContextInitialiser
             ("36415", (string?)null, 25.00m, (decimal?)null, (PctcIndicator?)null),
         });
 
-        var rcmSchedule2 = new FeeSchedule
+        var texasRcmSchedule = new FeeSchedule
         {
             Id = Guid.NewGuid(),
             ScheduleCode = "RCM-2025",
@@ -693,16 +693,16 @@ public class ApplicationDbContextInitialiser
             Status = FeeScheduleStatus.Active,
             CreatedAt = createdAt
         };
-        _context.FeeSchedules.Add(rcmSchedule2);
+        _context.FeeSchedules.Add(texasRcmSchedule);
 
-        AddFeeScheduleLines(rcmSchedule2.Id, new[]
+        AddFeeScheduleLines(texasRcmSchedule.Id, new[]
         {
             ("99213", (string?)null, 92.00m, (decimal?)null, (PctcIndicator?)null),
             ("99214", (string?)null, 135.00m, (decimal?)null, (PctcIndicator?)null),
             ("99215", (string?)null, 198.00m, (decimal?)null, (PctcIndicator?)null),
         });
 
-        var rcmSchedule3 = new FeeSchedule
+        var ucrSchedule = new FeeSchedule
         {
             Id = Guid.NewGuid(),
             ScheduleCode = "RCM-2026",
@@ -720,9 +720,9 @@ public class ApplicationDbContextInitialiser
             Status = FeeScheduleStatus.Active,
             CreatedAt = createdAt
         };
-        _context.FeeSchedules.Add(rcmSchedule3);
+        _context.FeeSchedules.Add(ucrSchedule);
 
-        AddFeeScheduleLines(rcmSchedule3.Id, new[]
+        AddFeeScheduleLines(ucrSchedule.Id, new[]
         {
             ("99213", (string?)null, 125.00m, (decimal?)null, (PctcIndicator?)null),
             ("99214", (string?)null, 185.00m, (decimal?)null, (PctcIndicator?)null),
