@@ -37,18 +37,18 @@ public partial class SettingsBulkImportService : ISettingsBulkImportService
 
             var key = ndcCode.Trim().ToUpperInvariant();
 
-            if (byKey.TryGetValue(key, out var ex))
+            if (byKey.TryGetValue(key, out var existingRecord))
             {
-                ex.Description = r[1].Trim();
+                existingRecord.Description = r[1].Trim();
                 // Optional text columns keep null when the cell is null. Setting them on update
                 // overwrites the stored value, so an empty cell clears a field that was set
                 // before.
-                ex.PackageSize = r[2]?.Trim();
-                ex.UnitOfMeasure = r[3]?.Trim();
+                existingRecord.PackageSize = r[2]?.Trim();
+                existingRecord.UnitOfMeasure = r[3]?.Trim();
                 // Dates are replaced as parsed, so a blank cell sets the stored date to whatever
                 // ParseDate returns for it.
-                ex.EffectiveStartDate = ParseDate(r[4]);
-                ex.EffectiveEndDate = ParseDate(r[5]);
+                existingRecord.EffectiveStartDate = ParseDate(r[4]);
+                existingRecord.EffectiveEndDate = ParseDate(r[5]);
                 updated++;
             }
             else
@@ -113,11 +113,11 @@ public partial class SettingsBulkImportService : ISettingsBulkImportService
 
             var key = modifierCode.Trim().ToUpperInvariant();
 
-            if (byKey.TryGetValue(key, out var ex))
+            if (byKey.TryGetValue(key, out var existingRecord))
             {
-                ex.Description = r[1].Trim();
+                existingRecord.Description = r[1].Trim();
                 // Updates keep the stored code spelling and only change description and type.
-                ex.ModifierType = modifierType;
+                existingRecord.ModifierType = modifierType;
                 updated++;
             }
             else
@@ -172,10 +172,10 @@ public partial class SettingsBulkImportService : ISettingsBulkImportService
 
             var key = modifierCode.Trim().ToUpperInvariant();
 
-            if (byKey.TryGetValue(key, out var ex))
+            if (byKey.TryGetValue(key, out var existingRecord))
             {
                 // Only the factor changes on update. IsActive is left as stored.
-                ex.Factor = factor.Value;
+                existingRecord.Factor = factor.Value;
                 updated++;
             }
             else
@@ -245,14 +245,14 @@ public partial class SettingsBulkImportService : ISettingsBulkImportService
 
             var key = $"{r[0].Trim().ToUpperInvariant()}|{r[1].Trim().ToUpperInvariant()}|{ruleType}";
 
-            if (byKey.TryGetValue(key, out var ex))
+            if (byKey.TryGetValue(key, out var existingRecord))
             {
-                ex.ReductionFactor = reductionFactor;
+                existingRecord.ReductionFactor = reductionFactor;
                 // A blank or unreadable override cell defaults to false.
-                ex.Modifier59Override = ParseBool(r[3], false);
-                ex.RuleName = r[5]?.Trim();
-                ex.EffectiveStartDate = ParseDate(r[6]);
-                ex.EffectiveEndDate = ParseDate(r[7]);
+                existingRecord.Modifier59Override = ParseBool(r[3], false);
+                existingRecord.RuleName = r[5]?.Trim();
+                existingRecord.EffectiveStartDate = ParseDate(r[6]);
+                existingRecord.EffectiveEndDate = ParseDate(r[7]);
                 updated++;
             }
             else
@@ -314,14 +314,14 @@ public partial class SettingsBulkImportService : ISettingsBulkImportService
 
             var key = r[0].Trim().ToUpperInvariant() + "|" + r[2].Trim().ToUpperInvariant();
 
-            if (byKey.TryGetValue(key, out var ex))
+            if (byKey.TryGetValue(key, out var existingRecord))
             {
                 // Updating changes the group name only on this entry. Other entries with the same
                 // group code keep their own name.
-                ex.GroupName = r[1].Trim();
-                ex.SortOrder = sortOrder;
-                ex.EffectiveStartDate = ParseDate(r[4]);
-                ex.EffectiveEndDate = ParseDate(r[5]);
+                existingRecord.GroupName = r[1].Trim();
+                existingRecord.SortOrder = sortOrder;
+                existingRecord.EffectiveStartDate = ParseDate(r[4]);
+                existingRecord.EffectiveEndDate = ParseDate(r[5]);
                 updated++;
             }
             else
@@ -424,29 +424,29 @@ public partial class SettingsBulkImportService : ISettingsBulkImportService
 
             var key = $"{r[1].Trim().ToUpperInvariant()}|{payerCategory}|{providerParticipation}";
 
-            if (byKey.TryGetValue(key, out var ex))
+            if (byKey.TryGetValue(key, out var existingRecord))
             {
-                ex.SortOrder = sortOrder;
-                ex.DisplayName = r[2].Trim();
+                existingRecord.SortOrder = sortOrder;
+                existingRecord.DisplayName = r[2].Trim();
                 // Payer entity types are stored as empty strings, not null, when the cell is null.
-                ex.ResponsiblePayerEntityType = r[3]?.Trim() ?? string.Empty;
-                ex.ResponsiblePlanType = responsiblePlanType;
-                ex.PrimaryPayerEntityType = r[15]?.Trim() ?? string.Empty;
-                ex.PrimaryPlanType = primaryPlanType;
+                existingRecord.ResponsiblePayerEntityType = r[3]?.Trim() ?? string.Empty;
+                existingRecord.ResponsiblePlanType = responsiblePlanType;
+                existingRecord.PrimaryPayerEntityType = r[15]?.Trim() ?? string.Empty;
+                existingRecord.PrimaryPlanType = primaryPlanType;
                 // Participation and payer category are part of the key, so these assignments write
                 // back the same values the match was found with.
-                ex.ProviderParticipation = providerParticipation;
-                ex.PayerCategory = payerCategory;
-                ex.FeeScheduleApplied = feeScheduleApplied;
-                ex.MerCalculationScope = merScope;
-                ex.State = r[9]?.Trim();
-                ex.PlaceOfService = r[10]?.Trim();
-                ex.Modifier = r[11]?.Trim();
-                ex.EffectiveStartDate = ParseDate(r[12]);
-                ex.EffectiveEndDate = ParseDate(r[13]);
+                existingRecord.ProviderParticipation = providerParticipation;
+                existingRecord.PayerCategory = payerCategory;
+                existingRecord.FeeScheduleApplied = feeScheduleApplied;
+                existingRecord.MerCalculationScope = merScope;
+                existingRecord.State = r[9]?.Trim();
+                existingRecord.PlaceOfService = r[10]?.Trim();
+                existingRecord.Modifier = r[11]?.Trim();
+                existingRecord.EffectiveStartDate = ParseDate(r[12]);
+                existingRecord.EffectiveEndDate = ParseDate(r[13]);
                 // A blank or unreadable multiplier is stored as null here instead of being
                 // rejected, unlike the financial modifier factor.
-                ex.MultiplierPct = ParseDecimal(r[14]);
+                existingRecord.MultiplierPct = ParseDecimal(r[14]);
                 updated++;
             }
             else
