@@ -89,8 +89,8 @@ public partial class ArAnalysisPipelineService : IArAnalysisPipelineService
             if (!payerLookup.TryGetValue(primaryPayerRaw, out var payer))
                 continue;
 
-            // Only Insurance payers (EntityType = Payer) are routed through the
-            // plan-enrollment gate. Patients never cause a pause.
+            // Only Insurance payers (EntityType = Insurance) are routed through the
+            // plan-enrollment gate. Other entity types never cause a pause.
             if (payer.EntityType != PayerEntityType.Insurance) continue;
 
             // Only payers without a sub-category or with the default one go through the plan gate.
@@ -193,7 +193,7 @@ public partial class ArAnalysisPipelineService : IArAnalysisPipelineService
     }
 
     // Returns rows for the pause file: one entry per unique (renderingProvider, payer, plan)
-    // combo where the payer is an Insurance payer (EntityType == Payer).
+    // combo where the payer is an Insurance payer (EntityType == Insurance).
     private List<RenderingProviderParticipationPendingRowDto> GetRenderingProviderParticipationPendingRows(
         List<ArIntakeRowDto> inScope,
         List<Payer> payers,
