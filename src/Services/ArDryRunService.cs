@@ -117,7 +117,7 @@ public class ArDryRunService : IArDryRunService
                 DryRunActionType.NavigateToSettings));
         }
 
-        // 4. Provider Participation Pending (count unique combos per claim)
+        // 4. Provider Participation Pending (count unique combos)
         var participationPendingCount = CountProviderParticipationCombos(inScope, payers);
         if (participationPendingCount > 0)
         {
