@@ -270,7 +270,7 @@ public class ArDryRunService : IArDryRunService
         return details;
     }
 
-    private static (List<DryRunIssueDetail> Details, Dictionary<(string PayerName, string? PlanId), (Guid PayerId, Guid PlanId, Plan Plan)> PlanLookup) CheckPlanNotFound(
+    private static (List<DryRunIssueDetail> Details, Dictionary<(string PayerName, string? PlanKey), (Guid PayerId, Guid PlanId, Plan Plan)> PlanLookup) CheckPlanNotFound(
         List<ArIntakeRowDto> inScope, List<Payer> payers, List<Plan> plans)
     {
         var payerByName = payers.GroupBy(p => p.PayerName.Trim(), StringComparer.OrdinalIgnoreCase)
@@ -282,10 +282,10 @@ public class ArDryRunService : IArDryRunService
                 payerByName.TryAdd(alias.Trim(), p);
         }
 
-        var planLookup = new Dictionary<(string PayerName, string? PlanId), (Guid PayerId, Guid PlanId, Plan Plan)>(
-            EqualityComparer<(string PayerName, string? PlanId)>.Create(
-                (a, b) => string.Equals(a.PayerName, b.PayerName, StringComparison.OrdinalIgnoreCase) && string.Equals(a.PlanId ?? "", b.PlanId ?? "", StringComparison.OrdinalIgnoreCase),
-                h => HashCode.Combine(StringComparer.OrdinalIgnoreCase.GetHashCode(h.PayerName ?? ""), StringComparer.OrdinalIgnoreCase.GetHashCode(h.PlanId ?? ""))));
+        var planLookup = new Dictionary<(string PayerName, string? PlanKey), (Guid PayerId, Guid PlanId, Plan Plan)>(
+            EqualityComparer<(string PayerName, string? PlanKey)>.Create(
+                (a, b) => string.Equals(a.PayerName, b.PayerName, StringComparison.OrdinalIgnoreCase) && string.Equals(a.PlanKey ?? "", b.PlanKey ?? "", StringComparison.OrdinalIgnoreCase),
+                h => HashCode.Combine(StringComparer.OrdinalIgnoreCase.GetHashCode(h.PayerName ?? ""), StringComparer.OrdinalIgnoreCase.GetHashCode(h.PlanKey ?? ""))));
         var details = new List<DryRunIssueDetail>();
 
         foreach (var row in inScope)
@@ -436,17 +436,17 @@ public class ArDryRunService : IArDryRunService
             if (payer.EntityType != PayerEntityType.Insurance) continue;
             if (payer.InsuranceSubCategory.HasValue && payer.InsuranceSubCategory != PlanCategory.Commercial) continue;
 
-            var planNameKey = !string.IsNullOrWhiteSpace(row.PlanId)
+            var planKey = !string.IsNullOrWhiteSpace(row.PlanId)
                 ? $"id:{TrimLower(row.PlanId)}"
                 : $"name:{TrimLower(row.PlanName)}";
             var renderingKey = TrimLower(row.RenderingProviderName);
             var payerKey = TrimLower(payer.PayerName);
 
-            var found = resolvedSet.Contains((renderingKey, payerKey, planNameKey));
+            var found = resolvedSet.Contains((renderingKey, payerKey, planKey));
 
             // A stored prefix that begins the intake Plan ID also counts as a match. The Length >
             // 3 guard skips entries whose prefix is empty after "id:".
-            if (!found && planNameKey.StartsWith("id:", StringComparison.Ordinal))
+            if (!found && planKey.StartsWith("id:", StringComparison.Ordinal))
             {
                 var intakePlanId = TrimLower(row.PlanId);
                 found = resolvedSet.Any(t =>
@@ -459,7 +459,7 @@ public class ArDryRunService : IArDryRunService
 
             // As a last try, the Plan Name is used when the row carries a Plan ID that matched
             // nothing.
-            if (!found && planNameKey.StartsWith("id:", StringComparison.Ordinal)
+            if (!found && planKey.StartsWith("id:", StringComparison.Ordinal)
                 && !string.IsNullOrWhiteSpace(row.PlanName))
             {
                 found = resolvedSet.Contains((renderingKey, payerKey, $"name:{TrimLower(row.PlanName)}"));
